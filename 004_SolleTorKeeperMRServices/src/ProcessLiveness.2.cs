@@ -1,0 +1,11 @@
+namespace SolleTor.Keeper.MR.Services;
+
+public enum ProcessLiveness
+{
+    /// <summary>
+    /// Unknown comes first, so a default value never claims a live or exited process.
+    /// </summary>
+    Unknown,
+    Running,
+    Exited,
+}

@@ -1,0 +1,41 @@
+using System.Text.Json.Serialization;
+
+namespace SolleTor.Keeper.Windows;
+
+// Only nulls are skipped. Empty strings and empty collections are still serialized. Properties
+// without a JsonPropertyName are written in lower snake case, for example ChildWindowsSids as
+// "child_windows_sids". Every type passed to this context must be listed below, including
+// List<KeeperRemoteChildSummaryResponse> for responses that are a bare JSON array.
+[JsonSourceGenerationOptions(
+  DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+  PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower
+)]
+[JsonSerializable(typeof(KeeperRemoteParentLoginRequest))]
+[JsonSerializable(typeof(KeeperRemoteParentSignupRequest))]
+[JsonSerializable(typeof(KeeperRemoteLegalAssentRequest))]
+[JsonSerializable(typeof(KeeperRemoteParentAuthResponse))]
+[JsonSerializable(typeof(KeeperRemoteEnrollDeviceRequest))]
+[JsonSerializable(typeof(KeeperRemoteEnrollDeviceResponse))]
+[JsonSerializable(typeof(KeeperRemoteBindChildrenRequest))]
+[JsonSerializable(typeof(KeeperRemoteBindChildrenResponse))]
+[JsonSerializable(typeof(KeeperRemoteBoundChildIdentity))]
+[JsonSerializable(typeof(KeeperRemoteChildSummaryResponse))]
+[JsonSerializable(typeof(List<KeeperRemoteChildSummaryResponse>))]
+[JsonSerializable(typeof(KeeperRemoteCreateChildRequest))]
+[JsonSerializable(typeof(KeeperRemoteCreateChildResponse))]
+[JsonSerializable(typeof(KeeperRemoteUsageSnapshotRequest))]
+[JsonSerializable(typeof(KeeperRemoteUsageTargetSnapshot))]
+[JsonSerializable(typeof(KeeperRemoteUsageStatusSnapshot))]
+[JsonSerializable(typeof(KeeperRemoteForegroundProcess))]
+[JsonSerializable(typeof(KeeperRemoteStatusActivity))]
+[JsonSerializable(typeof(KeeperRemoteBlockedTarget))]
+[JsonSerializable(typeof(KeeperRemoteWarningPayload))]
+[JsonSerializable(typeof(KeeperRemoteRemainingStatusSnapshot))]
+[JsonSerializable(typeof(KeeperRemoteStatePayload))]
+[JsonSerializable(typeof(KeeperRemoteUsageIngestResponse))]
+[JsonSerializable(typeof(KeeperRemotePairClaimRequest))]
+[JsonSerializable(typeof(KeeperRemotePairClaimResponse))]
+[JsonSerializable(typeof(KeeperRemotePairStatusResponse))]
+[JsonSerializable(typeof(KeeperRemoteDevicePolicyResponse))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+internal sealed partial class KeeperRemoteJsonContext : JsonSerializerContext;

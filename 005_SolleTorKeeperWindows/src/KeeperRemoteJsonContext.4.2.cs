@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace SolleTor.Keeper.Windows;
+
+// Source-generated serializer context: only the types listed here can be serialized through it, so
+// a new message type needs its own attribute or the generated code has no metadata for it.
+// Properties are written in snake_case, and null values are left out entirely rather than sent as
+// null. List and dictionary forms are registered separately because each closed generic type needs
+// its own metadata.
+[JsonSourceGenerationOptions(DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
+[JsonSerializable(typeof(KeeperRemoteParentLoginRequest))]
+[JsonSerializable(typeof(KeeperRemoteParentSignupRequest))]
+[JsonSerializable(typeof(KeeperRemoteLegalAssentRequest))]
+[JsonSerializable(typeof(KeeperRemoteParentAuthResponse))]
+[JsonSerializable(typeof(KeeperRemoteEnrollDeviceRequest))]
+[JsonSerializable(typeof(KeeperRemoteEnrollDeviceResponse))]
+[JsonSerializable(typeof(KeeperRemoteBindChildrenRequest))]
+[JsonSerializable(typeof(KeeperRemoteBindChildrenResponse))]
+[JsonSerializable(typeof(KeeperRemoteBoundChildIdentity))]
+[JsonSerializable(typeof(KeeperRemoteChildSummaryResponse))]
+[JsonSerializable(typeof(List<KeeperRemoteChildSummaryResponse>))]
+[JsonSerializable(typeof(KeeperRemoteCreateChildRequest))]
+[JsonSerializable(typeof(KeeperRemoteCreateChildResponse))]
+[JsonSerializable(typeof(KeeperRemoteUsageSnapshotRequest))]
+[JsonSerializable(typeof(KeeperRemoteUsageTargetSnapshot))]
+[JsonSerializable(typeof(KeeperRemoteUsageStatusSnapshot))]
+[JsonSerializable(typeof(KeeperRemoteForegroundProcess))]
+[JsonSerializable(typeof(KeeperRemoteStatusActivity))]
+[JsonSerializable(typeof(KeeperRemoteBlockedTarget))]
+[JsonSerializable(typeof(KeeperRemoteWarningPayload))]
+[JsonSerializable(typeof(KeeperRemoteRemainingStatusSnapshot))]
+[JsonSerializable(typeof(KeeperRemoteStatePayload))]
+[JsonSerializable(typeof(KeeperRemoteUsageIngestResponse))]
+[JsonSerializable(typeof(KeeperRemotePairClaimRequest))]
+[JsonSerializable(typeof(KeeperRemotePairClaimResponse))]
+[JsonSerializable(typeof(KeeperRemotePairStatusResponse))]
+[JsonSerializable(typeof(KeeperRemoteDevicePolicyResponse))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+internal sealed partial class KeeperRemoteJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace SolleTor.Keeper.Windows;
+
+// PropertyNamingPolicy gives the contract DTOs snake_case keys — a generated
+// context otherwise uses the PropertyInfo name verbatim ("IdentityValue",
+// "DisplayName", …).
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
+[JsonSerializable(typeof(KeeperRemoteParentLoginRequest))]
+[JsonSerializable(typeof(KeeperRemoteParentSignupRequest))]
+[JsonSerializable(typeof(KeeperRemoteLegalAssentRequest))]
+[JsonSerializable(typeof(KeeperRemoteParentAuthResponse))]
+[JsonSerializable(typeof(KeeperRemoteEnrollDeviceRequest))]
+[JsonSerializable(typeof(KeeperRemoteEnrollDeviceResponse))]
+[JsonSerializable(typeof(KeeperRemoteBindChildrenRequest))]
+[JsonSerializable(typeof(KeeperRemoteBindChildrenResponse))]
+[JsonSerializable(typeof(KeeperRemoteBoundChildIdentity))]
+[JsonSerializable(typeof(KeeperRemoteChildSummaryResponse))]
+[JsonSerializable(typeof(List<KeeperRemoteChildSummaryResponse>))]
+[JsonSerializable(typeof(KeeperRemoteCreateChildRequest))]
+[JsonSerializable(typeof(KeeperRemoteCreateChildResponse))]
+[JsonSerializable(typeof(KeeperSafeguardReport))]
+[JsonSerializable(typeof(KeeperRemotePairClaimRequest))]
+[JsonSerializable(typeof(KeeperRemotePairClaimResponse))]
+[JsonSerializable(typeof(KeeperRemotePairStatusResponse))]
+[JsonSerializable(typeof(KeeperRemotePairCheckRequest))]
+[JsonSerializable(typeof(KeeperRemoteDevicePolicyResponse))]
+[JsonSerializable(typeof(KeeperRemoteWebMonitoringResponse))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+internal sealed partial class KeeperRemoteJsonContext : JsonSerializerContext;

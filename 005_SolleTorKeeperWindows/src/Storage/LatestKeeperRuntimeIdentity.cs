@@ -1,0 +1,3 @@
+using System.Security.Cryptography;
+
+namespace SolleTor.Keeper.Windows.Storage;

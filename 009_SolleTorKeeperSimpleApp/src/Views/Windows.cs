@@ -1,0 +1,4 @@
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+
+namespace SolleTor.Keeper.SimpleApp.Views;

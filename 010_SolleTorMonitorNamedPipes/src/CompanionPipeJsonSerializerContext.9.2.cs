@@ -1,0 +1,5 @@
+using System.Text.Json.Serialization;
+
+namespace SolleTor.Monitor.NamedPipes;
+
+internal partial class CompanionPipeJsonSerializerContext : JsonSerializerContext;
