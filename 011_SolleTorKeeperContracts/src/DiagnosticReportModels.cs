@@ -6,9 +6,11 @@ namespace SolleTor.Keeper.Contracts;
 public enum FindingSeverity
 {
     Informational,
+    Information = Informational,
     Warning,
     Error,
-    Critical
+    Critical,
+    Blocking
 }
 
 public enum FindingCategory
@@ -19,7 +21,13 @@ public enum FindingCategory
     Security,
     Reporting,
     Persistence,
-    Repair
+    Repair,
+    AdministratorAccount,
+    General,
+    SecuritySoftware,
+    SystemIntegrity,
+    SecurityReview,
+    Account = Accounts
 }
 
 /// <summary>

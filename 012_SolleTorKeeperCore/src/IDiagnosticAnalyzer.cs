@@ -1,0 +1,8 @@
+using SolleTor.Keeper.Contracts;
+
+namespace SolleTor.Keeper.Core;
+
+public interface IDiagnosticAnalyzer
+{
+    DiagnosticReport Analyze(MachineSnapshot snapshot, DiagnosticOptions? options = null);
+}
