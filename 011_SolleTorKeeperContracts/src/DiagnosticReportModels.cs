@@ -27,7 +27,10 @@ public enum FindingCategory
     SecuritySoftware,
     SystemIntegrity,
     SecurityReview,
-    Account = Accounts
+    Keeper,
+    Startup,
+    Account = Accounts,
+    Reports = Reporting
 }
 
 /// <summary>
