@@ -6,9 +6,11 @@ namespace SolleTor.Keeper.Contracts;
 public enum FindingSeverity
 {
     Informational,
+    Information = Informational,
     Warning,
     Error,
-    Critical
+    Critical,
+    Blocking
 }
 
 public enum FindingCategory
@@ -19,7 +21,16 @@ public enum FindingCategory
     Security,
     Reporting,
     Persistence,
-    Repair
+    Repair,
+    AdministratorAccount,
+    General,
+    SecuritySoftware,
+    SystemIntegrity,
+    SecurityReview,
+    Keeper,
+    Startup,
+    Account = Accounts,
+    Reports = Reporting
 }
 
 /// <summary>
