@@ -321,19 +321,19 @@ public sealed class KeeperEmRuntime
             "warning",
             $"{notification.AppName} warning",
             $"{FormatDuration(remaining)} remaining today. {AskForMoreTimeHint}",
-            notification: notification),
+            Notification: notification),
             "blocked" => new KeeperEmAlert(
             "blocked",
             $"{notification.AppName} blocked",
             $"Time is up for today. {AskForMoreTimeHint}",
-            notification: notification),
+            Notification: notification),
             "path_blocked" => new KeeperEmAlert(
             "path_blocked",
             $"{notification.AppName} blocked",
             string.IsNullOrWhiteSpace(notification.ExecutablePath)
                 ? "Blocked from an unapproved install location."
                 : $"Blocked from {notification.ExecutablePath}.",
-            notification: notification),
+            Notification: notification),
             "child_execution_blocked" => new KeeperEmAlert(
             "child_execution_blocked",
             $"{notification.AppName} blocked",
@@ -342,7 +342,7 @@ public sealed class KeeperEmRuntime
                     ? "Blocked by SolleTor app protection."
                     : $"Blocked from {notification.ExecutablePath}."
                 : notification.Message,
-            notification: notification),
+            Notification: notification),
             // Decision alerts show the carried message as-is, or a default
             // when none was recorded.
             "time_request_approved" or "time_request_denied" => new KeeperEmAlert(
@@ -351,8 +351,8 @@ public sealed class KeeperEmRuntime
             string.IsNullOrWhiteSpace(notification.Message)
                 ? TimeRequestActivity.DefaultDecisionMessage(notification.Kind)
                 : notification.Message,
-            notification: notification),
-            _ => new KeeperEmAlert("notification", "SolleTor notification", $"{notification.AppName}: {notification.Kind}", notification: notification)
+            Notification: notification),
+            _ => new KeeperEmAlert("notification", "SolleTor notification", $"{notification.AppName}: {notification.Kind}", Notification: notification)
         };
     }
 

@@ -34,7 +34,7 @@ namespace SolleTor.Keeper.EM
                         DispatcherQueue.GetForCurrentThread());
                 SynchronizationContext.SetSynchronizationContext(context);
 
-                _ = new App();
+                new App();
             });
         }
     }

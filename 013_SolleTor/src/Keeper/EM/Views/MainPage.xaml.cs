@@ -37,7 +37,7 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
     private readonly Dictionary<string, AppQuotaItemViewModel> _appViewModels = new(StringComparer.OrdinalIgnoreCase);
     private readonly ObservableCollection<PathPermissionRequestViewModel> _pathPermissionRequests = new();
     private readonly List<string> _recentNotifications = [];
-    private DispatcherQueueTimer? _uiTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _uiTimer;
     private CancellationTokenSource? _subscriptionCts;
     private Task? _subscriptionTask;
     private string _currentStatus = "Connecting...";
@@ -133,7 +133,7 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
             StartSubscription();
         }
 
-        var queue = DispatcherQueue.GetForCurrentThread();
+        var queue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         _uiTimer = queue.CreateTimer();
         _uiTimer.Interval = TimeSpan.FromSeconds(1);
         _uiTimer.Tick += (_, _) =>
@@ -694,7 +694,7 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
                 });
                 PromoteTrayIcon();
                 break;
-            case TrayIconCreateOutcome.Failed:
+            case TrayIconCreateOutcome.Exhausted:
                 EmTransactionLog.Write("tray_icon_create_failed", "em", new Dictionary<string, object?>
                 {
                     ["failed_attempts"] = failedAttempts
@@ -1487,7 +1487,7 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
             // A fresh id ties the popup's own log lines to this alert_shown entry.
             var alertId = Guid.NewGuid().ToString("N");
-            var popupSurface = PopupOutcome.NotShown;
+            var popupSurface = PopupOutcome.NotNeeded;
             // The popup is used only when the probe or the toast outcome rules the toast out.
             // Otherwise the toast is the only surface.
             if (AlertDeliveryDecision.ShouldShowPopupFallback(probe.Suppression, toastOutcome))
