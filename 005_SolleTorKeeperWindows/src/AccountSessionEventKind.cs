@@ -7,6 +7,6 @@ namespace SolleTor.Keeper.Windows;
 /// </summary>
 public enum AccountSessionEventKind
 {
-    Login,
-    Logout
+    Logon,
+    LogoffOrDisconnect
 }

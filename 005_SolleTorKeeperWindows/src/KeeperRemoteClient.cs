@@ -146,7 +146,7 @@ public sealed class KeeperRemoteClient
     {
         try
         {
-            var status = new RemoteSyncConfigurationFacade(registryStore: null).GetStatus();
+            var status = new RemoteSyncConfigurationFacade(store: null).GetStatus();
             return status.BaseUrl ?? string.Empty;
         }
         catch

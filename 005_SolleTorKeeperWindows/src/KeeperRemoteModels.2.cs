@@ -6,23 +6,10 @@ namespace SolleTor.Keeper.Windows;
 /// Without an explicit name, the snake-case policy on the context turns Email and Password into
 /// "email" and "password" on the wire.
 /// </summary>
-internal sealed class KeeperRemoteParentLoginRequest
+internal sealed partial class KeeperRemoteParentLoginRequest
 {
   public string Email { get; init; } = string.Empty;
   public string Password { get; init; } = string.Empty;
-}
-
-internal sealed class KeeperRemoteLegalAssentRequest
-{
-  public bool Accepted { get; init; }
-  public bool AgeAttested { get; init; }
-  public bool GuardianConsentAccepted { get; init; }
-  /// <summary>
-  /// Unlike the nullable members, empty strings are still written, because the context omits only
-  /// nulls.
-  /// </summary>
-  public string ClientPlatform { get; init; } = string.Empty;
-  public string ClientAppVersion { get; init; } = string.Empty;
 }
 
 internal sealed class KeeperRemoteParentSignupRequest
@@ -68,6 +55,9 @@ internal sealed class KeeperRemoteEnrollDeviceRequest
 
   [JsonPropertyName("child_links")]
   public Dictionary<string, string> ChildLinks { get; init; } = [];
+
+  [JsonPropertyName("child_web_monitoring")]
+  public Dictionary<string, string>? ChildWebMonitoring { get; init; }
 }
 
 internal sealed class KeeperRemoteBindChildrenRequest
@@ -79,6 +69,9 @@ internal sealed class KeeperRemoteBindChildrenRequest
 
   [JsonPropertyName("child_links")]
   public Dictionary<string, string> ChildLinks { get; init; } = [];
+
+  [JsonPropertyName("child_web_monitoring")]
+  public Dictionary<string, string>? ChildWebMonitoring { get; init; }
 }
 
 internal sealed class KeeperRemoteBoundChildIdentity
@@ -94,15 +87,6 @@ internal sealed class KeeperRemoteBindChildrenResponse
   /// to it.
   /// </summary>
   public List<KeeperRemoteBoundChildIdentity> Bound { get; init; } = [];
-}
-
-internal sealed class KeeperRemoteEnrollDeviceResponse
-{
-  public string DeviceId { get; init; } = string.Empty;
-  public string AccessToken { get; init; } = string.Empty;
-  public string RefreshToken { get; init; } = string.Empty;
-  public long AccessTokenExpiresInSeconds { get; init; }
-  public long RefreshTokenExpiresInSeconds { get; init; }
 }
 
 internal sealed class KeeperRemoteChildSummaryResponse
@@ -123,6 +107,8 @@ internal sealed class KeeperRemotePolicyBundle
   /// Defaults to empty, so an absent array reads as no bindings rather than null.
   /// </summary>
   public List<KeeperRemotePolicyChildBinding> ChildBindings { get; init; } = [];
+
+  public List<KeeperRemotePolicyChildPolicy> ChildPolicies { get; init; } = [];
 }
 
 internal sealed class KeeperRemotePolicyChildBinding

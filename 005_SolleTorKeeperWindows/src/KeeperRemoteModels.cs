@@ -51,29 +51,3 @@ public sealed class KeeperRemotePairCheckRequest
 
     public string Signature { get; init; } = string.Empty;
 }
-
-[JsonSourceGenerationOptions(
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
-[JsonSerializable(typeof(KeeperRemoteParentLoginRequest))]
-[JsonSerializable(typeof(KeeperRemoteParentSignupRequest))]
-[JsonSerializable(typeof(KeeperRemoteLegalAssentRequest))]
-[JsonSerializable(typeof(KeeperRemoteParentAuthResponse))]
-[JsonSerializable(typeof(KeeperRemoteEnrollDeviceRequest))]
-[JsonSerializable(typeof(KeeperRemoteEnrollDeviceResponse))]
-[JsonSerializable(typeof(KeeperRemoteBindChildrenRequest))]
-[JsonSerializable(typeof(KeeperRemoteBindChildrenResponse))]
-[JsonSerializable(typeof(KeeperRemoteBoundChildIdentity))]
-[JsonSerializable(typeof(KeeperRemoteChildSummaryResponse))]
-[JsonSerializable(typeof(List<KeeperRemoteChildSummaryResponse>))]
-[JsonSerializable(typeof(KeeperRemoteCreateChildRequest))]
-[JsonSerializable(typeof(KeeperRemoteCreateChildResponse))]
-[JsonSerializable(typeof(KeeperSafeguardReport))]
-[JsonSerializable(typeof(KeeperRemotePairClaimRequest))]
-[JsonSerializable(typeof(KeeperRemotePairClaimResponse))]
-[JsonSerializable(typeof(KeeperRemotePairStatusResponse))]
-[JsonSerializable(typeof(KeeperRemotePairCheckRequest))]
-[JsonSerializable(typeof(KeeperRemoteDevicePolicyResponse))]
-[JsonSerializable(typeof(KeeperRemoteWebMonitoringResponse))]
-[JsonSerializable(typeof(Dictionary<string, string>))]
-internal sealed partial class KeeperRemoteJsonContext : JsonSerializerContext;

@@ -17,4 +17,6 @@ public sealed class KeeperSetupChildIntent
     /// Empty when the child has no remote id; such children are sent without one.
     /// </summary>
     public string ChildId { get; init; } = string.Empty;
+    /// <summary>"sites", "off", or "" until chosen (see KeeperWebMonitoring).</summary>
+    public string WebMonitoring { get; set; } = string.Empty;
 }

@@ -23,7 +23,8 @@ public static class RsTransactionLog
 
     public static JsonlTransactionLog CreateDefault() => new(
         filePrefix: FilePrefix,
-        directories: new[] { DefaultDirectory });
+        candidateDirectories: new[] { DefaultDirectory },
+        createMissingDirectories: true);
 
     public static Func<ApiVersionMismatch, Task> ApiVersionMismatchSink(JsonlTransactionLog log) =>
         ApiVersionMismatch.JsonlSink(log, KindRemote);
