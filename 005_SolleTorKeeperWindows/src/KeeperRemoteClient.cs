@@ -22,6 +22,8 @@ public sealed class KeeperRemoteClient
     private string? _lastPairingStatus;
     private readonly ApiVersionMismatchRecorder _apiVersionMismatches;
     private ParentSessionHandle? _parentSession;
+    private readonly Func<DeviceCredentialRecord?> _loadCredential;
+    private readonly Func<KeeperRemoteSettingsSnapshot> _loadSettings = LoadSettings;
 
     /// <summary>
     /// The last dot-separated segment of the entry assembly name, used to
@@ -46,6 +48,7 @@ public sealed class KeeperRemoteClient
         _credentialStore = credentialStore;
         _recordPairingEvent = recordPairingEvent;
         _loadCredentialForPairing = credentialStore.LoadDeviceKey;
+        _loadCredential = credentialStore.Load;
         _apiVersionMismatches = new ApiVersionMismatchRecorder(recordApiVersionMismatch);
     }
 
@@ -53,6 +56,17 @@ public sealed class KeeperRemoteClient
         : this(credentialStore, recordApiVersionMismatch: null)
     {
         _loadCredentialForPairing = loadCredentialForPairing;
+    }
+
+    /// <summary>
+    /// Reads the device credential and the remote settings through the given delegates instead of
+    /// the registry (a host without it, such as a test, hands them in).
+    /// </summary>
+    internal KeeperRemoteClient(DeviceCredentialStore credentialStore, Func<DeviceCredentialRecord?> loadCredential, Func<KeeperRemoteSettingsSnapshot> loadSettings)
+        : this(credentialStore, recordApiVersionMismatch: null)
+    {
+        _loadCredential = loadCredential;
+        _loadSettings = loadSettings;
     }
 
     public static KeeperRemoteSettingsSnapshot LoadSettings()
@@ -563,7 +577,7 @@ public sealed class KeeperRemoteClient
     public async Task<IReadOnlyList<KeeperRemoteChildSummary>> ListBoundChildrenAsync(CancellationToken cancellationToken = default)
     {
         var credential = RequireReadableCredential();
-        var baseUri = BuildBaseUri(LoadSettings().ApiBaseUrl);
+        var baseUri = BuildBaseUri(_loadSettings().ApiBaseUrl);
         using var httpClient = CreateHttpClient(baseUri);
         using var response = await SendDevicePolicyRequestAsync(httpClient, credential, cancellationToken);
         // A 401 triggers one retry with a re-read credential; the first response is disposed
@@ -821,7 +835,7 @@ public sealed class KeeperRemoteClient
         var nicknames = BuildSidKeyedMap(sids, childNicknames);
         var links = BuildSidKeyedMap(sids, childLinks);
         var webMonitoring = BuildSidKeyedMap(sids, childWebMonitoring);
-        var baseUri = BuildBaseUri(LoadSettings().ApiBaseUrl);
+        var baseUri = BuildBaseUri(_loadSettings().ApiBaseUrl);
         using var httpClient = CreateHttpClient(baseUri);
         var response = await SendBindChildrenAsync(httpClient, credential, sids, nicknames, links, webMonitoring, cancellationToken);
         // The response variable is reassigned on retry, so the finally block disposes whichever
@@ -936,7 +950,7 @@ public sealed class KeeperRemoteClient
     {
         // An existing stored key is reused, so re-enrolling keeps the same device key pair. The
         // record is then fully replaced by the new credential.
-        var existingCredential = _credentialStore.Load();
+        var existingCredential = _loadCredential();
         var keyMaterial = EnsureKeyMaterial(existingCredential);
         var deviceName = FirstNonEmpty(requestedDeviceName, Environment.MachineName);
         var enrollment = await EnrollDeviceAsync(
@@ -1005,7 +1019,7 @@ public sealed class KeeperRemoteClient
     {
         ArgumentNullException.ThrowIfNull(report);
 
-        var settings = LoadSettings();
+        var settings = _loadSettings();
         if (!settings.IsEnrolled)
         {
             CompanionConfiguration.SetRemoteLastReportStatus("not_enrolled");
@@ -1013,7 +1027,7 @@ public sealed class KeeperRemoteClient
             return new KeeperRemoteReportResult { Skipped = true, Message = "Remote Keeper reporting is not enrolled." };
         }
 
-        var credential = _credentialStore.Load();
+        var credential = _loadCredential();
         if (credential is null || string.IsNullOrWhiteSpace(credential.DeviceId) || string.IsNullOrWhiteSpace(credential.AccessToken))
         {
             CompanionConfiguration.SetRemoteLastReportStatus("credential_missing");
@@ -1206,7 +1220,7 @@ public sealed class KeeperRemoteClient
     /// </summary>
     private DeviceCredentialRecord RequireReadableCredential()
     {
-        var credential = _credentialStore.Load();
+        var credential = _loadCredential();
         if (credential is null ||
             string.IsNullOrWhiteSpace(credential.DeviceId) ||
             string.IsNullOrWhiteSpace(credential.AccessToken))
@@ -1226,7 +1240,7 @@ public sealed class KeeperRemoteClient
     /// </summary>
     private DeviceCredentialRecord RereadCredentialAfterUnauthorized(DeviceCredentialRecord previous)
     {
-        var reloaded = _credentialStore.Load();
+        var reloaded = _loadCredential();
         if (reloaded is not null &&
             reloaded.HasFreshAccessToken(AccessTokenFreshnessMargin) &&
             !string.Equals(reloaded.AccessToken, previous.AccessToken, StringComparison.Ordinal))

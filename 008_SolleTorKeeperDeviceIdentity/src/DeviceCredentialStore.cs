@@ -10,7 +10,7 @@ namespace SolleTor.Keeper.DeviceIdentity;
 /// <summary>
 /// DPAPI(LocalMachine)-protected storage for the remote device identity
 /// under <c>HKLM\SOFTWARE\SolleTor\KeeperRS</c> (machine scope, not under a
-/// user profile).
+/// user profile). Off Windows nothing is stored and every read finds no credential.
 /// </summary>
 public sealed class DeviceCredentialStore
 {
@@ -69,6 +69,11 @@ public sealed class DeviceCredentialStore
 
     private DeviceCredentialRecord? Read()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return null;
+        }
+
         try
         {
             using var hklm = RegistryKey.OpenBaseKey(_hive, RegistryView.Registry64);
@@ -103,6 +108,10 @@ public sealed class DeviceCredentialStore
     public void Save(DeviceCredentialRecord record)
     {
         ArgumentNullException.ThrowIfNull(record);
+        if (!OperatingSystem.IsWindows())
+        {
+            return;
+        }
 
         // Trimming here means the signed message fields match what is stored.
         var json = JsonSerializer.SerializeToUtf8Bytes(Normalize(record), SerializerOptions);
@@ -128,6 +137,11 @@ public sealed class DeviceCredentialStore
     /// <summary>Erase the local credential (used when leaving/replacing a remote assignment).</summary>
     public void Delete()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
         try
         {
             using var hklm = RegistryKey.OpenBaseKey(_hive, RegistryView.Registry64);
