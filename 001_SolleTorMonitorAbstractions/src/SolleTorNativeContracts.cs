@@ -25,8 +25,8 @@ public interface IManualSolleTorClock : ISolleTorClock
 public enum MonitorTickKind
 {
     Sweep,
-    UserActivity,
-    QuotaCheck,
+    ActivityProbe,
+    LiveQuotaCheck,
     UsageFlush,
     /// <summary>
     /// A single kind alongside the specific tick kinds.

@@ -1,3 +1,4 @@
+using SolleTor.Keeper.MR.Options;
 using SolleTor.Monitor.Abstractions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

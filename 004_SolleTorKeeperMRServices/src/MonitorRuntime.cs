@@ -46,7 +46,7 @@ public sealed class MonitorRuntime : IMonitorRuntime
                 await _monitorOrchestrator.RunSweepAsync(tick.OccurredAtUtc, cancellationToken);
                 break;
 
-            case MonitorTickKind.PollUserActivity:
+            case MonitorTickKind.ActivityProbe:
                 // When the probe is disabled, activity ticks are accepted and ignored rather than
                 // rejected.
                 if (_enableUserActivityProbe)
@@ -56,24 +56,24 @@ public sealed class MonitorRuntime : IMonitorRuntime
 
                 break;
 
-            case MonitorTickKind.EvaluateSessions:
+            case MonitorTickKind.LiveQuotaCheck:
                 await _monitorOrchestrator.EvaluateActiveSessionsAsync(tick.OccurredAtUtc, cancellationToken);
                 // Subscribers are signalled only after session evaluation finishes, so they see
                 // the updated state.
                 _subscriptionHub.SignalAll();
                 break;
 
-            case MonitorTickKind.FlushState:
+            case MonitorTickKind.UsageFlush:
                 await _monitorOrchestrator.FlushActiveUsageAsync(tick.OccurredAtUtc, cancellationToken);
                 break;
 
             // A stop runs every step once, in order: sweep, activity, evaluation, then flush, so
             // state flushed last reflects the final sweep and evaluation.
-            case MonitorTickKind.StopRequested:
+            case MonitorTickKind.AllDue:
                 await TickAsync(new MonitorTick(MonitorTickKind.Sweep, tick.OccurredAtUtc), cancellationToken);
-                await TickAsync(new MonitorTick(MonitorTickKind.PollUserActivity, tick.OccurredAtUtc), cancellationToken);
-                await TickAsync(new MonitorTick(MonitorTickKind.EvaluateSessions, tick.OccurredAtUtc), cancellationToken);
-                await TickAsync(new MonitorTick(MonitorTickKind.FlushState, tick.OccurredAtUtc), cancellationToken);
+                await TickAsync(new MonitorTick(MonitorTickKind.ActivityProbe, tick.OccurredAtUtc), cancellationToken);
+                await TickAsync(new MonitorTick(MonitorTickKind.LiveQuotaCheck, tick.OccurredAtUtc), cancellationToken);
+                await TickAsync(new MonitorTick(MonitorTickKind.UsageFlush, tick.OccurredAtUtc), cancellationToken);
                 break;
 
             default:

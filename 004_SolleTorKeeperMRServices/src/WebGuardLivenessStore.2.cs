@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SolleTor.Keeper.MR.Abstractions;
 using SolleTor.Keeper.MR.Options;
 using SolleTor.Monitor.Abstractions;
 using Microsoft.Extensions.Options;

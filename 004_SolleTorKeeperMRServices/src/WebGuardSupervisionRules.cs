@@ -1,4 +1,3 @@
-using SolleTor.Keeper.MR.Abstractions;
 
 namespace SolleTor.Keeper.MR.Services;
 

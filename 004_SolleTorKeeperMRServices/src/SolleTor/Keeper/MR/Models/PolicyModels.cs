@@ -2,14 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace SolleTor.Keeper.MR.Models;
 
-public sealed class UsageAccountingPolicyOptions
-{
-    [JsonPropertyName("idle_pause_after_seconds")]
-    public int? IdlePauseAfterSeconds { get; set; }
-
-    [JsonPropertyName("billable_components")]
-    public string[]? BillableComponents { get; set; }
-}
 public sealed class PolicyChildBindingEntry
 {
     [JsonPropertyName("child_id")]
