@@ -127,23 +127,25 @@ public sealed class MonitorOrchestrator
 
     public async Task HandleProcessStartedAsync(int processId, string rawProcessName, DateTimeOffset occurredAtUtc, CancellationToken cancellationToken)
     {
-        var metadata = _metadataResolver.Resolve(processId, rawProcessName);
-        if (string.IsNullOrWhiteSpace(metadata.OwnerSid))
+        // Only a child's processes go further, so the costlier lookups (signer, package) are
+        // made for them alone.
+        if (!_processInspector.TryGetOwnerSid(processId, out var ownerSid) || string.IsNullOrWhiteSpace(ownerSid))
         {
             return;
         }
 
         var loaded = await _policyCoreHost.LoadPoliciesAsync("process_started", cancellationToken);
-        if (!IsChild(metadata.OwnerSid, loaded))
+        if (!IsChild(ownerSid, loaded))
         {
             return;
         }
 
+        var metadata = _metadataResolver.Resolve(processId, rawProcessName);
         var process = new ProcessSnapshot
         {
             ProcessId = processId,
             AppName = AppPolicy.NormalizeAppName(string.IsNullOrWhiteSpace(rawProcessName) ? metadata.ProcessName : rawProcessName),
-            UserSid = metadata.OwnerSid,
+            UserSid = ownerSid,
             ExecutablePath = metadata.ExecutablePath ?? string.Empty,
             PackageName = metadata.PackageName,
             DesktopId = metadata.DesktopId,

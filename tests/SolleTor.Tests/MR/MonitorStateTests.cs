@@ -25,7 +25,7 @@ public sealed class MonitorStateTests
         }
 
         var folder = Path.GetDirectoryName(diagnostics.FilePath)!;
-        Assert.Equal(["monitor.1.jsonl", "monitor.2.jsonl", "monitor.jsonl"], Directory.GetFiles(folder).Select(Path.GetFileName).Order().ToArray());
+        Assert.Equal(["monitor.1.jsonl", "monitor.2.jsonl", "monitor.jsonl"], Directory.GetFiles(folder).Select(file => Path.GetFileName(file)).Order().ToArray());
         var lines = File.ReadAllLines(diagnostics.FilePath);
         Assert.All(Directory.GetFiles(folder), file => Assert.True(new FileInfo(file).Length <= 300));
         using var last = JsonDocument.Parse(lines[^1]);
