@@ -126,12 +126,18 @@ public sealed class ApprovedAppStore
 
     private void Replay()
     {
-        if (!File.Exists(_logFilePath))
+        string[] lines;
+        try
+        {
+            // An unreadable log starts the store empty rather than failing the service.
+            lines = File.Exists(_logFilePath) ? File.ReadAllLines(_logFilePath) : [];
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             return;
         }
 
-        foreach (var line in File.ReadLines(_logFilePath))
+        foreach (var line in lines)
         {
             try
             {

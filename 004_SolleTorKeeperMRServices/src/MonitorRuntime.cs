@@ -67,8 +67,8 @@ public sealed class MonitorRuntime : IMonitorRuntime
                 await _monitorOrchestrator.FlushActiveUsageAsync(tick.OccurredAtUtc, cancellationToken);
                 break;
 
-            // A stop runs every step once, in order: sweep, activity, evaluation, then flush, so
-            // state flushed last reflects the final sweep and evaluation.
+            // AllDue, as at a stop, runs every step once, in order: sweep, activity, evaluation,
+            // then flush, so state flushed last reflects the final sweep and evaluation.
             case MonitorTickKind.AllDue:
                 await TickAsync(new MonitorTick(MonitorTickKind.Sweep, tick.OccurredAtUtc), cancellationToken);
                 await TickAsync(new MonitorTick(MonitorTickKind.ActivityProbe, tick.OccurredAtUtc), cancellationToken);

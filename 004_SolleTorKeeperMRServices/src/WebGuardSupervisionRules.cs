@@ -1,4 +1,3 @@
-
 namespace SolleTor.Keeper.MR.Services;
 
 /// <summary>
