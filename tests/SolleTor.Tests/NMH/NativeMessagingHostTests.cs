@@ -52,7 +52,7 @@ public sealed class NativeMessagingHostTests
         Assert.Single(frames);
     }
 
-    private static byte[] Frame(string json)
+    internal static byte[] Frame(string json)
     {
         var payload = Encoding.UTF8.GetBytes(json);
         var frame = new byte[4 + payload.Length];
@@ -61,7 +61,7 @@ public sealed class NativeMessagingHostTests
         return frame;
     }
 
-    private static async Task<List<string>> RunHostAsync(params byte[][] input)
+    internal static async Task<List<string>> RunHostAsync(params byte[][] input)
     {
         var start = new ProcessStartInfo("dotnet", $"exec \"{Path.Combine(AppContext.BaseDirectory, "SolleTor.Keeper.NMH.dll")}\"")
         {
