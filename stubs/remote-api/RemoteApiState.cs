@@ -266,6 +266,17 @@ public sealed class RemoteApiState
         }
     }
 
+    /// <summary>A child's request for more time, kept for the parent with a new id, which is returned.</summary>
+    public string AddTimeRequest(Device device, JsonElement request)
+    {
+        lock (_gate)
+        {
+            var id = NewId("treq");
+            device.TimeRequests[id] = request.Clone();
+            return id;
+        }
+    }
+
     /// <summary>Looks a device up by id (tests read its tokens and reports).</summary>
     public Device? FindDevice(string deviceId)
     {
@@ -374,6 +385,7 @@ public sealed class RemoteApiState
         public string RefreshToken { get; init; } = string.Empty;
         public Dictionary<string, string> Bindings { get; } = new(StringComparer.OrdinalIgnoreCase);
         public List<JsonElement> Reports { get; } = [];
+        public Dictionary<string, JsonElement> TimeRequests { get; } = [];
     }
 
     private sealed class Pairing(Parent parent, DateTimeOffset expiresAt)
