@@ -675,7 +675,7 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
 
   private static class NativeMethods
   {
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_create")]
     internal static extern int Create(
       IntPtr requestData,
@@ -683,11 +683,11 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       out IntPtr handle,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_destroy")]
     internal static extern int Destroy(IntPtr handle);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_replace_policy")]
     internal static extern int ReplacePolicy(
       IntPtr handle,
@@ -695,7 +695,7 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       nuint requestLength,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_submit_event")]
     internal static extern int SubmitEvent(
       IntPtr handle,
@@ -703,7 +703,7 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       nuint requestLength,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_tick")]
     internal static extern int Tick(
       IntPtr handle,
@@ -711,13 +711,13 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       nuint requestLength,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_export_snapshot")]
     internal static extern int ExportSnapshot(
       IntPtr handle,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_import_snapshot")]
     internal static extern int ImportSnapshot(
       IntPtr handle,
@@ -725,7 +725,7 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       nuint requestLength,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_query_status")]
     internal static extern int QueryStatus(
       IntPtr handle,
@@ -733,11 +733,11 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       nuint requestLength,
       out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_build_info")]
     internal static extern int BuildInfo(out NativeBuffer responseBuffer);
 
-    [DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.SafeDirectories)]
     [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "solletor_core_free_buffer")]
     internal static extern void FreeBuffer(NativeBuffer buffer);
   }
