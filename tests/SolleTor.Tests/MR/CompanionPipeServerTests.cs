@@ -1,15 +1,75 @@
 using System.IO.Pipes;
+using System.Text.Json;
+using RemoteApiStub;
+using SolleTor.Keeper.MR.Models;
 using SolleTor.Keeper.MR.Services;
 using SolleTor.Monitor.Contracts;
 using SolleTor.Monitor.NamedPipes;
 using SolleTor.Tests.NMH;
+using SolleTor.Tests.Windows;
 
 namespace SolleTor.Tests.MR;
 
-public sealed class CompanionPipeServerTests
+public sealed class CompanionPipeServerTests(RemoteApiStubFixture remote) : IClassFixture<RemoteApiStubFixture>
 {
     // Off Windows the server takes the caller's user name from the socket as its id.
     private static readonly string Caller = Environment.UserName;
+
+    [Fact]
+    public async Task The_em_app_polls_its_status_and_its_subscription_gets_a_pushed_notification()
+    {
+        await using var mr = await MrService.StartAsync();
+        await mr.Get<JsonFilePolicyStore>().ReplaceAsync(new PolicyFileDocument
+        {
+            ChildPolicies = [new ChildPolicyEntry { UserSid = Caller, Policies = [new AppPolicy { App = "minecraft", DisplayName = "Minecraft", DailyLimitMinutes = 60 }] }]
+        }, CancellationToken.None);
+        var em = new NamedPipeCompanionClient();
+
+        var status = await em.SendAsync(new CompanionPipeRequest { Command = "poll" }, CancellationToken.None);
+        var app = Assert.Single(status!.WatchedApps);
+        Assert.Equal(("Minecraft", 3600, "idle"), (app.DisplayName, app.DailyLimitSeconds, app.State));
+
+        await using (var updates = em.SubscribeAsync(CancellationToken.None).GetAsyncEnumerator())
+        {
+            Assert.True(await updates.MoveNextAsync());
+            Assert.Empty(updates.Current.Notifications);
+            mr.Get<CompanionNotificationStore>().Enqueue(new CompanionNotification { UserSid = Caller, Kind = "warning", AppName = "Minecraft", RemainingSeconds = 300 });
+            Assert.True(await updates.MoveNextAsync());
+            Assert.Equal(("warning", 300), (Assert.Single(updates.Current.Notifications).Kind, updates.Current.Notifications[0].RemainingSeconds));
+        }
+
+        // The server sees the subscriber leave and ends its subscription.
+        var log = mr.Get<MonitorDiagnostics>().FilePath;
+        for (var wait = 0; wait < 50 && !File.ReadAllText(log).Contains("companion_pipe_subscription_ended"); wait++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Contains("companion_pipe_subscription_ended", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public async Task A_childs_time_request_goes_to_the_parent_and_opens_the_answer_window()
+    {
+        var parent = remote.State.ParentOf(remote.State.SignUp("p@example.com", "Parent", "secret"))!;
+        var device = JsonSerializer.SerializeToElement(remote.State.Enroll(parent, new BindRequest("pc", "key", [Caller], null, null, null)));
+        var deviceId = device.GetProperty("DeviceId").GetString();
+        await using var mr = await MrService.StartAsync(new()
+        {
+            ["RemoteSync:BaseUrl"] = remote.BaseUrl,
+            ["RemoteSync:DeviceId"] = deviceId,
+            ["RemoteSync:AccessToken"] = device.GetProperty("AccessToken").GetString()
+        });
+
+        var reply = await new NamedPipeCompanionClient().SendAsync(new CompanionPipeRequest { Command = "request_screen_time", RequestedMinutes = 20 }, CancellationToken.None);
+
+        var result = reply!.ControlResult!;
+        Assert.Equal(("sent", "Asked your parent for 20 more minute(s). You will be told the answer."), (result.Outcome, result.Message));
+        var sent = Assert.Single(remote.State.FindDevice(deviceId!)!.TimeRequests);
+        Assert.Equal(result.RequestId, sent.Key);
+        Assert.Equal((Caller, "screen:device", 20), (sent.Value.GetProperty("child_platform_id").GetString(), sent.Value.GetProperty("tracking_key").GetString(), sent.Value.GetProperty("requested_minutes").GetInt32()));
+        Assert.True(mr.Get<RequestAnswerWindow>().IsOpen(DateTimeOffset.UtcNow));
+    }
 
     [Fact]
     public async Task The_browser_bridge_hello_and_verdict_result_reach_the_liveness_store_and_the_log()
