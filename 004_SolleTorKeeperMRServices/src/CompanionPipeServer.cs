@@ -49,10 +49,11 @@ public sealed class CompanionPipeServer : BackgroundService
             {
                 await pipe.WaitForConnectionAsync(stoppingToken);
             }
-            catch (OperationCanceledException)
+            catch (Exception exception) when (exception is OperationCanceledException or IOException)
             {
+                // A client that left before it was accepted takes no more than its pipe instance.
                 await pipe.DisposeAsync();
-                break;
+                continue;
             }
 
             // The next instance listens while this connection is served.
@@ -80,7 +81,7 @@ public sealed class CompanionPipeServer : BackgroundService
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken stoppingToken)
     {
-        await using var _ = pipe;
+        await using var connection = pipe;
         try
         {
             using var reader = new StreamReader(pipe, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true);

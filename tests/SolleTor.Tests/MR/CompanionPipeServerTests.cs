@@ -29,7 +29,8 @@ public sealed class CompanionPipeServerTests(RemoteApiStubFixture remote) : ICla
         var app = Assert.Single(status!.WatchedApps);
         Assert.Equal(("Minecraft", 3600, "idle"), (app.DisplayName, app.DailyLimitSeconds, app.State));
 
-        await using (var updates = em.SubscribeAsync(CancellationToken.None).GetAsyncEnumerator())
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using (var updates = em.SubscribeAsync(timeout.Token).GetAsyncEnumerator())
         {
             Assert.True(await updates.MoveNextAsync());
             Assert.Empty(updates.Current.Notifications);
