@@ -49,6 +49,11 @@ public static class CompanionConfiguration
     /// </summary>
     private static readonly IRegistryStore WebGuardRegistry = new HklmRegistryStore();
 
+    /// <summary>
+    /// Off Windows there is no HKLM; a host (or a test) may hand in the store the on/off settings keep there.
+    /// </summary>
+    internal static IRegistryStore? OffWindowsStore { get; set; }
+
     private static WebGuardRegistrySettings ReadWebGuardSettings()
         => WebGuardRegistrySettings.Read(WebGuardRegistry);
 
@@ -402,7 +407,7 @@ public static class CompanionConfiguration
     private static bool? GetOptionalBoolean(string valueName)
     {
         if (!OperatingSystem.IsWindows())
-            return null;
+            return OffWindowsStore?.ReadDword(RegistryKeyPath, valueName) is int stored ? stored != 0 : null;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(RegistryKeyPath);
@@ -427,6 +432,7 @@ public static class CompanionConfiguration
     {
         if (!OperatingSystem.IsWindows())
         {
+            OffWindowsStore?.WriteDword(RegistryKeyPath, valueName, value ? 1 : 0);
             return;
         }
 

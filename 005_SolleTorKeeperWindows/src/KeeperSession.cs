@@ -1269,7 +1269,8 @@ public sealed class KeeperSession
             Accessibility = snapshot.Accessibility,
             SystemLogs = systemLogs,
             PrivilegeEscalation = snapshot.PrivilegeEscalation,
-            RecoveryEnvironment = snapshot.RecoveryEnvironment
+            RecoveryEnvironment = snapshot.RecoveryEnvironment,
+            BitLockerProtection = snapshot.BitLockerProtection
         };
     }
 

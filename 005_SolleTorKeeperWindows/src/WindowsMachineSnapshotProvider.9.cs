@@ -42,49 +42,8 @@ namespace SolleTor.Keeper.Windows
                 throw new PlatformNotSupportedException("SolleTor Keeper for Family Safety is Windows-only.");
             }
 
-            // Passing the token to Task.Run means a token already cancelled returns a cancelled
-            // task without running the body.
-            return Task.Run(() =>
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                ReportProgress(progress, 0, "Starting Windows device snapshot...");
-
-                // Runs before the snapshot is built because GetLocalUsers needs the member names
-                // to set IsAdministrator.
-                var administratorMembers = GetAdministratorMembers();
-                ReportProgress(progress, 15, "Checking administrator group...");
-                // Cancellation is only checked up to this point; once the snapshot initialiser
-                // starts it runs to completion.
-                cancellationToken.ThrowIfCancellationRequested();
-
-                var snapshot = new MachineSnapshot
-                {
-                    CapturedAtUtc = DateTimeOffset.UtcNow,
-                    ApplicationVersion = ApplicationVersionReader.Read(),
-                    ComputerName = Environment.MachineName,
-                    OperatingSystemVersion = RuntimeInformation.OSDescription,
-                    IsElevated = IsCurrentProcessElevated(),
-                    DeviceIdentity = MachineSnapshotBuilder.BuildDeviceIdentity(),
-                    LocalUsers = GetLocalUsers(administratorMembers, progress),
-                    Filtering = GetFilteringSnapshot(),
-                    ApplicationControl = GetApplicationControlSnapshot(),
-                    Services = [
-                        GetServiceSnapshot(_options.MonitorServiceName),
-                        GetServiceSnapshot(_options.WatchdogServiceName),
-                        GetServiceSnapshot(_options.FilterServiceName),
-                        GetServiceSnapshot(_options.UpdateServiceName),
-                        GetServiceSnapshot(_options.GateServiceName)],
-                    Tasks = GetScheduledTasks(),
-                    RecentNetworkActivity = GetRecentNetworkActivity(TimeSpan.FromMinutes(_options.ConnectionActivityLookbackMinutes)),
-                    DeviceUsage = GetDeviceUsageSnapshot(TimeSpan.FromDays(_options.DeviceUsageLookbackDays)),
-                    LocalAccessControl = GetLocalAccessControlSnapshot(),
-                    MonitorHealth = GetMonitorHealthSnapshot(),
-                    KeeperDetection = GetKeeperDetectionSnapshot()
-                };
-
-                ReportProgress(progress, 100, "Snapshot complete.");
-                return snapshot;
-            }, cancellationToken);
+            // The capture itself runs in CaptureCurrentMachineSnapshotAsync.
+            return CaptureCurrentMachineSnapshotAsync(cancellationToken, progress);
         }
 
         public Task<SystemLogSnapshot> CaptureSystemLogsAsync(
