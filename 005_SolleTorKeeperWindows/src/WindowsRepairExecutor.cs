@@ -46,6 +46,9 @@ public sealed class WindowsRepairExecutor : IRepairExecutor
             "restore-family-safety-service-registry" => () => Task.FromResult(RestoreFamilySafetyServiceRegistry(target)),
             "disable-windows-recovery-environment" => () => RunToolsAsync(progress, cancellationToken, ("reagentc.exe", ["/disable"])),
             "enable-windows-recovery-environment" => () => RunToolsAsync(progress, cancellationToken, ("reagentc.exe", ["/enable"])),
+            "open-bitlocker-settings" => () => Task.FromResult(OpenBitLockerSettings()),
+            // The new password is asked of the parent and passed to SetLocalAccountPasswordAsync.
+            "set-local-account-password" => () => throw new InvalidOperationException($"Set the new password of '{target}' from its repair."),
             _ => null
         };
 
@@ -203,6 +206,12 @@ public sealed class WindowsRepairExecutor : IRepairExecutor
             // Windows reads a recreated service entry at the next start of the computer.
             return $"{restore.Message} The service did not start yet ({exception.Message}); restart Windows to load it.";
         }
+    }
+
+    private static string OpenBitLockerSettings()
+    {
+        Process.Start(Path.Combine(Environment.SystemDirectory, "control.exe"), ["/name", "Microsoft.BitLockerDriveEncryption"]).Dispose();
+        return "BitLocker Drive Encryption settings are open.";
     }
 
     /// <summary>
