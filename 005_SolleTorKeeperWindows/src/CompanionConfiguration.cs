@@ -50,7 +50,7 @@ public static class CompanionConfiguration
     private static readonly IRegistryStore WebGuardRegistry = new HklmRegistryStore();
 
     /// <summary>
-    /// Off Windows there is no HKLM; a host (or a test) may hand in the store the on/off settings keep there.
+    /// Off Windows there is no HKLM; the tests hand in the store the on/off settings keep there.
     /// </summary>
     internal static IRegistryStore? OffWindowsStore { get; set; }
 
