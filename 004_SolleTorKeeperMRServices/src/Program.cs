@@ -157,6 +157,7 @@ internal class Program
         builder.Services.AddSingleton<WatchedAccountRegistryReconciler>();
         builder.Services.AddSingleton<RemoteDeviceIdRegistryWriter>();
         builder.Services.AddSingleton<JsonFilePolicyStore>();
+        builder.Services.AddSingleton<KeeperEventOutbox>();
         builder.Services.AddSingleton<ISolleTorAccountPolicyMapper<PolicyFileDocument>, SolleTorAccountPolicyMapper>();
         builder.Services.AddSingleton<DeviceCredentialStore>();
         builder.Services.AddSingleton<EnrolledDeviceIdSource>();
@@ -188,6 +189,14 @@ internal class Program
         builder.Services.AddHostedService<MonitoringWorker>();
         builder.Services.AddHostedService<RemoteSyncWorker>();
         builder.Services.AddHostedService<WebGuardPolicyReasserter>();
+        // The fleet beacon runs only in the operating service (not in console, run-once or timed runs).
+        builder.Services.AddSingleton(serviceProvider => new WebGuardBeacons(
+            KeeperBeaconHostedService.CreateBeacon(serviceProvider.GetRequiredService<IOptions<RemoteSyncOptions>>().Value)));
+        builder.Services.AddSingleton<WebGuardDailyStatus>();
+        if (KeeperBeaconHostedService.SendsBeacons(executionOptions))
+        {
+            builder.Services.AddHostedService<KeeperBeaconHostedService>();
+        }
 
         var host = builder.Build();
 
