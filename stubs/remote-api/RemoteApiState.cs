@@ -1,5 +1,6 @@
 // In-memory state of the remote API stand-in (see Program.cs): parent accounts and sessions,
-// child profiles, devices with their tokens and child bindings, pairing codes, Keeper reports.
+// child profiles and the policies parents set, devices with their tokens, child bindings, policy
+// revisions, queued commands and what they upload, pairing codes, Keeper reports.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -242,21 +243,165 @@ public sealed class RemoteApiState
         }
     }
 
+    /// <summary>
+    /// The device's policy envelope. The revision goes up whenever the bundle (bindings and the
+    /// bound children's policies) differs from the one last handed out.
+    /// </summary>
     public object PolicyOf(Device device)
     {
         lock (_gate)
         {
             var bindings = device.Bindings.Select(binding => (Sid: binding.Key, Child: _children[binding.Value])).ToList();
+            var bundle = new Dictionary<string, object>
+            {
+                ["child_bindings"] = bindings.Select(binding => new Dictionary<string, string>
+                {
+                    ["child_id"] = binding.Child.Id,
+                    ["user_sid"] = binding.Sid,
+                    ["display_name"] = binding.Child.DisplayName
+                }).ToList(),
+                ["child_policies"] = bindings.Select(binding => ChildPolicyOf(binding.Sid, binding.Child)).ToList()
+            };
+            var hash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(bundle))).ToLowerInvariant();
+            if (hash != device.PolicyHash)
+            {
+                device.PolicyHash = hash;
+                device.PolicyRevision++;
+                device.PolicyUpdatedAt = DateTimeOffset.UtcNow;
+            }
+
+            return new { DeviceId = device.Id, device.PolicyRevision, device.PolicyUpdatedAt, device.PolicyHash, PolicyBundle = bundle };
+        }
+    }
+
+    /// <summary>The parent's policy for a child (screen_time, policies, ... as the device reads them).</summary>
+    public bool SetChildPolicy(Parent parent, string childId, JsonElement policy)
+    {
+        lock (_gate)
+        {
+            if (policy.ValueKind != JsonValueKind.Object || !_children.TryGetValue(childId, out var child) || child.ParentId != parent.Id)
+            {
+                return false;
+            }
+
+            child.Policy = policy.Clone();
+            return true;
+        }
+    }
+
+    /// <summary>Queues a command for the device; it is handed out until the device reports its result.</summary>
+    public Guid QueueCommand(Device device, string commandType, JsonElement payload)
+    {
+        lock (_gate)
+        {
+            var command = new QueuedCommand(Guid.NewGuid(), commandType,
+                payload.ValueKind == JsonValueKind.Undefined ? JsonDocument.Parse("{}").RootElement : payload.Clone());
+            device.Commands.Add(command);
+            return command.CommandId;
+        }
+    }
+
+    public object PendingCommands(Device device, int limit)
+    {
+        lock (_gate)
+        {
             return new
             {
-                PolicyBundle = new
-                {
-                    ChildBindings = bindings.Select(binding => new { ChildId = binding.Child.Id, UserSid = binding.Sid, binding.Child.DisplayName }),
-                    ChildPolicies = bindings.Select(binding => new { UserSid = binding.Sid, binding.Child.WebMonitoring })
-                }
+                Commands = device.Commands.Where(command => command.Result is null).Take(Math.Max(1, limit))
+                    .Select(command => new { command.CommandId, command.CommandType, command.Payload }).ToList()
             };
         }
     }
+
+    public bool CompleteCommand(Device device, Guid commandId, JsonElement result)
+    {
+        lock (_gate)
+        {
+            var command = device.Commands.FirstOrDefault(item => item.CommandId == commandId);
+            if (command is null)
+            {
+                return false;
+            }
+
+            command.Result = result.Clone();
+            return true;
+        }
+    }
+
+    /// <summary>Keeps an upload (usage, observations, local accounts, events, guidance acks, time requests) by kind.</summary>
+    public void Receive(Device device, string kind, JsonElement body)
+    {
+        lock (_gate)
+        {
+            if (!device.Uploads.TryGetValue(kind, out var list))
+            {
+                device.Uploads[kind] = list = [];
+            }
+
+            list.Add(body.Clone());
+        }
+    }
+
+    /// <summary>Counts the events of a batch whose ids this device has not sent before.</summary>
+    public (int Accepted, int Duplicates) IngestEvents(Device device, JsonElement batch)
+    {
+        Receive(device, "events", batch);
+        lock (_gate)
+        {
+            var ids = Items(batch, "events").Select(item => Text(item, "event_id")).ToList();
+            var accepted = ids.Count(id => id is not null && device.EventIds.Add(id));
+            return (accepted, ids.Count - accepted);
+        }
+    }
+
+    /// <summary>The SIDs of a local-account report that no earlier report of this device named.</summary>
+    public List<string> IngestLocalAccounts(Device device, JsonElement batch)
+    {
+        Receive(device, "local-accounts", batch);
+        lock (_gate)
+        {
+            return Items(batch, "accounts").Select(item => Text(item, "sid")).OfType<string>()
+                .Where(sid => device.KnownSids.Add(sid)).ToList();
+        }
+    }
+
+    /// <summary>New tokens for a device's live refresh token; the refresh token rotates.</summary>
+    public object? Refresh(string? deviceId, string? refreshToken)
+    {
+        lock (_gate)
+        {
+            if (deviceId is null || !_devices.TryGetValue(deviceId, out var device) || refreshToken is null
+                || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(refreshToken), Encoding.UTF8.GetBytes(device.RefreshToken)))
+            {
+                return null;
+            }
+
+            device.AccessToken = NewToken();
+            device.AccessTokenExpiresAt = DateTimeOffset.UtcNow + AccessLifetime;
+            device.RefreshToken = NewToken();
+            return Tokens(device);
+        }
+    }
+
+    private static Dictionary<string, object?> ChildPolicyOf(string sid, Child child)
+    {
+        var policy = child.Policy is { } set
+            ? set.EnumerateObject().ToDictionary(property => property.Name, property => (object?)property.Value)
+            : [];
+        policy["user_sid"] = sid;
+        policy["web_monitoring"] = child.WebMonitoring;
+        return policy;
+    }
+
+    private static IEnumerable<JsonElement> Items(JsonElement body, string name) =>
+        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var items) && items.ValueKind == JsonValueKind.Array
+            ? items.EnumerateArray()
+            : [];
+
+    private static string? Text(JsonElement item, string name) =>
+        item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
+            ? value.GetString()
+            : null;
 
     public void AddReport(Device device, JsonElement report)
     {
@@ -365,15 +510,28 @@ public sealed class RemoteApiState
     public sealed record Child(string Id, string ParentId, string DisplayName)
     {
         public string WebMonitoring { get; set; } = "sites";
+        public JsonElement? Policy { get; set; }
     }
 
     public sealed record Device(string Id, Parent Parent, string Name, string PublicKeyPem)
     {
-        public string AccessToken { get; init; } = string.Empty;
-        public DateTimeOffset AccessTokenExpiresAt { get; init; }
-        public string RefreshToken { get; init; } = string.Empty;
+        public string AccessToken { get; set; } = string.Empty;
+        public DateTimeOffset AccessTokenExpiresAt { get; set; }
+        public string RefreshToken { get; set; } = string.Empty;
         public Dictionary<string, string> Bindings { get; } = new(StringComparer.OrdinalIgnoreCase);
         public List<JsonElement> Reports { get; } = [];
+        public long PolicyRevision { get; set; }
+        public string PolicyHash { get; set; } = string.Empty;
+        public DateTimeOffset? PolicyUpdatedAt { get; set; }
+        public List<QueuedCommand> Commands { get; } = [];
+        public Dictionary<string, List<JsonElement>> Uploads { get; } = new(StringComparer.Ordinal);
+        public HashSet<string> EventIds { get; } = new(StringComparer.Ordinal);
+        public HashSet<string> KnownSids { get; } = new(StringComparer.OrdinalIgnoreCase);
+    }
+
+    public sealed record QueuedCommand(Guid CommandId, string CommandType, JsonElement Payload)
+    {
+        public JsonElement? Result { get; set; }
     }
 
     private sealed class Pairing(Parent parent, DateTimeOffset expiresAt)
