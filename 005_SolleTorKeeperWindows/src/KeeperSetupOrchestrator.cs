@@ -147,7 +147,7 @@ public sealed class KeeperSetupOrchestrator
         // original value.
         state.CompletedAtUtc ??= DateTimeOffset.UtcNow;
         _stateStore.Save(state);
-        return new KeeperSetupRunResult(true, string.Empty, "Supervision is on.", webGuardWritten: _webGuardWritten);
+        return new KeeperSetupRunResult(true, string.Empty, "Supervision is on.", WebGuardWritten: _webGuardWritten);
     }
 
     /// <summary>

@@ -106,6 +106,15 @@ public sealed class KeeperSetupState
 
     public DateTimeOffset? CompletedAtUtc { get; set; }
 
+    /// <summary>The wizard page to resume at, by name (for example "welcome" or "admins").</summary>
+    public string WizardStep { get; set; } = string.Empty;
+
+    /// <summary>The SID of the account that confirmed it is the parent's own administrator account.</summary>
+    public string ConfirmedSelfAdminSid { get; set; } = string.Empty;
+
+    /// <summary>The cross-user hand-off to the parent's account, when setup recorded one.</summary>
+    public KeeperParentHandoffState? ParentHandoff { get; set; }
+
     /// <summary>
     /// A stage that is recorded but failed counts as incomplete, the same as one never recorded.
     /// </summary>

@@ -302,10 +302,10 @@ public sealed class ChildProcessExecutionGuard : IDisposable
             case ChildProcessTerminationOutcome.Terminated:
                 _logger.LogWarning("Terminated child process {ProcessName} ({ProcessId}). Reason: {Reason}", processName, processId, reason);
                 break;
-            case ChildProcessTerminationOutcome.TimedOutAfterTermination:
+            case ChildProcessTerminationOutcome.ExitTimeout:
                 _logger.LogWarning("Terminated child process {ProcessName} ({ProcessId}), but it did not exit before the timeout.", processName, processId);
                 break;
-            case ChildProcessTerminationOutcome.Failed:
+            case ChildProcessTerminationOutcome.TerminateFailed:
                 _logger.LogDebug(termination.Exception, "Could not terminate child process {ProcessName} ({ProcessId}).", processName, processId);
                 break;
         }
