@@ -10,9 +10,6 @@ namespace SolleTor.Keeper.Windows;
 /// </summary>
 public sealed class WindowsHandoffTaskScheduler : IKeeperSetupHandoffTaskScheduler
 {
-    /// <summary>schtasks' exit code when the named task does not exist.</summary>
-    private const int TaskNotFoundExitCode = 1;
-
     public void ScheduleForParent(string parentSid, string executablePath)
     {
         if (!OperatingSystem.IsWindows())
@@ -46,8 +43,14 @@ public sealed class WindowsHandoffTaskScheduler : IKeeperSetupHandoffTaskSchedul
             return;
         }
 
+        // schtasks exits with 1 for any error, so a missing task is told apart by asking for it first.
+        if (RunSchtasks("/Query", "/TN", KeeperParentHandoffLogic.HandoffTaskName).ExitCode != 0)
+        {
+            return;
+        }
+
         var (exitCode, output) = RunSchtasks("/Delete", "/TN", KeeperParentHandoffLogic.HandoffTaskName, "/F");
-        if (exitCode is not (0 or TaskNotFoundExitCode))
+        if (exitCode != 0)
         {
             throw new InvalidOperationException($"The sign-in task for the parent could not be removed: {output}");
         }
