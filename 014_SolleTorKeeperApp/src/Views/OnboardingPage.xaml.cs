@@ -172,7 +172,6 @@ public sealed partial class OnboardingPage : Page
             var claimResult = await _remoteClient.ClaimPairingAsync(
                 cleanCode,
                 deviceName,
-                platform: null,
                 cancellationToken: token);
 
             // The claim succeeded, so the page now shows that it is waiting for the parent to
@@ -191,7 +190,6 @@ public sealed partial class OnboardingPage : Page
                 var status = await _remoteClient.PollPairingStatusAsync(
                     claimResult.ClaimToken,
                     deviceName,
-                    platform: null,
                     cancellationToken: token);
 
                 if (status.IsApproved)
@@ -501,7 +499,7 @@ public sealed partial class OnboardingPage : Page
                 DisplayName = u.DisplayName ?? string.Empty,
                 Sid = u.Sid ?? string.Empty,
                 IsAdministrator = u.IsAdministrator,
-                IsWatched = session.GetAccountRole(u.UserName, u.Sid) == KeeperAccountRole.WatchChild,
+                IsWatched = session.GetAccountRole(u.UserName, u.Sid) == KeeperAccountRole.WatchedChild,
                 Nickname = ResolveInitialNickname(session, u.Sid, u.UserName)
             })
             .ToList();

@@ -150,7 +150,7 @@ public sealed partial class OverviewPage : Page
                     DisplayName = u.DisplayName ?? string.Empty,
                     Sid = u.Sid ?? string.Empty,
                     IsAdministrator = u.IsAdministrator,
-                    IsWatched = session.GetAccountRole(u.UserName, u.Sid) == KeeperAccountRole.AppOnlyWithAlerts,
+                    IsWatched = session.GetAccountRole(u.UserName, u.Sid) == KeeperAccountRole.WatchedChild,
                     Nickname = !string.IsNullOrWhiteSpace(u.Sid) && session.WatchedAccountNicknames.TryGetValue(u.Sid.Trim(), out var existingNickname) && !string.IsNullOrWhiteSpace(existingNickname) ? existingNickname : u.UserName
                 })
                 .ToList();

@@ -150,7 +150,8 @@ namespace SolleTor.Keeper.App.Views
 
             await RunBusyAsync(async () =>
             {
-                var result = await _remoteClient.ReportStatusAsync(new KeeperRemoteStatusReport
+                var reportState = new KeeperSafeguardReportState();
+                reportState.Record(new KeeperRemoteStatusReport
                 {
                     EventKind = "keeper_connection_test",
                     Severity = "healthy",
@@ -161,6 +162,7 @@ namespace SolleTor.Keeper.App.Views
                         ["machine_name"] = Environment.MachineName
                     }
                 });
+                var result = await _remoteClient.ReportSafeguardAsync(reportState.TakeDue(TimeSpan.Zero)!);
 
                 ShowStatus(
                     result.Succeeded ? InfoBarSeverity.Success : InfoBarSeverity.Warning,
@@ -291,7 +293,7 @@ namespace SolleTor.Keeper.App.Views
                     account.IsEnabled &&
                     !account.IsBuiltIn &&
                     !string.IsNullOrWhiteSpace(account.Sid) &&
-                    session.GetAccountRole(account.UserName, account.Sid) == KeeperAccountRole.Child)
+                    session.GetAccountRole(account.UserName, account.Sid) == KeeperAccountRole.WatchedChild)
                 .Select(account => new RemoteChildAccountViewModel
                 {
                     UserName = account.UserName,

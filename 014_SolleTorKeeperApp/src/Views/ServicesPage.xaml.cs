@@ -126,6 +126,15 @@ public sealed partial class ServicesPage : Page
     }
 
     /// <summary>
+    /// The shell's file dialog object (CLSID_FileOpenDialog); PickFolder reaches it through IFileDialog.
+    /// </summary>
+    [ComImport]
+    [Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+    private class FileOpenDialog
+    {
+    }
+
+    /// <summary>
     /// The members must stay in vtable order, since COM calls by slot and not by name. Reordering
     /// or removing an unused member shifts every later call.
     /// </summary>
@@ -958,9 +967,9 @@ public sealed partial class ServicesPage : Page
             // The main service link is always hidden. The companion link appears for either the
             // service area or the safety restore area.
             SetRepairPlanLinkVisibility(MonitorServiceRepairPlanLink, false);
-            SetRepairPlanLinkVisibility(ProtectionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.Protection));
+            SetRepairPlanLinkVisibility(ProtectionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.ProtectionService));
             SetRepairPlanLinkVisibility(WindowsRecordsRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.WindowsRecords));
-            SetRepairPlanLinkVisibility(CompanionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.KeeperService) || session.HasRepairPlanForArea(FynRepairArea.SafetyRestore));
+            SetRepairPlanLinkVisibility(CompanionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.KeeperService) || session.HasRepairPlanForArea(FynRepairArea.ProductService));
             SetRepairPlanLinkVisibility(BaselineRecordsRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.BaselineRecords));
             // Every required task always gets a row. A task absent from the snapshot becomes a
             // placeholder with state "Missing" and disabled, so it is shown as broken instead of

@@ -103,7 +103,7 @@ public sealed partial class WebGuardPage : Page
             (KeeperStatusTone tone, string text) = status.Browsers.ChromeKind switch
             {
                 ChromeInstallKind.SystemWide => (KeeperStatusTone.Success, "Google Chrome is installed system-wide for all users."),
-                ChromeInstallKind.PerUser => (KeeperStatusTone.Warning, "Google Chrome is installed only for the current user. Reinstall it system-wide (as administrator) so Web Guard can protect it."),
+                ChromeInstallKind.PerUserOnly => (KeeperStatusTone.Warning, "Google Chrome is installed only for the current user. Reinstall it system-wide (as administrator) so Web Guard can protect it."),
                 _ => (KeeperStatusTone.Neutral, "Google Chrome is not installed. Install it system-wide if you want the child to use Chrome; otherwise Microsoft Edge is enough."),
             };
             KeeperVisuals.ApplyStatus(ChromeStateIcon, ChromeStateText, tone, text);
@@ -114,7 +114,7 @@ public sealed partial class WebGuardPage : Page
             (KeeperStatusTone tone, string text) = status.Browsers.BraveKind switch
             {
                 ChromeInstallKind.SystemWide => (KeeperStatusTone.Success, "Brave is installed system-wide for all users."),
-                ChromeInstallKind.PerUser => (KeeperStatusTone.Warning, "Brave is installed only for the current user. Reinstall it system-wide (as administrator) so Web Guard can protect it."),
+                ChromeInstallKind.PerUserOnly => (KeeperStatusTone.Warning, "Brave is installed only for the current user. Reinstall it system-wide (as administrator) so Web Guard can protect it."),
                 _ => (KeeperStatusTone.Neutral, "Brave is not installed."),
             };
             KeeperVisuals.ApplyStatus(BraveStateIcon, BraveStateText, tone, text);
