@@ -53,22 +53,22 @@ public sealed class CompanionPipeServerTests(RemoteApiStubFixture remote) : ICla
     public async Task A_childs_time_request_goes_to_the_parent_and_opens_the_answer_window()
     {
         var parent = remote.State.ParentOf(remote.State.SignUp("p@example.com", "Parent", "secret"))!;
-        var device = JsonSerializer.SerializeToElement(remote.State.Enroll(parent, new BindRequest("pc", "key", [Caller], null, null, null)));
-        var deviceId = device.GetProperty("DeviceId").GetString();
+        var tokens = JsonSerializer.SerializeToElement(remote.State.Enroll(parent, new BindRequest("pc", "key", [Caller], null, null, null)));
+        var device = remote.State.FindDevice(tokens.GetProperty("DeviceId").GetString()!)!;
         await using var mr = await MrService.StartAsync(new()
         {
             ["RemoteSync:BaseUrl"] = remote.BaseUrl,
-            ["RemoteSync:DeviceId"] = deviceId,
-            ["RemoteSync:AccessToken"] = device.GetProperty("AccessToken").GetString()
+            ["RemoteSync:DeviceId"] = device.Id,
+            ["RemoteSync:AccessToken"] = device.AccessToken
         });
 
         var reply = await new NamedPipeCompanionClient().SendAsync(new CompanionPipeRequest { Command = "request_screen_time", RequestedMinutes = 20 }, CancellationToken.None);
 
         var result = reply!.ControlResult!;
         Assert.Equal(("sent", "Asked your parent for 20 more minute(s). You will be told the answer."), (result.Outcome, result.Message));
-        var sent = Assert.Single(remote.State.FindDevice(deviceId!)!.TimeRequests);
-        Assert.Equal(result.RequestId, sent.Key);
-        Assert.Equal((Caller, "screen:device", 20), (sent.Value.GetProperty("child_platform_id").GetString(), sent.Value.GetProperty("tracking_key").GetString(), sent.Value.GetProperty("requested_minutes").GetInt32()));
+        Assert.StartsWith("tr_", result.RequestId);
+        var sent = Assert.Single(device.Uploads["time-requests"]);
+        Assert.Equal((Caller, "screen:device", 20), (sent.GetProperty("child_platform_id").GetString(), sent.GetProperty("tracking_key").GetString(), sent.GetProperty("requested_minutes").GetInt32()));
         Assert.True(mr.Get<RequestAnswerWindow>().IsOpen(DateTimeOffset.UtcNow));
     }
 
