@@ -51,7 +51,7 @@ public static class Icons
     /// </summary>
     private static Viewbox Build(string data, Brush stroke, double size)
     {
-        var path = (Path)XamlReader.Load(
+        var path = (Microsoft.UI.Xaml.Shapes.Path)XamlReader.Load(
             $"<Path xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" Data=\"{data}\" />");
         path.Stroke = stroke;
         path.StrokeThickness = 1.8;

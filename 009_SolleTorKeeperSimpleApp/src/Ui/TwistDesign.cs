@@ -196,13 +196,13 @@ public static class Ui
 
     // ────── containers ──────
 
-    public static Border Card(UIElement content, Palette p, double padding = 20) => new()
+    public static Border Card(UIElement content, Palette p, double padding = 20, double radius = 14) => new()
     {
         Child = content,
         Background = p.Card,
         BorderBrush = p.Line,
         BorderThickness = new Thickness(1),
-        CornerRadius = new CornerRadius(14),
+        CornerRadius = new CornerRadius(radius),
         Padding = new Thickness(padding),
     };
 

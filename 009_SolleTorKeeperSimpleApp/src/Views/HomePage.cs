@@ -148,7 +148,7 @@ public sealed class HomePage : Page
         else
         {
             flyout.Items.Add(MenuItem("Sign in", "a-o-signin",
-                () => App.NavigateRoot(new WizardPage(resuming: false))));
+                () => App.NavigateRoot(new WizardPage(resumeAsParent: false))));
         }
         button.Flyout = flyout;
 
@@ -662,7 +662,7 @@ public sealed class HomePage : Page
             // when it starts.
             state.WizardStep = "welcome";
             App.Instance.StateStore.Save(state);
-            App.NavigateRoot(new WizardPage(resuming: false));
+            App.NavigateRoot(new WizardPage(resumeAsParent: false));
         };
         row.Children.Add(back);
 
@@ -809,21 +809,21 @@ public sealed class HomePage : Page
         TrySafe(() => CompanionConfiguration.SetSystemIntegrityAutoRepairEnabled(false));
 
         // Each journal record is undone according to its kind. A created user is removed from
-        // Administrators, an enrolled administrator is added back, and a disabled child account is
+        // Administrators, a demoted administrator is added back, and a disabled account is
         // enabled again. Other kinds are skipped.
         foreach (var record in App.Instance.Journal.Load())
         {
             switch (record.Kind)
             {
-                case KeeperAccountMutationKind.CreatedLocalUser:
+                case KeeperAccountMutationKind.CreatedAccount:
                     TrySafe(() => App.Instance.AccountService.RemoveFromAdministrators(record.TargetSid));
                     break;
 
-                case KeeperAccountMutationKind.EnrolledExistingAdministrator:
+                case KeeperAccountMutationKind.RemovedFromAdministrators:
                     TrySafe(() => App.Instance.AccountService.AddToAdministrators(record.TargetSid));
                     break;
 
-                case KeeperAccountMutationKind.DisabledNamedChildAccount:
+                case KeeperAccountMutationKind.DisabledBuiltInAdministrator:
                     // A null or blank user name goes through here. ReenableAccount then returns
                     // without starting a process.
                     TrySafe(() => ReenableAccount(record.TargetUserName!));

@@ -170,7 +170,7 @@ public sealed class StandardAccountStartPage : Page
 
                 _isParentAccount = true;
                 _error = null;
-                App.Instance.Beacon.Send(Keeper.Windows.SetupBeacon.AccountOwnership(parent: true, child: false));
+                App.Instance.Beacon.Send(Keeper.Windows.SetupBeacon.AccountOwnership(isSelf: true, isCurrentUserAdmin: false));
                 Render();
             }));
 
@@ -231,7 +231,7 @@ public sealed class StandardAccountStartPage : Page
 
                 _isParentAccount = false;
                 _error = null;
-                App.Instance.Beacon.Send(Keeper.Windows.SetupBeacon.AccountOwnership(parent: false, child: false));
+                App.Instance.Beacon.Send(Keeper.Windows.SetupBeacon.AccountOwnership(isSelf: false, isCurrentUserAdmin: false));
                 Render();
             }));
 
@@ -402,9 +402,9 @@ public sealed class StandardAccountStartPage : Page
 
             var (result, exitCode) = await Task.Run(() => WindowsElevationHelper.TryRunElevatedAndWait(arguments, 60000));
 
-            if (result.Outcome != ElevationAttemptOutcome.Elevated)
+            if (result.Outcome != ElevationAttemptOutcome.Launched)
             {
-                var outcome = result.Outcome == ElevationAttemptOutcome.Cancelled ? "auth" : "err";
+                var outcome = result.Outcome == ElevationAttemptOutcome.CancelledByUser ? "auth" : "err";
                 App.Instance.Beacon.Send(Keeper.Windows.SetupBeacon.ParentHandoffResult("self", NeedsPassword, outcome));
                 _error = result.Message;
                 return;

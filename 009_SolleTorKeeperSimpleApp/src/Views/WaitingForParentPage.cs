@@ -74,7 +74,7 @@ public sealed class WaitingForParentPage : Page
         }
 
         var attempt = WindowsElevationHelper.TryRelaunchElevated("--start-over");
-        if (attempt.Outcome == ElevationAttemptOutcome.Relaunched)
+        if (attempt.Outcome == ElevationAttemptOutcome.Launched)
         {
             // Wait at most one second for the "ok" event to go out before exiting, so the process
             // can still close if sending stalls.
@@ -85,10 +85,10 @@ public sealed class WaitingForParentPage : Page
             return;
         }
 
-        // Any outcome other than Relaunched is reported as "auth" when permission was missing and
+        // Any outcome other than Launched is reported as "auth" when permission was missing and
         // as "err" for the rest.
-        App.Instance.Beacon.Send(SetupBeacon.HandoffStartOver(attempt.Outcome == ElevationAttemptOutcome.AuthenticationRequired ? "auth" : "err"));
-        _error = attempt.Outcome == ElevationAttemptOutcome.AuthenticationRequired
+        App.Instance.Beacon.Send(SetupBeacon.HandoffStartOver(attempt.Outcome == ElevationAttemptOutcome.CancelledByUser ? "auth" : "err"));
+        _error = attempt.Outcome == ElevationAttemptOutcome.CancelledByUser
             ? "Windows didn't give permission. Administrator permission is needed to start over."
             : attempt.Message;
         // Render again so the new error banner shows. The message stays until the next click

@@ -6,7 +6,7 @@ using SolleTor.Keeper.SimpleApp.Ui;
 using SolleTor.Keeper.SimpleApp.Views.Steps;
 using SolleTor.Keeper.Windows;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Animation;
+using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Controls;
 using static SolleTor.Keeper.SimpleApp.Ui.Ui;
 

@@ -66,12 +66,12 @@ public sealed class WelcomeStep : StepBase
             }
 
             // Approved: the code was typed here and the parent's decision landed while the wizard was closed.
-            // Declined: the code is dead, so the form stays and says why.
+            // Rejected: the code is dead, so the form stays and says why.
             if (outcome == PairingWaitOutcome.Approved)
             {
                 Host.Advance();
             }
-            else if (outcome == PairingWaitOutcome.Declined)
+            else if (outcome == PairingWaitOutcome.Rejected)
             {
                 ShowNotice("This PC was declined. To pair it, get a new code from the web site or the Android app.");
             }
@@ -237,15 +237,15 @@ public sealed class WelcomeStep : StepBase
                     case PairingWaitOutcome.Approved:
                         Host.Advance();
                         break;
-                    case PairingWaitOutcome.Declined:
-                    case PairingWaitOutcome.TimedOut:
+                    case PairingWaitOutcome.Rejected:
+                    case PairingWaitOutcome.NotFound:
                         // The code is dead either way, so put the form back and say why in plain words rather than
                         // "still waiting". Type a new one to try again.
                         _busy = false;
                         Render();
                         // Render has just replaced Content, so ShowNotice adds the message under
                         // the new code form, not this waiting screen.
-                        ShowNotice(outcome == PairingWaitOutcome.Declined
+                        ShowNotice(outcome == PairingWaitOutcome.Rejected
                             ? "This PC was declined. To pair it, get a new code from the web site or the Android app."
                             : "That code expired. Get a new code from the web site or the Android app.");
                         break;

@@ -369,14 +369,14 @@ public sealed class WhosParentStep : StepBase
                 // the admin grant.
                 App.Instance.Journal.Append(new KeeperAccountMutationRecord
                 {
-                    Kind = KeeperAccountMutationKind.CreateAccount,
+                    Kind = KeeperAccountMutationKind.CreatedAccount,
                     TargetUserName = parentAccount.UserName,
                     TargetSid = parentAccount.Sid,
                     Details = "Created by SimpleApp setup as a passworded parent administrator account.",
                 });
                 App.Instance.Journal.Append(new KeeperAccountMutationRecord
                 {
-                    Kind = KeeperAccountMutationKind.GrantAdmin,
+                    Kind = KeeperAccountMutationKind.AddedToAdministrators,
                     TargetUserName = parentAccount.UserName,
                     TargetSid = parentAccount.Sid,
                     Details = "New parent account granted administrator rights for setup handoff.",
@@ -391,13 +391,13 @@ public sealed class WhosParentStep : StepBase
                 parentAccount = await Task.Run(() => App.Instance.ParentAccountService.EnsureParentAccountReady(target, pw));
                 autoRemove = false;
                 setPassword = needsPassword;
-                // A GrantAdmin record is written only when the account was not already an
+                // An AddedToAdministrators record is written only when the account was not already an
                 // administrator.
                 if (!target.IsAdministrator)
                 {
                     App.Instance.Journal.Append(new KeeperAccountMutationRecord
                     {
-                        Kind = KeeperAccountMutationKind.GrantAdmin,
+                        Kind = KeeperAccountMutationKind.AddedToAdministrators,
                         TargetUserName = parentAccount.UserName,
                         TargetSid = parentAccount.Sid,
                         Details = "Existing account granted administrator rights as parent during setup handoff.",
