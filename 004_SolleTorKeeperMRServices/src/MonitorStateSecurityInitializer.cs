@@ -53,14 +53,17 @@ public sealed class MonitorStateSecurityInitializer
 
         // The privilege check runs only when some state file lives under the data root; otherwise
         // no ACLs would be changed anyway.
-        if (protectedRootPaths.Length > 0 && !IsRunningWithProtectedStatePrivileges())
+        if (OperatingSystem.IsWindows() && protectedRootPaths.Length > 0 && !IsRunningWithProtectedStatePrivileges())
         {
             throw new InvalidOperationException(
                 $"Monitor state root '{dataRootPath}' requires administrative or LocalSystem rights so the service can verify and reset ACLs on startup.");
         }
 
-        DeviceCredentialKeySecurity.EnsureProtected();
-        _logger.LogInformation("Verified and reapplied the protected ACL on the device-credential registry key.");
+        if (OperatingSystem.IsWindows())
+        {
+            DeviceCredentialKeySecurity.EnsureProtected();
+            _logger.LogInformation("Verified and reapplied the protected ACL on the device-credential registry key.");
+        }
 
         // Overrides pointing outside the data root are logged but keep whatever permissions they
         // already have.
@@ -100,7 +103,7 @@ public sealed class MonitorStateSecurityInitializer
         // recursive pass.
         SeedPolicyFileIfMissing(policyFilePath);
 
-        foreach (var protectedRootPath in protectedRootPaths)
+        foreach (var protectedRootPath in OperatingSystem.IsWindows() ? protectedRootPaths : [])
         {
             ApplySecureAclRecursively(protectedRootPath);
             _logger.LogInformation("Verified and reapplied secure ACLs for monitor state root {ProtectedRoot}.", protectedRootPath);

@@ -35,6 +35,31 @@ internal class Program
             return;
         }
 
+        var host = CreateBuilder(executionOptions).Build();
+
+        // Protected state is set up before Run, so no worker or pipe server starts if this fails;
+        // the process then exits with code 1.
+        try
+        {
+            host.Services.GetRequiredService<MonitorStateSecurityInitializer>().EnsureProtectedState();
+        }
+        catch (Exception exception)
+        {
+            host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Startup")
+                .LogCritical(exception, "Monitor state security initialization failed.");
+            Console.Error.WriteLine(exception.Message);
+            Environment.ExitCode = 1;
+            return;
+        }
+
+        host.Run();
+    }
+
+    /// <summary>
+    /// Registers every service of the host; Main builds and runs it.
+    /// </summary>
+    internal static HostApplicationBuilder CreateBuilder(HostExecutionOptions executionOptions)
+    {
         // Content root is the executable's folder, so relative paths resolve there and not in the
         // service's working directory.
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
@@ -188,24 +213,6 @@ internal class Program
         builder.Services.AddHostedService<MonitoringWorker>();
         builder.Services.AddHostedService<RemoteSyncWorker>();
         builder.Services.AddHostedService<WebGuardPolicyReasserter>();
-
-        var host = builder.Build();
-
-        // Protected state is set up before Run, so no worker or pipe server starts if this fails;
-        // the process then exits with code 1.
-        try
-        {
-            host.Services.GetRequiredService<MonitorStateSecurityInitializer>().EnsureProtectedState();
-        }
-        catch (Exception exception)
-        {
-            host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Startup")
-                .LogCritical(exception, "Monitor state security initialization failed.");
-            Console.Error.WriteLine(exception.Message);
-            Environment.ExitCode = 1;
-            return;
-        }
-
-        host.Run();
+        return builder;
     }
 }
