@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.Versioning;
 using System.ServiceProcess;
 using Microsoft.Win32;
 
@@ -29,19 +30,19 @@ public static class FamilySafetyServiceRepair
     /// the known Windows template); then a stopped service is started. <paramref name="reason"/>
     /// names what triggered the check and heads a repair message.
     /// </summary>
-    public static async Task<FamilySafetyServiceRepairResult> EnsureRestoredAndRunningAsync(string reason, CancellationToken cancellationToken)
-    {
-        if (!OperatingSystem.IsWindows())
-        {
-            return new FamilySafetyServiceRepairResult(false, false, false, "The Parental Controls service exists only on Windows.");
-        }
+    public static Task<FamilySafetyServiceRepairResult> EnsureRestoredAndRunningAsync(string reason, CancellationToken cancellationToken) =>
+        OperatingSystem.IsWindows()
+            ? EnsureRestoredAndRunningAsync(reason, new WindowsFamilySafetyService(), cancellationToken)
+            : Task.FromResult(new FamilySafetyServiceRepairResult(false, false, false, "The Parental Controls service exists only on Windows."));
 
+    internal static async Task<FamilySafetyServiceRepairResult> EnsureRestoredAndRunningAsync(string reason, IFamilySafetyService service, CancellationToken cancellationToken)
+    {
         var repairAttempted = false;
         var restoreMessage = string.Empty;
-        if (!IsServiceEntryIntact())
+        if (!service.IsServiceEntryIntact())
         {
             repairAttempted = true;
-            var restore = FamilySafetyServiceRegistryBackup.RestoreBaseline();
+            var restore = service.RestoreServiceEntry();
             restoreMessage = $"{reason}: {restore.Message} ";
             if (!restore.Succeeded)
             {
@@ -49,20 +50,20 @@ public static class FamilySafetyServiceRepair
             }
         }
 
-        using var service = new ServiceController(ServiceName);
         try
         {
-            if (service.Status == ServiceControllerStatus.Running)
+            var status = service.Status;
+            if (status == ServiceControllerStatus.Running)
             {
                 return new FamilySafetyServiceRepairResult(true, repairAttempted, false, restoreMessage + "WpcMonSvc is running.");
             }
 
-            if (service.Status is not (ServiceControllerStatus.StartPending or ServiceControllerStatus.ContinuePending))
+            if (status is not (ServiceControllerStatus.StartPending or ServiceControllerStatus.ContinuePending))
             {
                 service.Start();
             }
 
-            await Task.Run(() => service.WaitForStatus(ServiceControllerStatus.Running, StartTimeout), cancellationToken);
+            await Task.Run(() => service.WaitForRunning(StartTimeout), cancellationToken);
             return new FamilySafetyServiceRepairResult(true, repairAttempted, true, restoreMessage + "WpcMonSvc was started.");
         }
         catch (Exception exception) when (exception is InvalidOperationException or Win32Exception or System.ServiceProcess.TimeoutException)
@@ -72,13 +73,51 @@ public static class FamilySafetyServiceRepair
         }
     }
 
-    /// <summary>The entry names its host image and service DLL and is not disabled.</summary>
-    private static bool IsServiceEntryIntact()
+    /// <summary>The service's registry entry and the service manager, as Windows has them.</summary>
+    [SupportedOSPlatform("windows")]
+    private sealed class WindowsFamilySafetyService : IFamilySafetyService
     {
-        using var serviceKey = Registry.LocalMachine.OpenSubKey(ServiceSubKeyPath);
-        using var parametersKey = serviceKey?.OpenSubKey("Parameters");
-        return serviceKey?.GetValue("ImagePath") is string { Length: > 0 }
-            && parametersKey?.GetValue("ServiceDll") is string { Length: > 0 }
-            && serviceKey.GetValue("Start") is not DisabledStartValue;
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                using var service = new ServiceController(ServiceName);
+                return service.Status;
+            }
+        }
+
+        /// <summary>The entry names its host image and service DLL and is not disabled.</summary>
+        public bool IsServiceEntryIntact()
+        {
+            using var serviceKey = Registry.LocalMachine.OpenSubKey(ServiceSubKeyPath);
+            using var parametersKey = serviceKey?.OpenSubKey("Parameters");
+            return serviceKey?.GetValue("ImagePath") is string { Length: > 0 }
+                && parametersKey?.GetValue("ServiceDll") is string { Length: > 0 }
+                && serviceKey.GetValue("Start") is not DisabledStartValue;
+        }
+
+        public FamilySafetyServiceRegistryRestoreResult RestoreServiceEntry() => FamilySafetyServiceRegistryBackup.RestoreBaseline();
+
+        public void Start()
+        {
+            using var service = new ServiceController(ServiceName);
+            service.Start();
+        }
+
+        public void WaitForRunning(TimeSpan timeout)
+        {
+            using var service = new ServiceController(ServiceName);
+            service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+        }
     }
+}
+
+/// <summary>The calls the repair makes on WpcMonSvc: its registry entry and the service manager.</summary>
+internal interface IFamilySafetyService
+{
+    ServiceControllerStatus Status { get; }
+    bool IsServiceEntryIntact();
+    FamilySafetyServiceRegistryRestoreResult RestoreServiceEntry();
+    void Start();
+    void WaitForRunning(TimeSpan timeout);
 }

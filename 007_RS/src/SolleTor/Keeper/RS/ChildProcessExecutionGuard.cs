@@ -81,7 +81,8 @@ public sealed class ChildProcessExecutionGuard : IDisposable
         _enforcer = new ChildProcessGuardEnforcer(transactionLog);
         _noticeHandoff = new ChildBlockNoticeHandoff(
             new NamedPipeCompanionClient(".", "SolleTor.Keeper.MR.Pipe"),
-            transactionLog);
+            transactionLog,
+            ChildBlockNoticeHandoff.DefaultReplyTimeout);
     }
 
     public event EventHandler<ChildProcessBlockedEventArgs>? ProcessBlocked;

@@ -17,6 +17,7 @@ public sealed class FamilySafetyServiceMonitor : IDisposable
 	private bool _isStarted;
 	private int _pendingCheck;
 	private long _lastCheckCompletedTicks;
+	private readonly Func<string, CancellationToken, Task<FamilySafetyServiceRepairResult>> _repair = FamilySafetyServiceRepair.EnsureRestoredAndRunningAsync;
 
 	public event EventHandler<FamilySafetyServiceRepairEventArgs>? RepairChecked;
 	public event EventHandler<Exception>? OnError;
@@ -24,6 +25,12 @@ public sealed class FamilySafetyServiceMonitor : IDisposable
 	public FamilySafetyServiceMonitor(ILogger logger)
 	{
 		_logger = logger;
+	}
+
+	/// <summary>Checks through <paramref name="repair"/> in place of the Windows service and registry (tests).</summary>
+	internal FamilySafetyServiceMonitor(ILogger logger, Func<string, CancellationToken, Task<FamilySafetyServiceRepairResult>> repair) : this(logger)
+	{
+		_repair = repair;
 	}
 
 	public void Start()
@@ -148,7 +155,7 @@ public sealed class FamilySafetyServiceMonitor : IDisposable
 					// Cleared before the repair runs, so any event arriving during the repair sets
 					// it again and earns one more pass.
 					Interlocked.Exchange(ref _pendingCheck, 0);
-					FamilySafetyServiceRepairResult result = await FamilySafetyServiceRepair.EnsureRestoredAndRunningAsync(text, cancellationToken);
+					FamilySafetyServiceRepairResult result = await _repair(text, cancellationToken);
 					Interlocked.Exchange(ref _lastCheckCompletedTicks, DateTime.UtcNow.Ticks);
 					ReportResult(text, result);
 					// Follow-up passes are triggered by collapsed requests, so their original
