@@ -64,7 +64,7 @@ public sealed partial class App : Application, IXamlMetadataProvider
             Page? first = decision.Route switch
             {
                 KeeperSetupStartupRoute.NeedAdminSignIn => new StandardAccountStartPage(decision, ParentAccountService.GetEnabledAdministrators()),
-                KeeperSetupStartupRoute.WaitingForParent => new WaitingForParentPage(decision, SetupStartup.IsElevated()),
+                KeeperSetupStartupRoute.WaitingForParent => new WaitingForParentPage(decision, WebGuardBrowserSetup.IsProcessElevated()),
                 KeeperSetupStartupRoute.ResumeAsParent => new WizardPage(resumeAsParent: true),
                 KeeperSetupStartupRoute.Home => new HomePage(),
                 KeeperSetupStartupRoute.Wizard => new WizardPage(),

@@ -1,4 +1,3 @@
-using System.Security.Principal;
 using System.Text.Json;
 using SolleTor.Keeper.Windows;
 
@@ -17,7 +16,7 @@ public static class SetupStartup
         var state = app.StateStore.Load();
         KeeperParentHandoffLogic.ReconcileLoadedStateWithRegistry(
             state, KeeperSetupHandoffRegistryStore.ReadPendingHandoff(app.HandoffRegistryStore, now), now);
-        var elevated = IsElevated();
+        var elevated = WebGuardBrowserSetup.IsProcessElevated();
         // Only an elevated copy may write the machine-wide state file.
         if (elevated)
         {
@@ -28,9 +27,6 @@ public static class SetupStartup
         var isAdministrator = !string.IsNullOrEmpty(sid) && app.AccountService.IsMemberOfAdministrators(sid);
         return KeeperSetupStartupRouter.Decide(state, sid, userName, isAdministrator, elevated);
     }
-
-    public static bool IsElevated() =>
-        OperatingSystem.IsWindows() && new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
 
     /// <summary>
     /// The copy started elevated with --promote-parent: makes the payload's account an administrator
