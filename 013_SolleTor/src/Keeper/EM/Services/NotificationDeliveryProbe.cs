@@ -15,13 +15,11 @@ public static class NotificationDeliveryProbe
 
     /// <param name="OsState">The raw user-notification state, or null when it could not be read.</param>
     /// <param name="AppSetting">The app's <see cref="AppNotificationSetting"/> name, or "unknown".</param>
-    public sealed record Result(
-        int? OsState,
-        string OsStateName,
-        bool OsQuerySucceeded,
-        string AppSetting,
-        AlertDeliveryDecision.Suppression Suppression)
+    public sealed record Result(int? OsState, string AppSetting)
     {
+        public string OsStateName => Name(OsState);
+        public bool OsQuerySucceeded => OsState is not null;
+        public AlertDeliveryDecision.Suppression Suppression => AlertDeliveryDecision.ClassifySuppression(OsState, AppSetting);
         public bool Suppressed => Suppression.Suppressed;
     }
 
@@ -49,12 +47,7 @@ public static class NotificationDeliveryProbe
         {
         }
 
-        return new Result(
-            osState,
-            Name(osState),
-            osState is not null,
-            appSetting,
-            AlertDeliveryDecision.ClassifySuppression(osState, appSetting));
+        return new Result(osState, appSetting);
     }
 
     private static string Name(int? osState) => osState switch
