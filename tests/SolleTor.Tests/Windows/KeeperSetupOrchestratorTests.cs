@@ -13,10 +13,14 @@ public sealed class KeeperSetupOrchestratorTests : IDisposable
 
     public void Dispose() => Directory.Delete(_directory, recursive: true);
 
-    private KeeperSetupOrchestrator Orchestrator(KeeperSetupStateStore store)
+    private KeeperSetupOrchestrator Orchestrator(KeeperSetupStateStore store, bool signedIn = true)
     {
         var client = new KeeperRemoteClient();
-        client.UseParentSession(new Uri("http://127.0.0.1:9/"), "parent-session");
+        if (signedIn)
+        {
+            client.UseParentSession(new Uri("http://127.0.0.1:9/"), "parent-session");
+        }
+
         var session = new KeeperSession(_host, new KeeperDiagnosticAnalyzer(), _host, new FileSystemDiagnosticReportArchive(_directory), _host);
         var journal = new KeeperAccountMutationJournal(Path.Combine(_directory, "journal.json"));
         return new KeeperSetupOrchestrator(session, client, _host, _accounts, journal, store, _ => { });
@@ -57,11 +61,8 @@ public sealed class KeeperSetupOrchestratorTests : IDisposable
     public async Task SetupWithoutParentSignInOrDeviceStopsAtPreflight()
     {
         var store = new KeeperSetupStateStore(Path.Combine(_directory, "state.json"));
-        var journal = new KeeperAccountMutationJournal(Path.Combine(_directory, "journal.json"));
-        var session = new KeeperSession(_host, new KeeperDiagnosticAnalyzer(), _host, new FileSystemDiagnosticReportArchive(_directory), _host);
 
-        var result = await new KeeperSetupOrchestrator(session, new KeeperRemoteClient(), _host, _accounts, journal, store, _ => { })
-            .RunAsync(KeeperProtectionLevel.Standard);
+        var result = await Orchestrator(store, signedIn: false).RunAsync(KeeperProtectionLevel.Standard);
 
         Assert.Equal(("preflight", "Sign in to your SolleTor account first."), (result.FailedStage, result.Message));
         Assert.Single(store.Load().Stages);
