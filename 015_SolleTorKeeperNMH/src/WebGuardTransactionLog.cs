@@ -1,58 +1,17 @@
-using System.Text;
-using System.Text.Json;
+using SolleTor.Keeper.Core;
 
 namespace SolleTor.Keeper.NMH;
 
 /// <summary>
-/// The bridge's decision ledger: one JSON line per event, in a file per UTC day, written the way
-/// the EM app writes its own.
+/// The bridge's decision ledger: one JSON line per event in nmh-transactions-YYYYMMDD.jsonl (UTC day),
+/// under the shared application data folder's SolleTor\logs\nmh when it exists, else in the temp folder.
 /// </summary>
 internal static class WebGuardTransactionLog
 {
-    private static readonly object Gate = new();
+    private static readonly JsonlTransactionLog Log = new("nmh-transactions", CandidateDirectories(), createMissingDirectories: false);
 
-    public static void Write(string @event, string kind, IReadOnlyDictionary<string, object?>? payload)
-    {
-        try
-        {
-            string line = JsonSerializer.Serialize(new Dictionary<string, object?>
-            {
-                ["timestamp_utc"] = DateTimeOffset.UtcNow,
-                ["event"] = @event,
-                ["kind"] = kind,
-                ["pid"] = Environment.ProcessId,
-                ["payload"] = payload ?? new Dictionary<string, object?>()
-            }) + Environment.NewLine;
-            byte[] bytes = Encoding.UTF8.GetBytes(line);
-            string fileName = $"nmh-transactions-{DateTime.UtcNow:yyyyMMdd}.jsonl";
+    public static void Write(string @event, string kind, IReadOnlyDictionary<string, object?>? payload) => Log.Write(@event, kind, payload);
 
-            lock (Gate)
-            {
-                foreach (string directory in CandidateDirectories())
-                {
-                    try
-                    {
-                        using var stream = new FileStream(Path.Combine(directory, fileName), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                        stream.Write(bytes, 0, bytes.Length);
-                        return;
-                    }
-                    catch (Exception error) when (error is IOException or UnauthorizedAccessException)
-                    {
-                        // Try the next directory.
-                    }
-                }
-            }
-        }
-        catch
-        {
-            // The ledger must never break the bridge.
-        }
-    }
-
-    /// <summary>
-    /// The shared application data folder's SolleTor\logs\nmh (which must already exist), then the
-    /// temp folder.
-    /// </summary>
     private static IEnumerable<string> CandidateDirectories()
     {
         string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
