@@ -9,13 +9,13 @@ public sealed class KeeperBeaconState
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
+    private readonly string _path;
+
     public KeeperBeaconState(string path)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        Path = path;
+        _path = path;
     }
-
-    public string Path { get; }
 
     /// <summary>When the machine last booted, as the runner worked it out.</summary>
     public DateTimeOffset? BootUtc { get; set; }
@@ -30,12 +30,12 @@ public sealed class KeeperBeaconState
     /// <summary>A missing file leaves the defaults; an unreadable one throws.</summary>
     public void Load()
     {
-        if (!File.Exists(Path))
+        if (!File.Exists(_path))
         {
             return;
         }
 
-        var saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(Path), Json);
+        var saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(_path), Json);
         BootUtc = saved?.BootUtc;
         StartsSinceBoot = saved?.StartsSinceBoot ?? 0;
         Running = saved?.Running ?? false;
@@ -44,10 +44,10 @@ public sealed class KeeperBeaconState
 
     public void Save()
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        var temporary = Path + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+        var temporary = _path + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(new Saved(BootUtc, StartsSinceBoot, Running, LastHeartbeatUtc), Json));
-        File.Move(temporary, Path, overwrite: true);
+        File.Move(temporary, _path, overwrite: true);
     }
 
     private sealed record Saved(DateTimeOffset? BootUtc, int StartsSinceBoot, bool Running, DateTimeOffset? LastHeartbeatUtc);
