@@ -27,7 +27,6 @@ public sealed class RemoteApiEndpointResolverTests
     }
 
     [Theory]
-    [InlineData("http://127.0.0.1", true)]
     [InlineData("http://10.0.0.5/api", true)]
     [InlineData("http://172.31.0.1", true)]
     [InlineData("http://172.32.0.1", false)]

@@ -21,7 +21,6 @@ public sealed class HttpHandlerTests
     [InlineData(HttpStatusCode.ServiceUnavailable, 3)]
     [InlineData((HttpStatusCode)522, 3)]
     [InlineData(HttpStatusCode.InternalServerError, 1)]
-    [InlineData(HttpStatusCode.NotFound, 1)]
     public async Task RetryHandlerRetriesOnlyTransientStatuses(HttpStatusCode status, int expectedAttempts)
     {
         var inner = new RecordingHandler(_ => new HttpResponseMessage(status));

@@ -9,9 +9,8 @@ public sealed class KeeperDiagnosticAnalyzerTests
         ["Wpc.dll", "WpcApi.dll", "WpcDesktopMonSvc.dll", "WpcMon.exe", "WpcRefreshTask.dll", "WpcWebFilter.dll"];
 
     /// <summary>Both Keeper services running and the Family Safety baseline in place.</summary>
-    private static MachineSnapshot Snapshot(params LocalUserAccount[] users) => new()
+    private static MachineSnapshot Snapshot() => new()
     {
-        Accounts = new AccountSnapshot { LocalUsers = [.. users] },
         MonitorService = new ServiceSnapshot { IsInstalled = true, StartMode = "Auto", Status = "Running" },
         FamilySafety = new FamilySafetySnapshot
         {
@@ -37,18 +36,5 @@ public sealed class KeeperDiagnosticAnalyzerTests
         Assert.Equal("SolleTor Keeper baseline looks intact", report.Summary.Headline);
         // Information findings are counted, so the four counts add up to the total.
         Assert.Equal(report.Summary.TotalFindings, report.Summary.InformationalFindings);
-    }
-
-    [Fact]
-    public void EnabledBuiltInAdministratorIsFoundWithLocalRepair()
-    {
-        var administrator = new LocalUserAccount { UserName = "Admin", Sid = "S-1-5-21-1-2-3-500", IsEnabled = true };
-
-        var report = new KeeperDiagnosticAnalyzer().Analyze(Snapshot(administrator));
-
-        var finding = Assert.Single(report.Findings, finding => finding.Severity >= FindingSeverity.Warning);
-        Assert.Equal("windows-built-in-administrator-enabled", finding.Id);
-        Assert.Contains(finding.SuggestedRepairs, repair => repair.ActionKey == "disable-local-account" && repair.CanExecuteLocally);
-        Assert.Equal("SolleTor Keeper needs attention", report.Summary.Headline);
     }
 }

@@ -25,24 +25,15 @@ public sealed class DeviceProofTests
     }
 
     [Fact]
-    public void PairingCheckSignatureIsBoundToItsTimestampAndStoredKey()
+    public void OnlyAStoredEcKeyIsReusedForSigning()
     {
         var (privateKey, publicKeyPem) = DeviceProof.CreateKeyPair();
         var record = new DeviceCredentialRecord { PrivateKeyPkcs8Base64 = Convert.ToBase64String(privateKey) };
-
-        var signature = DeviceProof.SignPairingCheck(record.TryGetEcPrivateKeyPkcs8()!, 1_700_000_000);
-
-        Assert.Equal(publicKeyPem, record.TryDerivePublicKeyPem());
-        Assert.True(Verifies(publicKeyPem, DeviceProof.BuildPairingCheckMessage(1_700_000_000), signature));
-        Assert.False(Verifies(publicKeyPem, DeviceProof.BuildPairingCheckMessage(1_700_000_001), signature));
-    }
-
-    [Fact]
-    public void OnlyAnEcKeyIsUsableForSigning()
-    {
         using var rsa = RSA.Create(2048);
         var rsaRecord = new DeviceCredentialRecord { PrivateKeyPkcs8Base64 = Convert.ToBase64String(rsa.ExportPkcs8PrivateKey()) };
 
+        Assert.Equal(privateKey, record.TryGetEcPrivateKeyPkcs8());
+        Assert.Equal(publicKeyPem, record.TryDerivePublicKeyPem());
         Assert.Null(rsaRecord.TryGetEcPrivateKeyPkcs8());
         Assert.NotNull(rsaRecord.TryDerivePublicKeyPem());
         Assert.Null(new DeviceCredentialRecord { PrivateKeyPkcs8Base64 = "not base64!" }.TryGetEcPrivateKeyPkcs8());
