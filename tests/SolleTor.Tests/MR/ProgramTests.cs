@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using SolleTor.Keeper.MR.Models;
 using SolleTor.Keeper.MR.Options;
 
@@ -26,10 +24,7 @@ public sealed class ProgramTests
     public void HostResolvesEveryRegisteredService()
     {
         var dataRoot = Directory.CreateTempSubdirectory("mr").FullName;
-        var createBuilder = typeof(HostExecutionOptions).Assembly.GetType("Program")!
-            .GetMethod("CreateBuilder", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var builder = (HostApplicationBuilder)createBuilder.Invoke(null,
-            [HostExecutionOptions.Parse(["--run-for-seconds", "5", $"--Monitoring:DataRootPath={dataRoot}"])])!;
+        var builder = MrService.CreateBuilder("--run-for-seconds", "5", $"--Monitoring:DataRootPath={dataRoot}");
         var serviceTypes = builder.Services.Select(descriptor => descriptor.ServiceType)
             .Where(type => !type.IsGenericTypeDefinition)
             .Distinct()

@@ -1,13 +1,10 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Hosting;
 using RemoteApiStub;
-using SolleTor.Configuration.Abstractions;
-using SolleTor.Keeper.DeviceIdentity;
 using SolleTor.Keeper.MR.Options;
 using SolleTor.Keeper.MR.Services;
-using SolleTor.Monitor.Abstractions;
 using SolleTor.Tests.Windows;
 
 namespace SolleTor.Tests.MR;
@@ -21,25 +18,25 @@ public sealed class RemoteSyncTests(RemoteApiStubFixture stub) : IClassFixture<R
     public async Task APolicyTheParentSetsLandsInThePolicyFileAndTheEngineLoadsIt()
     {
         var device = Enroll(stub.State, ScreenLimit);
-        await using var services = Services(stub.BaseUrl, device);
+        using var host = Services(stub.BaseUrl, device);
 
-        await RunUntilAsync(services, "remote_sync_policy_applied");
+        await RunUntilAsync(host, "remote_sync_policy_applied");
 
-        var document = await services.GetRequiredService<JsonFilePolicyStore>().LoadDocumentAsync(CancellationToken.None);
+        var document = await host.Services.GetRequiredService<JsonFilePolicyStore>().LoadDocumentAsync(CancellationToken.None);
         Assert.Equal((1L, 60), (document.PolicyRevision, document.ChildPolicies.Single(policy => policy.UserSid == ChildSid).ScreenTime.DeviceDailyLimitMinutes));
-        Assert.Equal(1, Events(services, "policy_load").Last().GetProperty("policyRevision").GetInt64());
+        Assert.Equal(1, Events(host, "policy_load").Last().GetProperty("policyRevision").GetInt64());
     }
 
     [Fact]
     public async Task QueuedEventsUsageObservationsAndAccountsAreSentAndTheEventsLeaveTheOutbox()
     {
         var device = Enroll(stub.State);
-        await using var services = Services(stub.BaseUrl, device);
-        var outbox = services.GetRequiredService<KeeperEventOutbox>();
+        using var host = Services(stub.BaseUrl, device);
+        var outbox = host.Services.GetRequiredService<KeeperEventOutbox>();
         var eventId = await outbox.RecordAsync("keeper_test", ChildSid, new Dictionary<string, object?>(), null, DateTimeOffset.UtcNow, CancellationToken.None);
-        services.GetRequiredService<UnknownAppCandidateStore>().Record(ChildSid, "game.exe", @"C:\Games\game.exe", null, null, false, null, DateTimeOffset.UtcNow);
+        host.Services.GetRequiredService<UnknownAppCandidateStore>().Record(ChildSid, "game.exe", @"C:\Games\game.exe", null, null, false, null, DateTimeOffset.UtcNow);
 
-        await RunUntilAsync(services, "keeper_events_uploaded");
+        await RunUntilAsync(host, "keeper_events_uploaded");
 
         Assert.Equal(0, outbox.Count);
         Assert.Equal(eventId, device.Uploads["events"].Single().GetProperty("events")[0].GetProperty("event_id").GetString());
@@ -54,11 +51,11 @@ public sealed class RemoteSyncTests(RemoteApiStubFixture stub) : IClassFixture<R
         var device = Enroll(stub.State, ScreenLimit);
         var commandId = stub.State.QueueCommand(device, "grant_extra_time",
             JsonDocument.Parse($$"""{"subject_platform_id":"{{ChildSid}}","tracking_key":"screen:device","minutes":15}""").RootElement);
-        await using var services = Services(stub.BaseUrl, device);
+        using var host = Services(stub.BaseUrl, device);
 
-        await RunUntilAsync(services, "remote_command_processed");
+        await RunUntilAsync(host, "remote_command_processed");
 
-        var document = await services.GetRequiredService<JsonFilePolicyStore>().LoadDocumentAsync(CancellationToken.None);
+        var document = await host.Services.GetRequiredService<JsonFilePolicyStore>().LoadDocumentAsync(CancellationToken.None);
         var granted = Assert.Single(document.ChildPolicies.Single(policy => policy.UserSid == ChildSid).DailyOverrides);
         Assert.Equal((15, commandId.ToString("D")), (granted.ValueMinutes, granted.TransactionId));
         Assert.Equal("applied", device.Commands.Single().Result!.Value.GetProperty("result").GetString());
@@ -85,15 +82,15 @@ public sealed class RemoteSyncTests(RemoteApiStubFixture stub) : IClassFixture<R
             delays.Add(delay);
             return Task.CompletedTask;
         });
-        await using var services = Services(app.Urls.Single(), Enroll(app.Services.GetRequiredService<RemoteApiState>(), ScreenLimit), backoff);
+        using var host = Services(app.Urls.Single(), Enroll(app.Services.GetRequiredService<RemoteApiState>(), ScreenLimit), backoff);
         // A time request awaits the parent's answer, which keeps sync out of idle mode.
-        services.GetRequiredService<RequestAnswerWindow>().Open(DateTimeOffset.UtcNow);
+        host.Services.GetRequiredService<RequestAnswerWindow>().Open(DateTimeOffset.UtcNow);
 
-        await RunUntilAsync(services, "remote_sync_backoff", 2);
+        await RunUntilAsync(host, "remote_sync_backoff", 2);
 
         Assert.Equal([TimeSpan.FromSeconds(5)], delays);
-        Assert.Single(Events(services, "remote_sync_policy_applied"));
-        var records = Events(services, "remote_sync_backoff");
+        Assert.Single(Events(host, "remote_sync_policy_applied"));
+        var records = Events(host, "remote_sync_backoff");
         Assert.Equal(("engaged", 500), (records[0].GetProperty("status").GetString(), records[0].GetProperty("status_code").GetInt32()));
         Assert.Equal("cleared", records[1].GetProperty("status").GetString());
     }
@@ -111,53 +108,42 @@ public sealed class RemoteSyncTests(RemoteApiStubFixture stub) : IClassFixture<R
     }
 
     /// <summary>
-    /// The sync classes joined as Program.cs registers them, against the stand-in at
-    /// <paramref name="baseUrl"/> with the device's id and token as configured fallback (no
-    /// credential store off Windows); only the local account probe is a double of the Windows one.
+    /// The service's host with only its sync worker, against the stand-in at <paramref name="baseUrl"/>
+    /// with the device's id and token as configured fallback (no credential store off Windows); sync
+    /// is switched on in the registry alone, and only the local account probe is a double of the
+    /// Windows one.
     /// </summary>
-    private static ServiceProvider Services(string baseUrl, RemoteApiState.Device device, RefreshBackoffEnvironment? backoff = null)
+    private static IHost Services(string baseUrl, RemoteApiState.Device device, RefreshBackoffEnvironment? backoff = null)
     {
-        var services = new ServiceCollection().AddLogging()
-            .AddSingleton(MrTestHost.Options())
-            .AddSingleton(Options.Create(new RemoteSyncOptions { Enabled = true, BaseUrl = baseUrl, DeviceId = device.Id, AccessToken = device.AccessToken }))
-            .AddSingleton<ILocalAccountProbe, OneChildAccountProbe>()
-            .AddSingleton<ISolleTorClock, SystemSolleTorClock>()
-            .AddSingleton<IRegistryStore, HklmRegistryStore>()
-            .AddSingleton<ISystemRepairCommandRunner, SystemRepairCommandRunner>()
-            .AddSingleton<IRemoteDemoCommandRunner, RemoteDemoCommandRunner>();
-        foreach (var type in new[]
+        var builder = MrService.CreateBuilder(typeof(RemoteSyncWorker), new()
         {
-            typeof(MonitorDiagnostics), typeof(CompanionSubscriptionHub), typeof(CompanionGuidanceStore), typeof(RequestAnswerWindow),
-            typeof(ServerTimeObserver), typeof(UnknownAppCandidateStore), typeof(LocalAccountInventoryCollector), typeof(DeviceLockCoordinator),
-            typeof(ScreenTimeActivityTracker), typeof(RemoteDeviceIdRegistryWriter), typeof(JsonFilePolicyStore), typeof(KeeperEventOutbox),
-            typeof(DeviceCredentialStore), typeof(EnrolledDeviceIdSource), typeof(CoreSnapshotStore), typeof(PolicyCoreHost),
-            typeof(RemoteSyncClient), typeof(RemoteSyncTrigger), typeof(RemoteSyncWorker)
-        })
-        {
-            services.AddSingleton(type);
-        }
+            ["RemoteSync:BaseUrl"] = baseUrl,
+            ["RemoteSync:DeviceId"] = device.Id,
+            ["RemoteSync:AccessToken"] = device.AccessToken
+        });
+        builder.Services.PostConfigure<RemoteSyncOptions>(options => options.Enabled = true)
+            .AddSingleton<ILocalAccountProbe, OneChildAccountProbe>();
         if (backoff is not null)
         {
-            services.AddSingleton(backoff);
+            builder.Services.AddSingleton(backoff);
         }
-        return services.BuildServiceProvider();
+        return builder.Build();
     }
 
-    private static async Task RunUntilAsync(IServiceProvider services, string eventName, int count = 1)
+    private static async Task RunUntilAsync(IHost host, string eventName, int count = 1)
     {
-        var worker = services.GetRequiredService<RemoteSyncWorker>();
-        await worker.StartAsync(CancellationToken.None);
-        for (var waited = 0; Events(services, eventName).Count < count; waited += 50)
+        await host.StartAsync();
+        for (var waited = 0; Events(host, eventName).Count < count; waited += 50)
         {
             Assert.True(waited < 20_000, $"No {eventName} in the diagnostics.");
             await Task.Delay(50);
         }
-        await worker.StopAsync(CancellationToken.None);
+        await host.StopAsync();
     }
 
-    private static List<JsonElement> Events(IServiceProvider services, string eventName)
+    private static List<JsonElement> Events(IHost host, string eventName)
     {
-        var path = services.GetRequiredService<MonitorDiagnostics>().FilePath;
+        var path = host.Services.GetRequiredService<MonitorDiagnostics>().FilePath;
         if (!File.Exists(path))
         {
             return [];
