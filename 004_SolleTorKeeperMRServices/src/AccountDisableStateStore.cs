@@ -5,7 +5,7 @@ namespace SolleTor.Keeper.MR.Services;
 
 /// <summary>
 /// Remembers, in AccountDisableStateFilePath, which local accounts the device-lock fallback
-/// disabled and why, so they can be re-enabled even after a restart.
+/// disabled, so they can be re-enabled even after a restart.
 /// </summary>
 public sealed class AccountDisableStateStore
 {
@@ -64,10 +64,6 @@ public sealed class AccountDisableStateStore
 public sealed class DisabledAccountRecord
 {
     public string UserSid { get; set; } = string.Empty;
-
-    public string Reason { get; set; } = string.Empty;
-
-    public DateTimeOffset DisabledAtUtc { get; set; }
 }
 
 /// <summary>

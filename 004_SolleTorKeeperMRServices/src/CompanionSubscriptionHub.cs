@@ -12,7 +12,7 @@ public sealed class CompanionSubscriptionHub
 
     public Registration Register(string userSid, int sessionId)
     {
-        var registration = new Registration(userSid, sessionId);
+        var registration = new Registration(userSid);
         lock (_gate)
         {
             _registrations.Add(registration);
@@ -63,15 +63,12 @@ public sealed class CompanionSubscriptionHub
     {
         private readonly SemaphoreSlim _signal = new(0, 1);
 
-        internal Registration(string userSid, int sessionId)
+        internal Registration(string userSid)
         {
             UserSid = userSid;
-            SessionId = sessionId;
         }
 
         public string UserSid { get; }
-
-        public int SessionId { get; }
 
         /// <summary>
         /// True when a signal arrived, false when the timeout passed first.

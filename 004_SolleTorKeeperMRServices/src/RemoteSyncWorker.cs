@@ -16,8 +16,7 @@ namespace SolleTor.Keeper.MR.Services;
 /// the policy file and has the engine load it, runs the commands the service hands out and sends
 /// usage, app observations, local accounts and queued events. Passes come every check period (the
 /// service's cadence hint may lengthen it); in idle mode only the heartbeat passes reach the
-/// network, and a <see cref="RemoteSyncTrigger"/> request runs one at once. A failed pass engages
-/// the backoff, and the next try follows its delay.
+/// network. A failed pass engages the backoff, and the next try follows its delay.
 /// </summary>
 public sealed class RemoteSyncWorker : BackgroundService
 {
@@ -26,7 +25,6 @@ public sealed class RemoteSyncWorker : BackgroundService
     private readonly RemoteSyncOptions _options;
     private readonly MonitoringOptions _monitoringOptions;
     private readonly RemoteSyncClient _client;
-    private readonly RemoteSyncTrigger _trigger;
     private readonly JsonFilePolicyStore _policyStore;
     private readonly PolicyCoreHost _policyCoreHost;
     private readonly KeeperEventOutbox _outbox;
@@ -58,7 +56,6 @@ public sealed class RemoteSyncWorker : BackgroundService
         IOptions<RemoteSyncOptions> options,
         IOptions<MonitoringOptions> monitoringOptions,
         RemoteSyncClient client,
-        RemoteSyncTrigger trigger,
         JsonFilePolicyStore policyStore,
         PolicyCoreHost policyCoreHost,
         KeeperEventOutbox outbox,
@@ -78,7 +75,6 @@ public sealed class RemoteSyncWorker : BackgroundService
         _options = options.Value;
         _monitoringOptions = monitoringOptions.Value;
         _client = client;
-        _trigger = trigger;
         _policyStore = policyStore;
         _policyCoreHost = policyCoreHost;
         _outbox = outbox;
@@ -135,11 +131,13 @@ public sealed class RemoteSyncWorker : BackgroundService
                 if (await RunPassAsync(forced, stoppingToken) is { DelaySeconds: { } delaySeconds })
                 {
                     await _backoffEnvironment.Wait(TimeSpan.FromSeconds(delaySeconds), stoppingToken);
-                    forced = false;
-                    continue;
+                }
+                else
+                {
+                    await Task.Delay(CheckInterval, stoppingToken);
                 }
 
-                forced = await _trigger.WaitAsync(CheckInterval, stoppingToken);
+                forced = false;
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)

@@ -2,8 +2,8 @@
  * A plain stand-in of the native policy engine `solletor_policy_core` that 004's PolicyCoreHost
  * loads (the real library is not in the repo). It exports the same C entry points and answers in
  * the JSON shapes of HEv2PolicyCoreContracts.cs, so the MR service can run:
- *  - it keeps per handle the config, the last policy bundle (its text, policy_revision and
- *    policy_hash) and the lists of the last imported snapshot;
+ *  - it keeps per handle the last policy bundle (its text, policy_revision and policy_hash) and
+ *    the lists of the last imported snapshot;
  *  - replace_policy reports policy_changed when the bundle text differs from the stored one;
  *  - export_snapshot gives those lists back with the current policy revision and hash.
  * It does NOT evaluate policies: events and ticks are accepted with no actions, usage is not
@@ -18,7 +18,6 @@
 typedef struct { char *data; size_t length; } solletor_buffer;
 
 typedef struct {
-  char *config;
   char *policy;
   long long policy_revision;
   char *policy_hash;   /* a JSON string token, quotes included */
@@ -181,7 +180,6 @@ int solletor_core_create(const char *request, size_t length, void **handle, soll
   *handle = NULL;
   if (!request || !is_object(request, length)) return fail(out, "invalid_request", "config is not a JSON object");
   solletor_core *core = calloc(1, sizeof *core);
-  core->config = copy_n(request, length);
   core->policy_hash = copy_n("\"\"", 2);
   *handle = core;
 
@@ -202,7 +200,6 @@ int solletor_core_destroy(void *handle)
 {
   solletor_core *core = handle;
   if (core) {
-    free(core->config);
     free(core->policy);
     free(core->policy_hash);
     free(core->snapshot);
