@@ -106,10 +106,7 @@ public sealed class MonitorOrchestrator
         try
         {
             var document = await _policyStore.LoadDocumentAsync(cancellationToken);
-            childSids = document.ChildBindings.Select(binding => binding.UserSid)
-                .Concat(document.ChildPolicies.Select(policy => policy.UserSid))
-                .Where(sid => !string.IsNullOrWhiteSpace(sid))
-                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            childSids = document.ChildSids().ToList();
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
@@ -361,12 +358,11 @@ public sealed class MonitorOrchestrator
                 isWatched,
                 loaded.Snapshot.GetEffectivePoliciesForUser(process.UserSid).SelectMany(policy => policy.AllowedPathPrefixes))
             : ChildExecutionGuardDecision.Allow(process.ExecutablePath, "guard_disabled");
-        if (!decision.IsBlocked || _approvedAppStore.IsApproved(process.UserSid, process.AppName, process.ExecutablePath, nowUtc))
+        var approved = _approvedAppStore.IsApproved(process.UserSid, process.AppName, process.ExecutablePath, nowUtc);
+        if (!decision.IsBlocked || approved)
         {
             // Programs outside the trusted roots that no policy covers are offered for approval.
-            if (!isWatched
-                && !AppOriginClassifier.IsTrusted(AppOriginClassifier.OriginClassFor(process.ExecutablePath))
-                && !_approvedAppStore.IsApproved(process.UserSid, process.AppName, process.ExecutablePath, nowUtc))
+            if (!isWatched && !approved && !AppOriginClassifier.IsTrusted(AppOriginClassifier.OriginClassFor(process.ExecutablePath)))
             {
                 _unknownAppCandidateStore.Record(process.UserSid, process.AppName, process.ExecutablePath, process.PackageName, process.DesktopId, false, null, nowUtc);
             }
@@ -681,8 +677,7 @@ public sealed class MonitorOrchestrator
     private bool IsChild(string userSid, LoadedPolicySet loaded)
     {
         return !string.IsNullOrWhiteSpace(userSid)
-            && (loaded.Document.ChildBindings.Any(binding => binding.UserSid.Equals(userSid, StringComparison.OrdinalIgnoreCase))
-                || loaded.Document.ChildPolicies.Any(policy => policy.UserSid.Equals(userSid, StringComparison.OrdinalIgnoreCase))
+            && (loaded.Document.ChildSids().Contains(userSid, StringComparer.OrdinalIgnoreCase)
                 || _childExecutionGuard.GetConfiguredGuardUserSids().Contains(userSid));
     }
 

@@ -105,11 +105,7 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
         var nowUtc = DateTimeOffset.UtcNow;
         var usageDate = RemoteUsageSnapshotMapper.GetUsageDate(nowUtc, _monitoringOptions.DayResetTimeLocal);
         var document = await _policyStore.LoadDocumentAsync(cancellationToken);
-        var childSids = document.ChildBindings.Select(binding => binding.UserSid)
-            .Concat(document.ChildPolicies.Select(policy => policy.UserSid))
-            .Where(sid => !string.IsNullOrWhiteSpace(sid))
-            .Distinct(StringComparer.OrdinalIgnoreCase);
-        foreach (var childSid in childSids)
+        foreach (var childSid in document.ChildSids())
         {
             var status = await _policyCoreHost.QueryStatusAsync(childSid, nowUtc, false, cancellationToken);
             var (statusCode, _) = await PostAsync(credential, "usage", new Dictionary<string, object?>

@@ -385,11 +385,7 @@ public sealed class RemoteSyncWorker : BackgroundService
 
     private async Task UploadObservationsAsync(PolicyFileDocument document, DateTimeOffset nowUtc, CancellationToken cancellationToken)
     {
-        var childSids = document.ChildBindings.Select(binding => binding.UserSid)
-            .Concat(document.ChildPolicies.Select(policy => policy.UserSid))
-            .Where(sid => !string.IsNullOrWhiteSpace(sid))
-            .Distinct(StringComparer.OrdinalIgnoreCase);
-        foreach (var childSid in childSids)
+        foreach (var childSid in document.ChildSids())
         {
             var pending = _unknownApps.GetPendingForUser(childSid);
             if (pending.Count > 0)

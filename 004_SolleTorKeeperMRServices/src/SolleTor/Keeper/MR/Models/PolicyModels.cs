@@ -461,6 +461,12 @@ public sealed class PolicyFileDocument
 
     [JsonPropertyName("child_policies")]
     public List<ChildPolicyEntry> ChildPolicies { get; set; } = new();
+
+    /// <summary>The children: every SID the policy binds or gives rules, once.</summary>
+    public IEnumerable<string> ChildSids() => ChildBindings.Select(binding => binding.UserSid)
+        .Concat(ChildPolicies.Select(policy => policy.UserSid))
+        .Where(sid => !string.IsNullOrWhiteSpace(sid))
+        .Distinct(StringComparer.OrdinalIgnoreCase);
 }
 
 public sealed class ProcessSnapshot
