@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Text.Json;
-using RemoteApiStub;
 using SolleTor.Keeper.EM.Core;
 using SolleTor.Keeper.EM.Services;
 using SolleTor.Keeper.MR.Services;
@@ -43,15 +41,8 @@ public sealed class KeeperEmRuntimePipeTests(RemoteApiStubFixture remote) : ICla
     [Fact]
     public async Task The_apps_request_for_more_time_on_an_app_reaches_the_service_and_goes_to_the_parent()
     {
-        var parent = remote.State.ParentOf(remote.State.SignUp("em@example.com", "Parent", "secret"))!;
-        var tokens = JsonSerializer.SerializeToElement(remote.State.Enroll(parent, new BindRequest("pc", "key", [Child], null, null, null)));
-        var device = remote.State.FindDevice(tokens.GetProperty("DeviceId").GetString()!)!;
-        await using var mr = await MrService.StartAsync(new()
-        {
-            ["RemoteSync:BaseUrl"] = remote.BaseUrl,
-            ["RemoteSync:DeviceId"] = device.Id,
-            ["RemoteSync:AccessToken"] = device.AccessToken
-        });
+        var device = MrService.Enroll(remote.State, Child);
+        await using var mr = await MrService.StartAsync(MrService.RemoteSync(remote.BaseUrl, device));
 
         var reply = await MonitorPipeClient.SendScreenTimeRequestAsync("minecraft", 20, CancellationToken.None);
 

@@ -1,6 +1,4 @@
 using System.IO.Pipes;
-using System.Text.Json;
-using RemoteApiStub;
 using SolleTor.Keeper.MR.Models;
 using SolleTor.Keeper.MR.Services;
 using SolleTor.Monitor.Contracts;
@@ -52,15 +50,8 @@ public sealed class CompanionPipeServerTests(RemoteApiStubFixture remote) : ICla
     [Fact]
     public async Task A_childs_time_request_goes_to_the_parent_and_opens_the_answer_window()
     {
-        var parent = remote.State.ParentOf(remote.State.SignUp("p@example.com", "Parent", "secret"))!;
-        var tokens = JsonSerializer.SerializeToElement(remote.State.Enroll(parent, new BindRequest("pc", "key", [Caller], null, null, null)));
-        var device = remote.State.FindDevice(tokens.GetProperty("DeviceId").GetString()!)!;
-        await using var mr = await MrService.StartAsync(new()
-        {
-            ["RemoteSync:BaseUrl"] = remote.BaseUrl,
-            ["RemoteSync:DeviceId"] = device.Id,
-            ["RemoteSync:AccessToken"] = device.AccessToken
-        });
+        var device = MrService.Enroll(remote.State, Caller);
+        await using var mr = await MrService.StartAsync(MrService.RemoteSync(remote.BaseUrl, device));
 
         var reply = await new NamedPipeCompanionClient().SendAsync(new CompanionPipeRequest { Command = "request_screen_time", RequestedMinutes = 20 }, CancellationToken.None);
 

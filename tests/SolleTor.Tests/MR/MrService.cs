@@ -1,6 +1,8 @@
 using System.Reflection;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using RemoteApiStub;
 using SolleTor.Keeper.MR.Options;
 using SolleTor.Keeper.MR.Services;
 
@@ -52,6 +54,22 @@ public sealed class MrService : IAsyncDisposable
         await host.StartAsync();
         return new MrService(host);
     }
+
+    /// <summary>A new parent's device in the remote stand-in, enrolled with one child account.</summary>
+    public static RemoteApiState.Device Enroll(RemoteApiState state, string childSid)
+    {
+        var parent = state.ParentOf(state.SignUp($"{Guid.NewGuid():N}@example.com", "Parent", "secret"))!;
+        var tokens = JsonSerializer.SerializeToElement(state.Enroll(parent, new BindRequest("pc", "pem", [childSid], null, null, null)));
+        return state.FindDevice(tokens.GetProperty("DeviceId").GetString()!)!;
+    }
+
+    /// <summary>The settings that point the service's remote sync at the stand-in as this device.</summary>
+    public static Dictionary<string, string?> RemoteSync(string baseUrl, RemoteApiState.Device device) => new()
+    {
+        ["RemoteSync:BaseUrl"] = baseUrl,
+        ["RemoteSync:DeviceId"] = device.Id,
+        ["RemoteSync:AccessToken"] = device.AccessToken
+    };
 
     public async ValueTask DisposeAsync()
     {

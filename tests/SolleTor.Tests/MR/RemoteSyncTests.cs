@@ -97,12 +97,10 @@ public sealed class RemoteSyncTests(RemoteApiStubFixture stub) : IClassFixture<R
 
     private static RemoteApiState.Device Enroll(RemoteApiState state, string? childPolicy = null)
     {
-        var parent = state.ParentOf(state.SignUp($"{Guid.NewGuid():N}@example.com", "Parent", "secret"))!;
-        var tokens = JsonSerializer.SerializeToElement(state.Enroll(parent, new BindRequest("pc", "pem", [ChildSid], null, null, null)));
-        var device = state.FindDevice(tokens.GetProperty("DeviceId").GetString()!)!;
+        var device = MrService.Enroll(state, ChildSid);
         if (childPolicy is not null)
         {
-            state.SetChildPolicy(parent, device.Bindings[ChildSid], JsonDocument.Parse(childPolicy).RootElement);
+            state.SetChildPolicy(device.Parent, device.Bindings[ChildSid], JsonDocument.Parse(childPolicy).RootElement);
         }
         return device;
     }
@@ -115,12 +113,7 @@ public sealed class RemoteSyncTests(RemoteApiStubFixture stub) : IClassFixture<R
     /// </summary>
     private static IHost Services(string baseUrl, RemoteApiState.Device device, RefreshBackoffEnvironment? backoff = null)
     {
-        var builder = MrService.CreateBuilder(typeof(RemoteSyncWorker), new()
-        {
-            ["RemoteSync:BaseUrl"] = baseUrl,
-            ["RemoteSync:DeviceId"] = device.Id,
-            ["RemoteSync:AccessToken"] = device.AccessToken
-        });
+        var builder = MrService.CreateBuilder(typeof(RemoteSyncWorker), MrService.RemoteSync(baseUrl, device));
         builder.Services.PostConfigure<RemoteSyncOptions>(options => options.Enabled = true)
             .AddSingleton<ILocalAccountProbe, OneChildAccountProbe>();
         if (backoff is not null)
