@@ -21,10 +21,10 @@ public sealed class ApprovedAppStore
     private readonly SemaphoreSlim _mutex = new(1, 1);
     private readonly Dictionary<string, ApprovedAppEntry> _byKey = new(StringComparer.OrdinalIgnoreCase);
 
-    public ApprovedAppStore(IOptions<MonitoringOptions> options, ISolleTorClock? clock = null)
+    public ApprovedAppStore(IOptions<MonitoringOptions> options, ISolleTorClock clock)
     {
         _logFilePath = MonitoringPathResolver.ResolveFilePath(options.Value, options.Value.ApprovedAppLogPath);
-        _clock = clock ?? new SystemSolleTorClock();
+        _clock = clock;
         Replay();
     }
 

@@ -32,8 +32,8 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
     private readonly PolicyCoreHost _policyCoreHost;
     private readonly JsonFilePolicyStore _policyStore;
     private readonly ServerTimeObserver _serverTime;
-    private readonly DeviceCredentialStore? _credentialStore;
-    private readonly MonitorDiagnostics? _diagnostics;
+    private readonly DeviceCredentialStore _credentialStore;
+    private readonly MonitorDiagnostics _diagnostics;
     private readonly ILogger<RemoteSyncClient> _logger;
     private readonly Lazy<HttpClient> _httpClient;
     private readonly RefreshBackoff _refreshBackoff = new(RefreshBackoffEnvironment.Live);
@@ -46,8 +46,8 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
         JsonFilePolicyStore policyStore,
         ServerTimeObserver serverTime,
         ILogger<RemoteSyncClient> logger,
-        DeviceCredentialStore? credentialStore = null,
-        MonitorDiagnostics? diagnostics = null)
+        DeviceCredentialStore credentialStore,
+        MonitorDiagnostics diagnostics)
     {
         _options = options.Value;
         _monitoringOptions = monitoringOptions.Value;
@@ -305,7 +305,7 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
             return null;
         }
 
-        var stored = OperatingSystem.IsWindows() ? _credentialStore?.Load() : null;
+        var stored = OperatingSystem.IsWindows() ? _credentialStore.Load() : null;
         var deviceId = stored?.DeviceId ?? _options.DeviceId;
         return string.IsNullOrWhiteSpace(deviceId)
             ? null
@@ -352,10 +352,10 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
                     ReadSeconds(body.RootElement, "refresh_token_expires_in_seconds") is { } seconds
                         ? now.AddSeconds(seconds)
                         : stored.RefreshTokenExpiresAtUtc ?? now.AddDays(30));
-                _credentialStore!.Save(renewed);
+                _credentialStore.Save(renewed);
                 _refreshDue = false;
                 return renewed;
-            }, record => _diagnostics?.WriteAsync(RefreshBackoffRecord.EventName, record.ToPayload(), cancellationToken) ?? Task.CompletedTask, cancellationToken);
+            }, record => _diagnostics.WriteAsync(RefreshBackoffRecord.EventName, record.ToPayload(), cancellationToken), cancellationToken);
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
