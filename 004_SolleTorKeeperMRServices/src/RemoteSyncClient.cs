@@ -32,8 +32,8 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
     private readonly PolicyCoreHost _policyCoreHost;
     private readonly JsonFilePolicyStore _policyStore;
     private readonly ServerTimeObserver _serverTime;
-    private readonly DeviceCredentialStore? _credentialStore;
-    private readonly MonitorDiagnostics? _diagnostics;
+    private readonly DeviceCredentialStore _credentialStore;
+    private readonly MonitorDiagnostics _diagnostics;
     private readonly ILogger<RemoteSyncClient> _logger;
     private readonly Lazy<HttpClient> _httpClient;
     private readonly RefreshBackoff _refreshBackoff = new(RefreshBackoffEnvironment.Live);
@@ -46,8 +46,8 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
         JsonFilePolicyStore policyStore,
         ServerTimeObserver serverTime,
         ILogger<RemoteSyncClient> logger,
-        DeviceCredentialStore? credentialStore = null,
-        MonitorDiagnostics? diagnostics = null)
+        DeviceCredentialStore credentialStore,
+        MonitorDiagnostics diagnostics)
     {
         _options = options.Value;
         _monitoringOptions = monitoringOptions.Value;
@@ -105,11 +105,7 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
         var nowUtc = DateTimeOffset.UtcNow;
         var usageDate = RemoteUsageSnapshotMapper.GetUsageDate(nowUtc, _monitoringOptions.DayResetTimeLocal);
         var document = await _policyStore.LoadDocumentAsync(cancellationToken);
-        var childSids = document.ChildBindings.Select(binding => binding.UserSid)
-            .Concat(document.ChildPolicies.Select(policy => policy.UserSid))
-            .Where(sid => !string.IsNullOrWhiteSpace(sid))
-            .Distinct(StringComparer.OrdinalIgnoreCase);
-        foreach (var childSid in childSids)
+        foreach (var childSid in document.ChildSids())
         {
             var status = await _policyCoreHost.QueryStatusAsync(childSid, nowUtc, false, cancellationToken);
             var (statusCode, _) = await PostAsync(credential, "usage", new Dictionary<string, object?>
@@ -309,7 +305,7 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
             return null;
         }
 
-        var stored = OperatingSystem.IsWindows() ? _credentialStore?.Load() : null;
+        var stored = OperatingSystem.IsWindows() ? _credentialStore.Load() : null;
         var deviceId = stored?.DeviceId ?? _options.DeviceId;
         return string.IsNullOrWhiteSpace(deviceId)
             ? null
@@ -356,10 +352,10 @@ public sealed class RemoteSyncClient : IRemoteTimeRequestSubmitter
                     ReadSeconds(body.RootElement, "refresh_token_expires_in_seconds") is { } seconds
                         ? now.AddSeconds(seconds)
                         : stored.RefreshTokenExpiresAtUtc ?? now.AddDays(30));
-                _credentialStore!.Save(renewed);
+                _credentialStore.Save(renewed);
                 _refreshDue = false;
                 return renewed;
-            }, record => _diagnostics?.WriteAsync(RefreshBackoffRecord.EventName, record.ToPayload(), cancellationToken) ?? Task.CompletedTask, cancellationToken);
+            }, record => _diagnostics.WriteAsync(RefreshBackoffRecord.EventName, record.ToPayload(), cancellationToken), cancellationToken);
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
