@@ -130,7 +130,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = $"accessibility-binary-missing-{GetStableId(file.Name)}",
                     Severity = FindingSeverity.Warning,
-                    Category = FindingCategory.SecuritySoftware,
+                    Category = FindingCategory.Security,
                     Title = "Accessibility binary missing",
                     Summary = $"The accessibility binary {file.Name} is missing from the system directory.",
                     Evidence =
@@ -156,7 +156,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = $"accessibility-binary-tampered-{GetStableId(file.Name)}",
                     Severity = FindingSeverity.Critical,
-                    Category = FindingCategory.SecuritySoftware,
+                    Category = FindingCategory.Security,
                     Title = "Accessibility binary tampered",
                     Summary = $"The accessibility binary {file.Name} appears to have been replaced (Original file name: {file.OriginalFilename ?? "Unknown"}). This is a common technique to bypass login screen protections.",
                     Evidence =
@@ -214,7 +214,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "windows-built-in-administrator-enabled",
                 Severity = FindingSeverity.Warning,
-                Category = FindingCategory.AdministratorAccount,
+                Category = FindingCategory.Accounts,
                 Title = "Built-in Administrator account is active",
                 Summary = "The built-in Windows 'Administrator' account is enabled. For everyday Family Safety setup, it is best to keep this account inactive and use a named parent administrator account instead.",
                 Evidence =
@@ -254,7 +254,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "windows-built-in-administrator-password-needs-attention",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.AdministratorAccount,
+                Category = FindingCategory.Accounts,
                 Title = "Built-in Administrator password needs attention",
                 Summary = "Set a strong password for the built-in Windows 'Administrator' account, even if the account stays inactive.",
                 Evidence =
@@ -297,7 +297,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-child-account-not-selected",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Child account was not selected",
                 Summary = "Enter the expected child Windows username before refreshing so Keeper can verify the account cannot bypass SolleTor Keeper.",
                 Evidence =
@@ -329,7 +329,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-child-account-not-found",
                 Severity = FindingSeverity.Warning,
-                Category = FindingCategory.AdministratorAccount,
+                Category = FindingCategory.FamilySafety,
                 Title = "Selected child account was not found",
                 Summary = "The selected child account was not captured as a local Windows account on this machine.",
                 Evidence =
@@ -357,7 +357,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = "family-safety-child-account-disabled",
                     Severity = FindingSeverity.Warning,
-                    Category = FindingCategory.AdministratorAccount,
+                    Category = FindingCategory.FamilySafety,
                     Title = "Selected child account is disabled",
                     Summary = $"The account '{configuredChild.UserName}' is disabled, so Family Safety cannot apply to that sign-in.",
                     Evidence =
@@ -374,7 +374,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = "family-safety-child-account-is-admin",
                     Severity = FindingSeverity.Critical,
-                    Category = FindingCategory.AdministratorAccount,
+                    Category = FindingCategory.FamilySafety,
                     Title = "Child account can bypass SolleTor Keeper",
                     Summary = $"The account '{configuredChild.UserName}' is in the local Administrators group. Administrator rights can disable services, tasks, and browser/app controls.",
                     Evidence =
@@ -517,7 +517,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         {
             Id = "solletor-keeper-services-not-ready",
             Severity = FindingSeverity.Warning,
-            Category = FindingCategory.SecuritySoftware,
+            Category = FindingCategory.Services,
             Title = "SolleTor Keeper services are not ready",
             Summary = "SolleTor Keeper uses background services to enforce PC rules, restore safety settings, and keep selected child accounts protected.",
             Evidence = evidence,
@@ -548,7 +548,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 Severity = string.Equals(readError.LogName, "Security", StringComparison.OrdinalIgnoreCase)
                     ? FindingSeverity.Warning
                     : FindingSeverity.Information,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "Windows event log could not be reviewed",
                 Summary = $"The {readError.LogName} event log could not be read. Run SolleTor Keeper as an administrator to include protected audit evidence.",
                 Evidence =
@@ -640,7 +640,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"system-services-changed-{GetEventTimeId(serviceChanges[0])}",
                 Severity = hasFamilySafetyEvent ? FindingSeverity.Critical : FindingSeverity.Warning,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "System services were changed recently",
                 Summary = hasFamilySafetyEvent
                     ? "There were system services changes including Microsoft Family Safety. Confirm this was an authorized maintenance action."
@@ -835,7 +835,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         {
             Id = $"{idPrefix}-{GetEventTimeId(anchorEvent)}",
             Severity = severity,
-            Category = FindingCategory.SystemIntegrity,
+            Category = FindingCategory.Accounts,
             Title = title,
             Summary = summary,
             Evidence = evidence
@@ -931,7 +931,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"child-admin-system-correlation-{GetEventTimeId(systemEvent)}",
                 Severity = FindingSeverity.Critical,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "Child account was re-elevated by SYSTEM",
                 Summary = "Windows recorded SYSTEM adding the watched child account to Administrators. Review the nearby automation evidence to identify the task, service, PowerShell command, or startup hook that performed it.",
                 Evidence = evidence
@@ -1096,7 +1096,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"privilege-escalation-surface-{GetStableId(surface.SurfaceType)}-{GetStableId(surface.Name)}",
                 Severity = severity,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = isSuspicious
                     ? "Suspicious elevated command detected"
                     : surface.RunsElevated
@@ -1157,7 +1157,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"suspicious-system-scheduled-task-{GetStableId(FirstNonEmpty(task.Path, task.Name, task.CommandLine))}",
                 Severity = classification.Severity,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "Suspicious SYSTEM scheduled task",
                 Summary = "This scheduled task runs as SYSTEM and launches from a user-controlled location or uses a command pattern commonly used to regain administrator access.",
                 Evidence =
@@ -1204,7 +1204,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"suspicious-system-service-start-{GetStableId(FirstNonEmpty(systemStart.Name, systemStart.DisplayName, systemStart.CommandLine))}",
                 Severity = classification.Severity,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "Suspicious SYSTEM service start",
                 Summary = "This service runs as SYSTEM and starts from a user-controlled location or uses a command pattern commonly used to restore administrator access.",
                 Evidence =
@@ -1259,7 +1259,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"suspicious-startup-entry-{GetStableId(startupEntry.Source)}-{GetStableId(startupEntry.Name)}",
                 Severity = hasPrivilegeGrant ? FindingSeverity.Critical : FindingSeverity.Warning,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "Suspicious startup entry",
                 Summary = hasPrivilegeGrant
                     ? "A startup entry appears able to create users, enable Administrator, or change local administrator membership."
@@ -1320,7 +1320,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"wmi-persistence-{GetStableId(entry.SurfaceType)}-{GetStableId(FirstNonEmpty(entry.Name, searchableText, "unknown"))}",
                 Severity = severity,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "WMI startup hook should be reviewed",
                 Summary = "A WMI event subscription can run commands without a visible startup entry or scheduled task. Review this hook and remove it if it is not expected.",
                 Evidence =
@@ -1361,7 +1361,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = $"remote-access-service-{GetStableId(FirstNonEmpty(systemStart.Name, systemStart.DisplayName, systemStart.CommandLine))}",
                 Severity = FindingSeverity.Warning,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.Security,
                 Title = "Remote access service should be reviewed",
                 Summary = "A remote access or remote management service is installed and can run in the background. If this was not intentionally installed by the parent, remove it and review recent administrator changes.",
                 Evidence =
@@ -1403,7 +1403,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-parental-controls-service-missing",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service is not installed",
                 Summary = "The Windows Parental Controls service 'WpcMonSvc' was not found. This is optional if SolleTor Keeper is the primary parental control on this PC.",
                 Evidence =
@@ -1425,7 +1425,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-parental-controls-service-disabled",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service is turned off",
                 Summary = "The Windows Parental Controls service is installed but disabled. This is optional if SolleTor Keeper is the primary parental control on this PC.",
                 Evidence =
@@ -1441,7 +1441,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-parental-controls-service-start-mode-unexpected",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service startup is not automatic",
                 Summary = "The Windows Parental Controls service startup mode is '" + (service.StartMode ?? "Unknown") + "'. SolleTor Keeper does not require this service; turn on service auto-start only if you still use Windows Family Safety.",
                 Evidence =
@@ -1458,7 +1458,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-parental-controls-service-not-running",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service is not running",
                 Summary = "The Windows Parental Controls service is currently '" + (service.Status ?? "Unknown") + "'. This is optional if SolleTor Keeper is the primary parental control on this PC.",
                 Evidence =
@@ -1479,7 +1479,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-parental-controls-service-dll-tampered",
                 Severity = FindingSeverity.Critical,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service DLL path is unexpected",
                 Summary = "WpcMonSvc is not configured to load the expected WpcDesktopMonSvc.dll from the Windows system directory.",
                 Evidence =
@@ -1506,7 +1506,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-service-registry-missing",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service registry is missing",
                 Summary = "The Windows service registry key for WpcMonSvc is missing. This is optional if SolleTor Keeper is the primary parental control on this PC.",
                 Evidence = BuildFamilySafetyServiceRegistryEvidence(familySafety)
@@ -1520,7 +1520,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-service-registry-incomplete",
                 Severity = FindingSeverity.Information,
-                Category = FindingCategory.General,
+                Category = FindingCategory.FamilySafety,
                 Title = "Windows Family Safety service registry is incomplete",
                 Summary = "The WpcMonSvc service registry key exists, but the ServiceDll value was not captured. SolleTor Keeper does not require this service unless you still use Windows Family Safety.",
                 Evidence = BuildFamilySafetyServiceRegistryEvidence(familySafety)
@@ -1612,7 +1612,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = $"family-safety-task-missing-{GetStableId(requiredTaskPath)}",
                     Severity = FindingSeverity.Warning,
-                    Category = FindingCategory.SecuritySoftware,
+                    Category = FindingCategory.FamilySafety,
                     Title = "Windows Family Safety scheduled task is missing",
                     Summary = $"The optional Windows Family Safety task '{requiredTaskPath}' was not captured.",
                     Evidence =
@@ -1629,7 +1629,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = $"family-safety-task-disabled-{GetStableId(requiredTaskPath)}",
                     Severity = FindingSeverity.Warning,
-                    Category = FindingCategory.SecuritySoftware,
+                    Category = FindingCategory.FamilySafety,
                     Title = "Windows Family Safety scheduled task is disabled",
                     Summary = $"The required task '{task.Path}' exists but is disabled.",
                     Evidence =
@@ -1664,7 +1664,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
                 {
                     Id = "family-safety-monitor-task-command-unexpected",
                     Severity = FindingSeverity.Critical,
-                    Category = FindingCategory.SecuritySoftware,
+                    Category = FindingCategory.FamilySafety,
                     Title = "Windows Family Safety monitor task command is unexpected",
                     Summary = "FamilySafetyMonitor should launch WpcMon.exe from the Windows system directory.",
                     Evidence =
@@ -1697,7 +1697,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         {
             Id = "family-safety-system-files-missing",
             Severity = FindingSeverity.Critical,
-            Category = FindingCategory.SecuritySoftware,
+            Category = FindingCategory.FamilySafety,
             Title = "Windows Family Safety system files are missing",
             Summary = "One or more Windows Parental Controls binaries are missing from System32. Family Safety components may be damaged.",
             Evidence = missingFiles
@@ -1779,7 +1779,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             {
                 Id = "family-safety-parental-controls-registry-missing",
                 Severity = FindingSeverity.Warning,
-                Category = FindingCategory.SecuritySoftware,
+                Category = FindingCategory.FamilySafety,
                 Title = "Microsoft Family Safety registry configuration is missing",
                 Summary = "The Windows Parental Controls configuration registry key was not found. This can indicate a damaged or removed Family Safety component.",
                 Evidence =
@@ -1805,7 +1805,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         {
             Id = id,
             Severity = severity,
-            Category = FindingCategory.SecuritySoftware,
+            Category = FindingCategory.Security,
             Title = title,
             Summary = summary,
             Evidence =
@@ -1923,7 +1923,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         {
             Id = $"admin-group-{(isAdd ? "added" : "removed")}-{GetStableId(FirstNonEmpty(changedAccountName, systemEvent.TargetUserName, systemEvent.MemberSid, "unknown"))}-{GetEventTimeId(systemEvent)}",
             Severity = isAdd && managedChild && administrativeActor ? FindingSeverity.Critical : FindingSeverity.Warning,
-            Category = FindingCategory.SecuritySoftware,
+            Category = FindingCategory.Accounts,
             Title = isAdd && managedChild && administrativeActor ? "Child account was made administrator" : isAdd ? "Account was added to Administrators" : "Account was removed from Administrators",
             Summary = isAdd && managedChild && administrativeActor
                 ? "Windows recorded the child account being added to an administrator group. The evidence below shows which account made the change and, when available, the nearby tool that was launched."

@@ -73,6 +73,15 @@ public sealed class KeeperSessionTests : IDisposable
         Assert.True(session.HasRepairPlanForArea(KeeperRepairArea.Accounts));
         Assert.True(File.Exists(session.LastArchivedReportPath));
 
+        // Filed under the categories the Keeper app's findings page lists.
+        Assert.All(session.CurrentReport!.Findings, finding => Assert.Contains(
+            finding.Category,
+            new[] { FindingCategory.Accounts, FindingCategory.FamilySafety, FindingCategory.Security, FindingCategory.Services }));
+        Assert.Equal(FindingCategory.Accounts, item.Category);
+        Assert.Equal(
+            FindingCategory.FamilySafety,
+            Assert.Single(session.CurrentReport.Findings, finding => finding.Id == "family-safety-parental-controls-service-missing").Category);
+
         // The background event review re-analyzes the same machine with its events, keeping the rest of it.
         for (var wait = 0; session.IsReviewingWindowsEvents && wait < 500; wait++)
         {
