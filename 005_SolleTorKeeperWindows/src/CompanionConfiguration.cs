@@ -50,7 +50,8 @@ public static class CompanionConfiguration
     private static readonly IRegistryStore WebGuardRegistry = new HklmRegistryStore();
 
     /// <summary>
-    /// Off Windows there is no HKLM; the tests hand in the store the on/off settings keep there.
+    /// Off Windows there is no HKLM; the tests hand in the store the on/off settings keep there
+    /// and the text settings are read from.
     /// </summary>
     internal static IRegistryStore? OffWindowsStore { get; set; }
 
@@ -450,7 +451,7 @@ public static class CompanionConfiguration
     private static string GetString(string valueName)
     {
         if (!OperatingSystem.IsWindows())
-            return string.Empty;
+            return OffWindowsStore?.ReadString(RegistryKeyPath, valueName) ?? string.Empty;
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(RegistryKeyPath);

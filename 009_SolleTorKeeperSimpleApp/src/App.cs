@@ -61,6 +61,12 @@ public sealed partial class App : Application, IXamlMetadataProvider
         {
             var decision = SetupStartup.Decide(this);
             Beacon.Send(SetupBeacon.LaunchEvent(decision.Route == KeeperSetupStartupRoute.Home));
+            if (decision.Route == KeeperSetupStartupRoute.Home)
+            {
+                // Discarded task: a bind that still fails keeps the pending flag for the next start.
+                _ = Orchestrator.TryCompletePendingChildSyncAsync();
+            }
+
             Page? first = decision.Route switch
             {
                 KeeperSetupStartupRoute.NeedAdminSignIn => new StandardAccountStartPage(decision, ParentAccountService.GetEnabledAdministrators()),

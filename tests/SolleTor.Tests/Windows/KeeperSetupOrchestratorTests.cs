@@ -1,21 +1,27 @@
 using SolleTor.Keeper.Contracts;
 using SolleTor.Keeper.Core;
+using SolleTor.Keeper.DeviceIdentity;
 using SolleTor.Keeper.Windows;
+using SolleTor.Tests.Configuration;
 
 namespace SolleTor.Tests.Windows;
 
-public sealed class KeeperSetupOrchestratorTests : IDisposable
+public sealed class KeeperSetupOrchestratorTests(RemoteApiStubFixture stub) : IClassFixture<RemoteApiStubFixture>, IDisposable
 {
     private const string KidSid = "S-1-5-21-1-2-3-1001";
     private readonly string _directory = Directory.CreateTempSubdirectory("solletor-setup-").FullName;
     private readonly Accounts _accounts = new();
     private readonly Host _host = new();
 
-    public void Dispose() => Directory.Delete(_directory, recursive: true);
-
-    private KeeperSetupOrchestrator Orchestrator(KeeperSetupStateStore store, bool signedIn = true)
+    public void Dispose()
     {
-        var client = new KeeperRemoteClient();
+        CompanionConfiguration.OffWindowsStore = null;
+        Directory.Delete(_directory, recursive: true);
+    }
+
+    private KeeperSetupOrchestrator Orchestrator(KeeperSetupStateStore store, bool signedIn = true, KeeperRemoteClient? remote = null)
+    {
+        var client = remote ?? new KeeperRemoteClient();
         if (signedIn)
         {
             client.UseParentSession(new Uri("http://127.0.0.1:9/"), "parent-session");
@@ -84,6 +90,27 @@ public sealed class KeeperSetupOrchestratorTests : IDisposable
 
         Assert.Equal(["sign-out S-kid", "sign-out S-removed", "remove task", "clear", "reload"], handOff.Calls);
         Assert.False(state.ParentHandoff.IsPending);
+    }
+
+    [Fact]
+    public async Task PendingChildSyncIsRetriedAndClearedOnceTheBindReachesTheService()
+    {
+        var email = $"{Guid.NewGuid():N}@example.com";
+        await new KeeperRemoteClient().CreateParentAccountAsync(new() { ApiBaseUrl = stub.BaseUrl, Email = email, Password = "pw", DisplayName = "Parent", AcceptTerms = true });
+        var enrolled = await new KeeperRemoteClient().LoginAndEnrollAsync(new KeeperRemoteEnrollmentRequest { ApiBaseUrl = stub.BaseUrl, Email = email, Password = "pw", ChildWindowsSids = ["S-1-5-21-1-2-3-1000"] });
+        var device = stub.State.FindDevice(enrolled.DeviceId)!;
+        CompanionConfiguration.OffWindowsStore = new MemoryRegistryStore().Set(@"SOFTWARE\SolleTor\KeeperRS", "RemoteDeviceId", device.Id);
+        var remote = new KeeperRemoteClient(
+            new DeviceCredentialStore(),
+            () => new DeviceCredentialRecord { DeviceId = device.Id, AccessToken = device.AccessToken, AccessTokenExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(10), RefreshToken = "refresh" },
+            () => new KeeperRemoteSettingsSnapshot { ApiBaseUrl = stub.BaseUrl, Enabled = true, DeviceId = device.Id });
+        var store = new KeeperSetupStateStore(Path.Combine(_directory, "state.json"));
+        store.Save(new KeeperSetupState { PendingChildSync = true, Children = [new KeeperSetupChildIntent { Nickname = "Ann", WindowsSid = KidSid }] });
+
+        Assert.True(await Orchestrator(store, remote: remote).TryCompletePendingChildSyncAsync());
+
+        Assert.Contains(KidSid, device.Bindings.Keys);
+        Assert.False(store.Load().PendingChildSync);
     }
 
     private sealed class StageRecorder : IProgress<KeeperSetupProgress>
