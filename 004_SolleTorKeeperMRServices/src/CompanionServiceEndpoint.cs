@@ -1290,6 +1290,16 @@ public sealed class CompanionServiceEndpoint : ICompanionServiceEndpoint
             : request.UserSid.Trim();
         var appName = string.IsNullOrWhiteSpace(request.AppName) ? request.Action : request.AppName;
 
+        if (await IsMonitoredChildAsync(context.UserSid, cancellationToken))
+        {
+            return (context.UserSid, new CompanionControlResult
+            {
+                Action = action,
+                Succeeded = false,
+                Message = "App approvals cannot be changed from a monitored account."
+            });
+        }
+
         if (_approvedAppStore is null)
         {
             return (targetSid, new CompanionControlResult
@@ -1347,6 +1357,12 @@ public sealed class CompanionServiceEndpoint : ICompanionServiceEndpoint
                 ? $"{appName} approved."
                 : $"{appName} approved until {approvedUntil:u}."
         });
+    }
+
+    private async Task<bool> IsMonitoredChildAsync(string userSid, CancellationToken cancellationToken)
+    {
+        var policyDocument = await _policyStore.LoadDocumentAsync(cancellationToken);
+        return policyDocument.ChildSids().Contains(userSid, StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>

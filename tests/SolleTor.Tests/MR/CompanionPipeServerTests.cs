@@ -64,6 +64,21 @@ public sealed class CompanionPipeServerTests(RemoteApiStubFixture remote) : ICla
     }
 
     [Fact]
+    public async Task A_monitored_child_cannot_approve_an_app_for_itself()
+    {
+        await using var mr = await MrService.StartAsync();
+        await mr.Get<JsonFilePolicyStore>().ReplaceAsync(new PolicyFileDocument
+        {
+            ChildPolicies = [new ChildPolicyEntry { UserSid = Caller, Policies = [new AppPolicy { App = "minecraft", BlockedNow = true }] }]
+        }, CancellationToken.None);
+
+        var reply = await new NamedPipeCompanionClient().SendAsync(new CompanionPipeRequest { Command = "approve_app", AppName = "minecraft" }, CancellationToken.None);
+
+        Assert.False(reply!.ControlResult!.Succeeded);
+        Assert.Empty(mr.Get<ApprovedAppStore>().GetApprovalsForUser(Caller));
+    }
+
+    [Fact]
     public async Task The_browser_bridge_hello_and_verdict_result_reach_the_liveness_store_and_the_log()
     {
         await using var mr = await MrService.StartAsync();
