@@ -161,12 +161,21 @@ public sealed class MonitorStateSecurityInitializer
 
         ApplyDirectoryAcl(rootPath);
 
-        foreach (var directoryPath in Directory.EnumerateDirectories(rootPath, "*", SearchOption.AllDirectories))
+        // Reparse points (junctions and symbolic links) are neither returned nor entered, so the
+        // pass stays inside the data root.
+        var enumerationOptions = new EnumerationOptions
+        {
+            RecurseSubdirectories = true,
+            IgnoreInaccessible = false,
+            AttributesToSkip = FileAttributes.ReparsePoint
+        };
+
+        foreach (var directoryPath in Directory.EnumerateDirectories(rootPath, "*", enumerationOptions))
         {
             ApplyDirectoryAcl(directoryPath);
         }
 
-        foreach (var filePath in Directory.EnumerateFiles(rootPath, "*", SearchOption.AllDirectories))
+        foreach (var filePath in Directory.EnumerateFiles(rootPath, "*", enumerationOptions))
         {
             ApplyFileAcl(filePath);
         }
