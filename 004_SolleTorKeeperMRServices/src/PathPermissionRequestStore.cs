@@ -160,8 +160,8 @@ public sealed class PathPermissionRequestStore
             _mutex.Release();
         }
 
-        // The log entry is built and written outside the lock. If the append fails, the entry
-        // stays marked as requested without a log line.
+        // The log entry is built and written outside the lock. If the append fails, the mark is
+        // cleared so the request can be submitted again.
         var logEntry = new PathPermissionRequestLogEntry
         {
             UserSid = request.UserSid,
@@ -172,7 +172,24 @@ public sealed class PathPermissionRequestStore
             RequestedAtUtc = request.RequestedAtUtc.Value
         };
 
-        await AppendRequestLogEntryAsync(logEntry, cancellationToken);
+        try
+        {
+            await AppendRequestLogEntryAsync(logEntry, cancellationToken);
+        }
+        catch
+        {
+            await _mutex.WaitAsync(CancellationToken.None);
+            try
+            {
+                request.RequestedAtUtc = null;
+            }
+            finally
+            {
+                _mutex.Release();
+            }
+
+            throw;
+        }
 
         return new PathPermissionSubmissionResult(true, $"{request.DisplayName}: permission request submitted for {request.ExecutablePath}.");
     }
