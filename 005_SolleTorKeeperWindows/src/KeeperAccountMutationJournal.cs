@@ -64,9 +64,27 @@ public sealed class KeeperAccountMutationJournal
     /// </summary>
     public void Append(KeeperAccountMutationRecord record)
     {
-        var records = Load().ToList();
+        var records = LoadForUpdate();
         records.Add(record);
         Save(records);
+    }
+
+    private List<KeeperAccountMutationRecord> LoadForUpdate()
+    {
+        if (!File.Exists(_journalFilePath))
+        {
+            return [];
+        }
+
+        var json = File.ReadAllText(_journalFilePath);
+        try
+        {
+            return JsonSerializer.Deserialize<List<KeeperAccountMutationRecord>>(json, _serializerOptions) ?? [];
+        }
+        catch (JsonException)
+        {
+            return [];
+        }
     }
 
     public void RemoveForTarget(string targetSid)
