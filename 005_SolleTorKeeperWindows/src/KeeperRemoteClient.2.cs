@@ -34,6 +34,9 @@ public sealed class KeeperRemoteClient
     // device enrollment ends it. Never persisted — parent secrets stay memory-only.
     private ParentSessionHandle? _parentSession;
 
+    // Runtime-only key pair whose public key was sent with the last successful pairing claim.
+    private KeyMaterial? _pendingPairingKey;
+
     public KeeperRemoteClient()
         : this(new DeviceCredentialStore())
     {
@@ -224,8 +227,8 @@ public sealed class KeeperRemoteClient
         var baseUri = BuildBaseUri(baseUrl);
 
         // The key pair is created or reused before the claim is sent. The server receives this
-        // public key, and approval later stores the same private key, because both steps go
-        // through EnsureKeyMaterial on the same store.
+        // public key, and approval later stores the same private key, because the pair is held
+        // in memory after a successful claim.
         var keyMaterial = EnsureKeyMaterial(_credentialStore.Load());
         var deviceName = FirstNonEmpty(requestedDeviceName, Environment.MachineName);
         var machineFingerprint = MachineFingerprint.Current;
@@ -252,6 +255,7 @@ public sealed class KeeperRemoteClient
             response,
             KeeperRemoteJsonContext.Default.KeeperRemotePairClaimResponse,
             cancellationToken);
+        _pendingPairingKey = keyMaterial;
 
         return new KeeperRemotePairClaimResult
         {
@@ -304,10 +308,9 @@ public sealed class KeeperRemoteClient
             !string.IsNullOrWhiteSpace(payload.AccessToken) &&
             !string.IsNullOrWhiteSpace(payload.RefreshToken))
         {
-            // EnsureKeyMaterial runs again here rather than reusing the claim's key. Nothing was
-            // saved at claim time, so if the store held no usable key then, this call generates a
-            // different pair from the one whose public key was sent.
-            var keyMaterial = EnsureKeyMaterial(_credentialStore.Load());
+            // The claim's key pair is reused when it is held in memory, so the stored private key
+            // matches the public key that was sent. EnsureKeyMaterial runs only as a fallback.
+            var keyMaterial = _pendingPairingKey ?? EnsureKeyMaterial(_credentialStore.Load());
             var deviceName = FirstNonEmpty(requestedDeviceName, Environment.MachineName);
 
             var now = DateTimeOffset.UtcNow;
@@ -324,6 +327,7 @@ public sealed class KeeperRemoteClient
                 LastRefreshedAtUtc = now
             };
             _credentialStore.Save(credential);
+            _pendingPairingKey = null;
 
             CompanionConfiguration.SetRemoteEnabled(true);
             CompanionConfiguration.SetRemoteApiBaseUrl(baseUrl);
