@@ -955,11 +955,14 @@ public sealed class KeeperSession
         var accountValues = NormalizeValues(watchedAccounts).ToList();
         var sidValues = NormalizeValues(watchedAccountSids).ToList();
         var children = new List<SolleTorMonitorPolicyChildAccount>();
-        // One entry is made per SID. Names [a, b] with SIDs [s1] give a single child a/s1. SIDs
-        // [s1, s2] with names [a] give s2 an empty name.
+        // One entry is made per SID. Each SID is resolved to its own account name, using the
+        // watched list's spelling when it matches. A SID that cannot be resolved gets an empty name.
         for (var index = 0; index < sidValues.Count; index++)
         {
-            var userName = index < accountValues.Count ? accountValues[index] : string.Empty;
+            var resolvedName = ResolveAccountNameForSid(sidValues[index]);
+            var userName = string.IsNullOrWhiteSpace(resolvedName)
+                ? string.Empty
+                : accountValues.FirstOrDefault(account => AccountNamesMatch(account, resolvedName)) ?? resolvedName;
             children.Add(new SolleTorMonitorPolicyChildAccount(
                 userName,
                 sidValues[index],
@@ -990,6 +993,24 @@ public sealed class KeeperSession
         }
 
         return children;
+    }
+
+    private static string ResolveAccountNameForSid(string sid)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return string.Empty;
+        }
+
+        try
+        {
+            var account = (NTAccount)new SecurityIdentifier(sid).Translate(typeof(NTAccount));
+            return NormalizeAccountName(account.Value);
+        }
+        catch (Exception exception) when (exception is IdentityNotMappedException or SystemException)
+        {
+            return string.Empty;
+        }
     }
 
     private static string ResolveNickname((string UserName, string Sid, string Nickname) account)
