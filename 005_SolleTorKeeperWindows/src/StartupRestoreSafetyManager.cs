@@ -142,8 +142,12 @@ public sealed class StartupRestoreSafetyManager
         };
 
         using var process = Process.Start(psi);
-        // The schtasks exit code is not read, so a failed registration still counts as registered.
+        // A non-zero schtasks exit code throws, so a failed registration is not counted as registered.
         process?.WaitForExit();
+        if (process != null && process.ExitCode != 0)
+        {
+            throw new InvalidOperationException($"schtasks exited with code {process.ExitCode}.");
+        }
     }
 
     private void UnregisterStartupTask()
