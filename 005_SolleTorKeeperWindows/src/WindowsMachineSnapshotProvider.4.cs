@@ -72,9 +72,9 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
             "7" => "Registration",
             "8" => "Startup",
             "9" => "Logon",
-            "11" => "Event",
-            "12" => "Session state",
-            "16" => "Custom",
+            "0" => "Event",
+            "11" => "Session state",
+            "12" => "Custom",
             _ => (rawType?.ToString() ?? string.Empty)
         };
     }
