@@ -425,7 +425,8 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
 
             foreach (var rule in fileSystemRules)
             {
-                if (rule.AccessControlType != AccessControlType.Allow)
+                if (rule.AccessControlType != AccessControlType.Allow ||
+                    (rule.PropagationFlags & PropagationFlags.InheritOnly) == PropagationFlags.InheritOnly)
                 {
                     continue;
                 }
@@ -496,12 +497,11 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
             return true;
         }
 
-        // On a directory, CreateFiles and AppendData also mean adding files and subdirectories,
-        // which is enough to plant an executable next to the target.
+        // On a directory, CreateFiles means adding files, which is enough to plant an executable
+        // next to the target; AppendData there only allows creating subdirectories.
         if (isDirectory)
         {
             return (rights & FileSystemRights.CreateFiles) == FileSystemRights.CreateFiles ||
-                   (rights & FileSystemRights.AppendData) == FileSystemRights.AppendData ||
                    (rights & FileSystemRights.DeleteSubdirectoriesAndFiles) == FileSystemRights.DeleteSubdirectoriesAndFiles;
         }
 

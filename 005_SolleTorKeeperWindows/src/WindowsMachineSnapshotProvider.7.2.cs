@@ -433,7 +433,8 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
 
             foreach (var rule in rules)
             {
-                if (rule.AccessControlType != AccessControlType.Allow)
+                if (rule.AccessControlType != AccessControlType.Allow
+                    || (rule.PropagationFlags & PropagationFlags.InheritOnly) == PropagationFlags.InheritOnly)
                 {
                     continue;
                 }
@@ -491,7 +492,7 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
 
     /// <summary>
     /// On a file, Delete, CreateFiles (write data) or AppendData is enough. On a directory,
-    /// DeleteSubdirectoriesAndFiles also counts, since new files could be placed there.
+    /// CreateFiles (add a file) or DeleteSubdirectoriesAndFiles counts; AppendData there only adds subdirectories.
     /// </summary>
     private static bool HasMeaningfulWriteRights(FileSystemRights rights, bool isDirectory)
     {
@@ -509,7 +510,6 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
         if (isDirectory)
         {
             return (rights & FileSystemRights.CreateFiles) == FileSystemRights.CreateFiles
-                || (rights & FileSystemRights.AppendData) == FileSystemRights.AppendData
                 || (rights & FileSystemRights.DeleteSubdirectoriesAndFiles) == FileSystemRights.DeleteSubdirectoriesAndFiles;
         }
 
