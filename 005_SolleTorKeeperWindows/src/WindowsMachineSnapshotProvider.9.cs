@@ -320,19 +320,26 @@ namespace SolleTor.Keeper.Windows
             var names = new List<string>();
             using var context = new PrincipalContext(ContextType.Machine);
             // A missing group gives an empty list, so no account is marked as an administrator.
-            using var group = GroupPrincipal.FindByIdentity(context, IdentityType.Name, "Administrators");
+            using var group = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, "S-1-5-32-544");
             if (group is null)
             {
                 return names;
             }
 
-            foreach (var member in group.GetMembers())
+            try
             {
-                var name = member.SamAccountName ?? member.Name;
-                if (!string.IsNullOrWhiteSpace(name))
+                foreach (var member in group.GetMembers())
                 {
-                    names.Add(name);
+                    var name = member.SamAccountName ?? member.Name;
+                    if (!string.IsNullOrWhiteSpace(name))
+                    {
+                        names.Add(name);
+                    }
                 }
+            }
+            catch (PrincipalOperationException)
+            {
+                // Members that cannot be resolved end enumeration; the names gathered so far are kept.
             }
 
             // Duplicate names from nested or repeated members are collapsed case-insensitively.
