@@ -392,19 +392,29 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
     {
         var results = new List<string>();
         using var context = new PrincipalContext(ContextType.Machine);
-        using var administrators = GroupPrincipal.FindByIdentity(context, IdentityType.Name, "Administrators");
+        using var administrators = GroupPrincipal.FindByIdentity(
+            context,
+            IdentityType.Sid,
+            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Value);
         if (administrators is null)
         {
             return results;
         }
 
-        foreach (var principal in administrators.GetMembers())
+        try
         {
-            var label = principal.SamAccountName ?? principal.Name;
-            if (!string.IsNullOrWhiteSpace(label))
+            foreach (var principal in administrators.GetMembers())
             {
-                results.Add(label);
+                var label = principal.SamAccountName ?? principal.Name;
+                if (!string.IsNullOrWhiteSpace(label))
+                {
+                    results.Add(label);
+                }
             }
+        }
+        catch (Exception ex) when (ex is PrincipalOperationException or NoMatchingPrincipalException)
+        {
+            // Members that cannot be resolved stop enumeration; keep the names read so far.
         }
 
         // Group members can appear more than once, so names are de-duplicated and sorted without
