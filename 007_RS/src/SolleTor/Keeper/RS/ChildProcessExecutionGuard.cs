@@ -203,7 +203,7 @@ public sealed class ChildProcessExecutionGuard : IDisposable
             // Pruning happens only here, so entries stay bounded by sweep frequency rather than
             // growing with every block.
             PruneRecentBlocks();
-            using var searcher = new ManagementObjectSearcher("SELECT ProcessId, Name, ExecutablePath, CommandLine FROM Win32_Process");
+            using var searcher = new ManagementObjectSearcher("SELECT Handle, ProcessId, Name, ExecutablePath, CommandLine FROM Win32_Process");
             foreach (ManagementObject process in searcher.Get())
             {
                 using (process)
