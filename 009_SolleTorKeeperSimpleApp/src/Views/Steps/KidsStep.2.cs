@@ -52,6 +52,7 @@ public sealed class KidsStep : StepBase
         loading.HorizontalAlignment = HorizontalAlignment.Center;
         loading.Margin = new Thickness(0, 24, 0, 0);
         column.Children.Add(loading);
+        var accountsRead = false;
 
         try
         {
@@ -68,6 +69,7 @@ public sealed class KidsStep : StepBase
                 .Where(user => user.IsEnabled && !user.IsAdministrator && !user.IsBuiltIn && !string.IsNullOrWhiteSpace(user.Sid))
                 .Select(user => new LocalAccountInfo(user.UserName, user.Sid))
                 .ToList();
+            accountsRead = true;
 
             if (App.Instance.RemoteClient.HasParentSession)
             {
@@ -84,6 +86,13 @@ public sealed class KidsStep : StepBase
         catch
         {
             // A failed accounts read leaves zero standard accounts; the "create" row is still offered below.
+            if (accountsRead)
+            {
+                var warning = Ui.Caption("Couldn't load your family's SolleTor profiles, so existing profiles aren't listed. Check your connection and try again.", P);
+                warning.HorizontalAlignment = HorizontalAlignment.Center;
+                warning.Margin = new Thickness(0, 16, 0, 0);
+                column.Children.Add(warning);
+            }
         }
 
         // Removed in every case, including after a failure caught above, so the spinner text never

@@ -43,6 +43,7 @@ public sealed class KidsStep : StepBase
         loading.HorizontalAlignment = HorizontalAlignment.Center;
         loading.Margin = new Thickness(0, 24, 0, 0);
         column.Children.Add(loading);
+        var accountsRead = false;
 
         try
         {
@@ -55,6 +56,7 @@ public sealed class KidsStep : StepBase
 
             var users = App.Instance.Session.CurrentReport?.Snapshot.Accounts.LocalUsers ?? [];
             _standardAccounts = KeeperParentHandoffLogic.BuildEligibleKidAccounts(users, Host.State);
+            accountsRead = true;
             if (App.Instance.RemoteClient.HasParentSession)
             {
                 var children = await App.Instance.RemoteClient.ListChildrenAsync();
@@ -70,6 +72,13 @@ public sealed class KidsStep : StepBase
         catch
         {
             // Leave prefill empty; rows can still be filled in manually.
+            if (accountsRead)
+            {
+                var warning = Ui.Ui.Caption("Couldn't load your family's SolleTor profiles, so existing profiles aren't listed. Check your connection and try again.", P);
+                warning.HorizontalAlignment = HorizontalAlignment.Center;
+                warning.Margin = new Thickness(0, 16, 0, 0);
+                column.Children.Add(warning);
+            }
         }
 
         // The rows are rendered even after a failed load, so the step never stays stuck on the
