@@ -649,6 +649,12 @@ public static partial class CompanionPipeProtocol
             writer.WriteString("lock_summary_seal", request.LockSummarySeal);
         }
 
+        if (request.RequestedPath is not null)
+        {
+            writer.WriteString("requested_path", request.RequestedPath);
+            writer.WriteNumber("target_pid", request.TargetPid);
+        }
+
         // Null and empty lists are both omitted, so the receiver cannot tell "no commands" from
         // "not sent".
         if (request.ProcessCloseCommands is not null &&
