@@ -1910,7 +1910,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
 
         if (UsesShellOrScriptHost(normalized) &&
             ReferencesScriptFile(normalized) &&
-            !ReferencesTrustedProgramPath(normalized))
+            !ReferencesTrustedProgramPath(GetTextAfterShellOrScriptHost(normalized)))
         {
             return (
                 true,
@@ -2280,6 +2280,22 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             "\\windows\\syswow64\\",
             "\\program files\\",
             "\\program files (x86)\\");
+    }
+
+    private static string GetTextAfterShellOrScriptHost(string value)
+    {
+        // Returns the arguments that follow the last shell or script host in the normalized text.
+        var end = 0;
+        foreach (var host in new[] { "powershell.exe", "pwsh.exe", "cmd.exe", "wscript.exe", "cscript.exe", "mshta.exe", "rundll32.exe", "regsvr32.exe", "bitsadmin.exe", "certutil.exe" })
+        {
+            var index = value.LastIndexOf(host, StringComparison.Ordinal);
+            if (index >= 0)
+            {
+                end = Math.Max(end, index + host.Length);
+            }
+        }
+
+        return value[end..];
     }
 
     private static bool IsMachineWideStartupSource(string source)

@@ -1974,11 +1974,10 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             return (true, FindingSeverity.Warning, "SYSTEM command uses a shell or script host with encoded, downloaded, hidden, or inline execution.");
         }
 
-        // A script run through a shell only counts when the command line mentions neither a
-        // Windows system directory nor Program Files. Because the trusted-path test is a substring
-        // check, any mention of such a directory anywhere in the command line is enough to skip
-        // this check.
-        if (UsesShellOrScriptHost(searchable) && ReferencesScriptFile(searchable) && !ReferencesTrustedProgramPath(searchable))
+        // A script run through a shell only counts when the arguments after the shell mention neither a
+        // Windows system directory nor Program Files, so the shell's own full path does not make the
+        // script trusted.
+        if (UsesShellOrScriptHost(searchable) && ReferencesScriptFile(searchable) && !ReferencesTrustedProgramPath(GetTextAfterShellOrScriptHost(searchable)))
         {
             return (true, FindingSeverity.Warning, "SYSTEM command runs a script through a shell or script host outside Windows and Program Files.");
         }
@@ -2383,6 +2382,22 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             "\\windows\\syswow64\\",
             "\\program files\\",
             "\\program files (x86)\\");
+    }
+
+    private static string GetTextAfterShellOrScriptHost(string value)
+    {
+        // Returns the arguments that follow the last shell or script host in the normalized text.
+        var end = 0;
+        foreach (var host in new[] { "powershell.exe", "pwsh.exe", "cmd.exe", "wscript.exe", "cscript.exe", "mshta.exe", "rundll32.exe", "regsvr32.exe", "bitsadmin.exe", "certutil.exe" })
+        {
+            var index = value.LastIndexOf(host, StringComparison.Ordinal);
+            if (index >= 0)
+            {
+                end = Math.Max(end, index + host.Length);
+            }
+        }
+
+        return value[end..];
     }
 
     /// <summary>

@@ -37,4 +37,21 @@ public sealed class KeeperDiagnosticAnalyzerTests
         // Information findings are counted, so the four counts add up to the total.
         Assert.Equal(report.Summary.TotalFindings, report.Summary.InformationalFindings);
     }
+
+    [Fact]
+    public void A_system_task_running_a_script_from_an_ordinary_folder_through_the_full_shell_path_is_flagged()
+    {
+        var snapshot = Snapshot();
+        snapshot.Persistence.ScheduledTasks.Add(new ScheduledTaskInfo
+        {
+            Path = @"\Nightly",
+            IsEnabled = true,
+            RunAsUser = "SYSTEM",
+            CommandLine = @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe -File C:\Tools\nightly.ps1"
+        });
+
+        var report = new KeeperDiagnosticAnalyzer().Analyze(snapshot);
+
+        Assert.Contains(report.Findings, finding => finding.Title == "Suspicious SYSTEM scheduled task" && finding.Severity == FindingSeverity.Warning);
+    }
 }
