@@ -24,6 +24,8 @@ public sealed partial class AccountsPage : Page
     // combobox.
     private List<KeeperRemoteChildSummary> _childRoster = new();
     private Task? _childRosterLoad;
+    // Lets only one nickname commit run at a time, so a second commit sees the first one's saved link.
+    private readonly SemaphoreSlim _childCommitGate = new(1, 1);
 
     public AccountsPage()
     {
@@ -418,32 +420,40 @@ public sealed partial class AccountsPage : Page
         }
 
         var session = App.Instance.Session;
-        var currentNickname = session.WatchedAccountNicknames.TryGetValue(user.Sid, out var savedNickname)
-            ? savedNickname
-            : string.Empty;
-        var currentChildId = session.WatchedAccountChildIds.TryGetValue(user.Sid, out var savedChildId) ? savedChildId : string.Empty;
-        // LostFocus and TextSubmitted can both fire for one edit. This returns early when the text
-        // equals the saved nickname and a child id is already linked, so the second event does
-        // nothing.
-        if (string.Equals(currentNickname, nickname, StringComparison.Ordinal) && !string.IsNullOrEmpty(currentChildId))
+        await _childCommitGate.WaitAsync().ConfigureAwait(true);
+        try
         {
-            return;
-        }
+            var currentNickname = session.WatchedAccountNicknames.TryGetValue(user.Sid, out var savedNickname)
+                ? savedNickname
+                : string.Empty;
+            var currentChildId = session.WatchedAccountChildIds.TryGetValue(user.Sid, out var savedChildId) ? savedChildId : string.Empty;
+            // LostFocus and TextSubmitted can both fire for one edit. This returns early when the text
+            // equals the saved nickname and a child id is already linked, so the second event does
+            // nothing.
+            if (string.Equals(currentNickname, nickname, StringComparison.Ordinal) && !string.IsNullOrEmpty(currentChildId))
+            {
+                return;
+            }
 
-        if (!_remoteClient.HasParentSession)
+            if (!_remoteClient.HasParentSession)
+            {
+                // With no parent session no child id can be resolved. An empty string is passed when
+                // the name differs other than by case, and null when only the case differs.
+                var changed = !string.Equals(currentNickname, nickname, StringComparison.OrdinalIgnoreCase);
+                session.SetWatchedAccountAssociation(user.Sid, nickname, changed ? string.Empty : null);
+                return;
+            }
+
+            // The roster may still be loading (or not yet started) when the user commits. Waiting here
+            // lets the resolver match against existing profiles before it creates one.
+            await EnsureChildRosterLoadedAsync().ConfigureAwait(true);
+            var childId = await KeeperChildLinkResolver.ResolveOrCreateChildIdAsync(_remoteClient, _childRoster, nickname).ConfigureAwait(true);
+            session.SetWatchedAccountAssociation(user.Sid, nickname, childId);
+        }
+        finally
         {
-            // With no parent session no child id can be resolved. An empty string is passed when
-            // the name differs other than by case, and null when only the case differs.
-            var changed = !string.Equals(currentNickname, nickname, StringComparison.OrdinalIgnoreCase);
-            session.SetWatchedAccountAssociation(user.Sid, nickname, changed ? string.Empty : null);
-            return;
+            _childCommitGate.Release();
         }
-
-        // The roster may still be loading (or not yet started) when the user commits. Waiting here
-        // lets the resolver match against existing profiles before it creates one.
-        await EnsureChildRosterLoadedAsync().ConfigureAwait(true);
-        var childId = await KeeperChildLinkResolver.ResolveOrCreateChildIdAsync(_remoteClient, _childRoster, nickname).ConfigureAwait(true);
-        session.SetWatchedAccountAssociation(user.Sid, nickname, childId);
     }
 
     private async void OnRemoveAdminClick(object sender, RoutedEventArgs e)
