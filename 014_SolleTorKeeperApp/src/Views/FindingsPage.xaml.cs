@@ -125,9 +125,10 @@ public sealed partial class FindingsPage : Page
             allowedSeverities.Add("Critical");
         }
 
-        // Only these four categories can pass the filter, so findings in any other category are
-        // never listed. Unchecking every box in either group leaves the list empty.
+        // Findings in a category that has no checkbox here always pass the category filter.
+        // Unchecking every severity box leaves the list empty.
         var allowedCategories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var filterableCategories = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Accounts", "FamilySafety", "Security", "Services" };
         if (CatAccountsFilter?.IsChecked == true)
         {
             allowedCategories.Add("Accounts");
@@ -149,7 +150,8 @@ public sealed partial class FindingsPage : Page
         }
 
         var filtered = _allFindings
-            .Where(f => allowedSeverities.Contains(f.SeverityKey) && allowedCategories.Contains(f.CategoryKey))
+            .Where(f => allowedSeverities.Contains(f.SeverityKey)
+                && (allowedCategories.Contains(f.CategoryKey) || !filterableCategories.Contains(f.CategoryKey)))
             .ToList();
 
         FindingsList.ItemsSource = filtered;
