@@ -1080,8 +1080,18 @@ public sealed partial class OnboardingPage : Page
 
         // Child links are resolved before the parent session ends, because resolving can create
         // children through the remote client.
-        var childIdsBySid = await ResolveChildLinksAsync(selectedChildren);
-        await _remoteClient.EndParentSessionAsync();
+        IReadOnlyDictionary<string, string>? childIdsBySid;
+        try
+        {
+            childIdsBySid = await ResolveChildLinksAsync(selectedChildren);
+            await _remoteClient.EndParentSessionAsync();
+        }
+        catch (Exception ex)
+        {
+            UpdateActivationUI();
+            await ShowOnboardingMessageAsync("Activation failed", ex.Message);
+            return;
+        }
 
         session.ActivateSolleTorKeeper(
             selectedChildren.Select(account => (account.UserName, account.Sid, account.Nickname)),
