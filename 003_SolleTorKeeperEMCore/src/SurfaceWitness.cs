@@ -12,8 +12,7 @@ namespace SolleTor.Keeper.EM.Core;
 /// of a suppressed thing as the fact that something important was
 /// suppressed.
 ///
-/// An alert that does not reach the screen is a known gap, never a success
-/// (BEH-01).
+/// An alert that does not reach the screen is a known gap, never a success.
 /// </summary>
 public enum PopupOutcome
 {
@@ -31,7 +30,7 @@ public enum PopupOutcome
 
     /// <summary>
     /// Wanted, but no user was signed in to receive it. A tray icon
-    /// read by zero people is not on the screen (BEH-99).
+    /// read by zero people is not on the screen.
     /// </summary>
     NotVisible,
 }
@@ -41,7 +40,7 @@ public enum PopupOutcome
 ///
 /// An alert that does not reach the screen is a known risk under time
 /// pressure, and recording only the branch that fired left the rest of the
-/// story to be reconstructed from a race against the closing window (BEH-05).
+/// story to be reconstructed from a race against the closing window.
 /// One <c>alert_popup_*</c> event is written for every popup branch, and one
 /// <c>grace_dialog_*</c> event for every confirmation-dialog branch, whether
 /// or not the surface appeared. Together they let an RQ be answered from the
