@@ -13,8 +13,8 @@ namespace SolleTor.Keeper.EM.Core;
 /// "Yes, you got 15 minutes" drift apart, the kid cannot tell which answer
 /// belongs to their question, and the confirmation teaches nothing.</para>
 ///
-/// <para>And a pending banner outlives the day it describes
-/// (BEH-100): a request asked just before midnight must not still read
+/// <para>And a pending banner can outlive the day it describes:
+/// a request asked just before midnight must not still read
 /// "waiting" after midnight, because the amount of time that mattered —
 /// today's remaining quota — has turned over.</para>
 /// </summary>
@@ -47,8 +47,8 @@ public static class TimeRequestActivity
     /// <remarks>
     /// The single definition of "a parent decided this", shared by the
     /// decision alert and every surface that has to stop distrusting a cached
-    /// approval once one arrives (BEH-106 — a denial may not schedule nothing
-    /// and wait a day).
+    /// approval once one arrives (a denial may not schedule nothing and wait
+    /// a day).
     /// </remarks>
     public static bool IsDecision(string kind) => kind is ApprovedKind or DeniedKind;
 
@@ -70,13 +70,13 @@ public static class TimeRequestActivity
 
     /// <summary>
     /// Whether a decision is the answer to the pending request this device is
-    /// showing (BEH-104).
+    /// showing.
     /// </summary>
     /// <remarks>
     /// Decisions arrive in bursts — a sweep replays the whole pending queue —
     /// so "a decision arrived" is true far more often than "my request was
     /// decided". Letting each arrival clear the banner lets one approval in a
-    /// burst hide the denial right behind it (BEH-103 in reverse).
+    /// burst hide the denial right behind it.
     /// </remarks>
     public static bool DecisionClearsStatus(string? statusRequestId, string decidedRequestId)
     {
