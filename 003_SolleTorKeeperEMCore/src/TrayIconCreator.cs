@@ -46,7 +46,7 @@ public static class TrayIconCreator
     /// Returns true once an icon exists, false once the attempt count is spent.
     /// <paramref name="onAttemptFailed"/> is told about every failure and the
     /// attempt number: giving up here is what turns an invisible EM from a silent risk
-    /// into a diagnosable one (BEH-24).
+    /// into a diagnosable one.
     ///
     /// Static and delegate-driven so the retry loop is testable off Windows
     /// without a device icon or a message loop.
