@@ -1846,7 +1846,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         // The flag is true when the account that was added is now in the snapshot's
         // administrators. It is combined with isAdd and managedChild so that Critical is used only
         // when the child still has the rights that the event granted.
-        var administrativeActor = changedAccount?.IsAdministrator == true;
+        var changedAccountIsAdministrator = changedAccount?.IsAdministrator == true;
         // Looks for a process event from the same actor within 10 minutes, so the report can point
         // to the tool that made the change.
         var processEvent = FindNearbyProcessEvent(snapshot, systemEvent);
@@ -1922,10 +1922,10 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
         return new DiagnosticFinding
         {
             Id = $"admin-group-{(isAdd ? "added" : "removed")}-{GetStableId(FirstNonEmpty(changedAccountName, systemEvent.TargetUserName, systemEvent.MemberSid, "unknown"))}-{GetEventTimeId(systemEvent)}",
-            Severity = isAdd && managedChild && administrativeActor ? FindingSeverity.Critical : FindingSeverity.Warning,
+            Severity = isAdd && managedChild && changedAccountIsAdministrator ? FindingSeverity.Critical : FindingSeverity.Warning,
             Category = FindingCategory.Accounts,
-            Title = isAdd && managedChild && administrativeActor ? "Child account was made administrator" : isAdd ? "Account was added to Administrators" : "Account was removed from Administrators",
-            Summary = isAdd && managedChild && administrativeActor
+            Title = isAdd && managedChild && changedAccountIsAdministrator ? "Child account was made administrator" : isAdd ? "Account was added to Administrators" : "Account was removed from Administrators",
+            Summary = isAdd && managedChild && changedAccountIsAdministrator
                 ? "Windows recorded the child account being added to an administrator group. The evidence below shows which account made the change and, when available, the nearby tool that was launched."
                 : isAdd
                     ? "Windows recorded an account being added to an administrator group. Review the evidence below to identify which account made the change and whether it explains the bypass."
