@@ -17,11 +17,11 @@ public sealed class NamedPipeCompanionClient : ICompanionClient
 
     public NamedPipeCompanionClient(
         string serverName = ".",
-        string pipeName = "SolleTor.Keeper.MR.Pipe",
+        string pipeName = CompanionPipeContracts.PipeName,
         TimeSpan? connectTimeout = null)
     {
         _serverName = string.IsNullOrWhiteSpace(serverName) ? "." : serverName;
-        _pipeName = string.IsNullOrWhiteSpace(pipeName) ? "SolleTor.Keeper.MR.Pipe" : pipeName;
+        _pipeName = string.IsNullOrWhiteSpace(pipeName) ? CompanionPipeContracts.PipeName : pipeName;
         // With no timeout given, connecting waits 500 ms.
         _connectTimeoutMilliseconds = ToTimeoutMilliseconds(connectTimeout ?? TimeSpan.FromMilliseconds(500));
     }
