@@ -103,11 +103,11 @@ internal sealed record CadenceTier
             // Value charset and clamp are enforced by Int32.TryParse (overflow, -1 and
             // non-digits fail TryParse; out-of-range values fail the clamp).
             if (key.Length > 0 &&
-                int.TryParse(val, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds_) &&
-                seconds_ >= 1 && seconds_ <= MaxSeconds)
+                int.TryParse(val, NumberStyles.None, CultureInfo.InvariantCulture, out var parsedSeconds) &&
+                parsedSeconds >= 1 && parsedSeconds <= MaxSeconds)
             {
                 // A repeated key overwrites the earlier value, e.g. "check=30,check=60" keeps 60.
-                seconds[key] = seconds_;
+                seconds[key] = parsedSeconds;
             }
         }
 
