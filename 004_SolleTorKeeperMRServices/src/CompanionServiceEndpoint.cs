@@ -1215,17 +1215,17 @@ public sealed class CompanionServiceEndpoint : ICompanionServiceEndpoint
             var shouldProbeSessionForLock = ShouldProbeSessionForDeviceLock(statusSnapshot);
             var foundSessionId = 0;
             var hasSession = shouldProbeSessionForLock && _processInspector.TryGetSessionId(userSid, out foundSessionId);
-            var processActive = false;
+            var sessionUnlocked = false;
             var sessionLocked = false;
             if (hasSession && _processInspector.TryCheckSessionLocked(foundSessionId, out var locked))
             {
-                processActive = !locked;  // locked probe succeeded
+                sessionUnlocked = !locked;  // locked probe succeeded
                 sessionLocked = locked;
             }
 
             deviceLockCommand = await _deviceLockCoordinator.EvaluateAsync(
                 userSid,
-                processActive,
+                sessionUnlocked,
                 sessionLocked,
                 statusSnapshot,
                 nowUtc,
