@@ -358,9 +358,9 @@ public sealed class ChildExecutionGuardPolicy
         // C:\Users\ann\Downloads\x.exe.
         if (segments.Length >= 4)
         {
-            var thirdSegment = segments[3];
-            if (thirdSegment.Equals("Downloads", StringComparison.OrdinalIgnoreCase)
-                || thirdSegment.Equals("Desktop", StringComparison.OrdinalIgnoreCase))
+            var firstProfileFolder = segments[3];
+            if (firstProfileFolder.Equals("Downloads", StringComparison.OrdinalIgnoreCase)
+                || firstProfileFolder.Equals("Desktop", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
