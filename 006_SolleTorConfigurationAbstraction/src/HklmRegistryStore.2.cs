@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// Reads/writes HKLM\SOFTWARE\SolleTor\* through the .NET registry API (UD-04 — never reg.exe,
-/// ADR-026). The host (tray / setup) must run elevated to write; reads work for any admin.
+/// Reads/writes HKLM\SOFTWARE\SolleTor\* through the .NET registry API (never reg.exe).
+/// The host (tray / setup) must run elevated to write; reads work for any admin.
 /// </summary>
 public sealed class HklmRegistryStore : IRegistryStore
 {

@@ -4,7 +4,7 @@ namespace SolleTor.Configuration.Abstractions;
 using System.Collections.Generic;
 using System.Linq;
 
-/// <summary>Read-back of the managed-browser policy values per ADR-057.</summary>
+/// <summary>Read-back of the managed-browser policy values.</summary>
 public sealed record ManagedPolicyEntryStatus(
     ManagedPolicyEntry Entry,
     bool Present,

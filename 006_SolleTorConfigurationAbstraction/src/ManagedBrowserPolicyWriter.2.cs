@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Applies / reads back the managed-browser policy (ADR-057 — switch ON/OFF) through the registry
+/// Applies / reads back the managed-browser policy (switch ON/OFF) through the registry
 /// boundary. Built on the existing <see cref="IRegistryStore"/>.
 /// </summary>
 public sealed class ManagedBrowserPolicyWriter
