@@ -140,27 +140,27 @@ public sealed class FamilySafetyServiceMonitor : IDisposable
 		{
 			try
 			{
-				string text = reason;
+				string currentReason = reason;
 				do
 				{
 					// Time since the last finished check; it is zero-based at start, so the very
 					// first check never waits.
-					TimeSpan timeSpan = TimeSpan.FromTicks(DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastCheckCompletedTicks));
-					if (timeSpan < CheckCooldown)
+					TimeSpan elapsed = TimeSpan.FromTicks(DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastCheckCompletedTicks));
+					if (elapsed < CheckCooldown)
 					{
 						// Spaces checks at least 15 seconds apart, so a burst of WMI and registry
 						// events cannot trigger back-to-back repairs.
-						await Task.Delay(CheckCooldown - timeSpan, cancellationToken);
+						await Task.Delay(CheckCooldown - elapsed, cancellationToken);
 					}
 					// Cleared before the repair runs, so any event arriving during the repair sets
 					// it again and earns one more pass.
 					Interlocked.Exchange(ref _pendingCheck, 0);
-					FamilySafetyServiceRepairResult result = await _repair(text, cancellationToken);
+					FamilySafetyServiceRepairResult result = await _repair(currentReason, cancellationToken);
 					Interlocked.Exchange(ref _lastCheckCompletedTicks, DateTime.UtcNow.Ticks);
-					ReportResult(text, result);
+					ReportResult(currentReason, result);
 					// Follow-up passes are triggered by collapsed requests, so their original
 					// reasons are not kept.
-					text = "queued Family Safety service check";
+					currentReason = "queued Family Safety service check";
 				}
 				while (Interlocked.CompareExchange(ref _pendingCheck, 0, 1) == 1 && !cancellationToken.IsCancellationRequested);
 			}
