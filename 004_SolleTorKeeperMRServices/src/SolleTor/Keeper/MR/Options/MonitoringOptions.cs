@@ -37,7 +37,7 @@ public sealed class MonitoringOptions
     public bool EnableWebGuardUnsupervisedBlock { get; set; } = true;
     /// <summary>Best-effort re-assert cadence for managed Chromium/Edge URL-block policy from Keeper.</summary>
     public int WebGuardPolicyReassertIntervalSeconds { get; set; } = 900;
-    /// <summary>Durable Keeper clock-anchor state under ProgramData (KP-032).</summary>
+    /// <summary>Durable Keeper clock-anchor state under ProgramData.</summary>
     public string ClockTamperStateFilePath { get; set; } = @"state\clock-state.json";
     /// <summary>Tolerance for wall-clock vs monotonic evaluation before marking clock drift.</summary>
     public int ClockTamperToleranceSeconds { get; set; } = 60;
@@ -134,7 +134,7 @@ public sealed class MonitoringOptions
     public long DiagnosticsMaxFileBytes { get; set; } = 10 * 1024 * 1024;
     public int DiagnosticsRetainedFileCount { get; set; } = 5;
     /// <summary>
-    /// KP-087 / WEB-KP-10.2: when true, a WTS lock immediately disables the interactive 2FA helper account.
+    /// When true, a WTS lock immediately disables the interactive 2FA helper account.
     /// Server ownership and break-glass state are still honored through readjustment and legacy policy blocks.
     /// </summary>
     public bool DisableUserAccountOnDeviceLock { get; set; }
@@ -146,7 +146,7 @@ public sealed class MonitoringOptions
     public bool EnableKeeperEMOnDemandLaunch { get; set; } = true;
     /// <summary>
     /// Windows executable name or physical path for KeeperEM; combined with TrustedHostInstallRoots in
-    /// TrustedLaunchPathValidator (KP-098 / WB-081). Mirrored as `helper_path` on session-start and warning payloads.
+    /// TrustedLaunchPathValidator. Mirrored as `helper_path` on session-start and warning payloads.
     /// </summary>
     public string KeeperEMExecutablePath { get; set; } = @"KeeperEM\SolleTor.Keeper.EM.exe";
     /// <summary>
@@ -157,7 +157,7 @@ public sealed class MonitoringOptions
     public bool EnableKeeperEMSensorLaunch { get; set; } = true;
     /// <summary>
     /// Windows executable name or physical path for SolleTor.Keeper.EM.Sensor.exe; combined with
-    /// TrustedHostInstallRoots in TrustedLaunchPathValidator (KP-098 / WB-081).
+    /// TrustedHostInstallRoots in TrustedLaunchPathValidator.
     /// Mirrored as `helper_path` on session-start and warning payloads.
     /// </summary>
     public string KeeperEMSensorExecutablePath { get; set; } = @"SolleTor.Keeper.EM.Sensor.exe";
