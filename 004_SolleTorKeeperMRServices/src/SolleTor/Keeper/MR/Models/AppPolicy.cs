@@ -37,7 +37,7 @@ public sealed class AppPolicy
     public UsageAccountingPolicyOptions? UsageAccounting { get; set; }
 
     /// <summary>
-    /// WEB-022 expansion: child approval rows may carry multiple native matcher shapes for one event row.
+    /// Child approval rows may carry multiple native matcher shapes for one event row.
     /// Legacy rows without matcher-aware emits remain leaf app/group/path rules only.
     /// </summary>
     [JsonPropertyName("matchers")]
@@ -46,7 +46,7 @@ public sealed class AppPolicy
     [JsonPropertyName("match_mode")]
     public string? MatchMode { get; set; }
 
-    /// <summary>Server path-approval class keys with explicit user permission (WEB-013).</summary>
+    /// <summary>Server path-approval class keys with explicit user permission.</summary>
     [JsonPropertyName("allowed_path_classes")]
     public string[]? AllowedPathClasses { get; set; }
 
