@@ -18,7 +18,7 @@ public sealed class SolleTorAccountPolicyMapper : ISolleTorAccountPolicyMapper<P
 
         // Every linked child gets the same template screen-time limits and child app policies.
         // Only the SID and display name differ between children.
-        var document = new PolicyFileDocument
+        return new PolicyFileDocument
         {
             DeviceId = template.DeviceId,
             DefaultPolicies = template.DefaultAppPolicies.Select(ToAppPolicy).ToList(),
@@ -39,8 +39,6 @@ public sealed class SolleTorAccountPolicyMapper : ISolleTorAccountPolicyMapper<P
                 Policies = template.ChildAppPolicies.Select(ToAppPolicy).ToList(),
             }).ToList(),
         };
-
-        return document;
     }
 
     public SolleTorEnrollmentAccountProjection BuildEnrollmentProjection(
