@@ -81,7 +81,7 @@ public sealed class MonitorStateSecurityInitializer
         }
 
         // These paths must be set before ApplySecureAclRecursively runs, because
-        // IsEmTransactionLogPath reads them to decide which folders get the extra Users rule.
+        // IsInChildWritableLogDirectory reads them to decide which folders get the extra Users rule.
         _emTransactionLogDirPath = Path.GetFullPath(Path.Combine(dataRootPath, "logs", "em"));
         _webGuardTransactionLogDirPath = Path.GetFullPath(Path.Combine(dataRootPath, "logs", "webguard"));
         foreach (var childWritableLogDir in new[] { _emTransactionLogDirPath, _webGuardTransactionLogDirPath })
@@ -202,7 +202,7 @@ public sealed class MonitorStateSecurityInitializer
             // Users get create, append and delete rights but not general write or
             // change-permission rights on the log folders and on everything inherited beneath
             // them.
-            if (IsEmTransactionLogPath(directoryPath))
+            if (IsInChildWritableLogDirectory(directoryPath))
             {
                 security.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
@@ -252,7 +252,7 @@ public sealed class MonitorStateSecurityInitializer
 
             // Files inside the log folders get the same Users rights as the folders themselves,
             // because the recursive pass has just replaced their inherited rules.
-            if (IsEmTransactionLogPath(filePath))
+            if (IsInChildWritableLogDirectory(filePath))
             {
                 security.AddAccessRule(new FileSystemAccessRule(
                     new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
@@ -280,7 +280,7 @@ public sealed class MonitorStateSecurityInitializer
         }
     }
 
-    private bool IsEmTransactionLogPath(string path)
+    private bool IsInChildWritableLogDirectory(string path)
     {
         return IsChildWritableLogPath(path, _emTransactionLogDirPath)
                || IsChildWritableLogPath(path, _webGuardTransactionLogDirPath);
