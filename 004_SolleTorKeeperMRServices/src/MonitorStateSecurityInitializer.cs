@@ -332,11 +332,11 @@ public sealed class MonitorStateSecurityInitializer
     {
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
 
-        var inheritedRules = security.GetAccessRules(includeExplicit: true, includeInherited: true, typeof(SecurityIdentifier))
+        var existingRules = security.GetAccessRules(includeExplicit: true, includeInherited: true, typeof(SecurityIdentifier))
             .OfType<FileSystemAccessRule>()
             .ToArray();
 
-        foreach (var rule in inheritedRules)
+        foreach (var rule in existingRules)
         {
             security.RemoveAccessRuleAll(rule);
         }
