@@ -422,8 +422,8 @@ public sealed class MonitoringWorker : BackgroundService
     /// </summary>
     private TimeSpan GetInitialSweepDelay()
     {
-        var floor = TimeSpan.FromSeconds(30);
-        return _sweepInterval <= floor ? _sweepInterval : floor;
+        var maxDelay = TimeSpan.FromSeconds(30);
+        return _sweepInterval <= maxDelay ? _sweepInterval : maxDelay;
     }
 
     private Task OnProcessStartedAsync(int processId, string rawProcessName)
