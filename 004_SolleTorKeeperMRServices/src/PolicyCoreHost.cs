@@ -151,14 +151,13 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
       IncludeRuntimeIds = includeRuntimeIds
     };
 
-    var result = await InvokeWithRequestAsync(
+    return await InvokeWithRequestAsync(
       static (IntPtr handle, IntPtr requestPtr, nuint requestLen, out NativeBuffer response) => NativeMethods.QueryStatus(handle, requestPtr, requestLen, out response),
       request,
       Deserialize<PolicyCoreStatusSnapshot>,
       cancellationToken,
       persistSnapshotOnSuccess: false,
       label: "query_status");
-    return result;
   }
 
   public async Task<PolicyCoreSnapshotDocument?> GetSnapshotAsync(CancellationToken cancellationToken)
@@ -208,14 +207,13 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
     CancellationToken cancellationToken,
     string label = "processing")
   {
-    var result = await InvokeWithRequestAsync(
+    return await InvokeWithRequestAsync(
       nativeCall,
       request,
       Deserialize<PolicyCoreProcessingResult>,
       cancellationToken,
       persistSnapshotOnSuccess: true,
       label);
-    return result;
   }
 
   private async Task<TResult> InvokeWithRequestAsync<TRequest, TResult>(
