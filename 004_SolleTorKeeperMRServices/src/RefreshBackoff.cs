@@ -145,7 +145,7 @@ internal sealed class RefreshBackoff
             // Doubling is capped at 2^16 before the 300s clamp so the power stays finite and
             // small; example: third failure gives 5 * 2^2 = 20s before jitter.
             var uncappedSeconds = BaseDelay.TotalSeconds
-                              * Math.Pow(2, Math.Min(_consecutiveFailures - 1, 16));
+                                  * Math.Pow(2, Math.Min(_consecutiveFailures - 1, 16));
             // Jitter keeps between half and all of the capped delay: 20s becomes 10s to 20s, and
             // at the cap 150s to 300s.
             var delaySeconds = Math.Min(MaxDelay.TotalSeconds, uncappedSeconds)
