@@ -178,8 +178,7 @@ public sealed class WindowsSetupHandoffRegistryStore : IKeeperSetupHandoffRegist
             security.AddAccessRule(new EventWaitHandleAccessRule(admins, EventWaitHandleRights.FullControl, AccessControlType.Allow));
             // Auto-reset wakes one waiter per Set. If the name already exists this opens that
             // event, and the created flag is ignored.
-            var evt = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, KeeperSetupHandoffRegistryStore.RsConfigReloadEventName, out _, security);
-            return evt;
+            return EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, KeeperSetupHandoffRegistryStore.RsConfigReloadEventName, out _, security);
         }
         catch
         {
