@@ -127,7 +127,7 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
         IProgress<MachineSnapshotProgress>? progress,
         CancellationToken cancellationToken)
     {
-        var since = DateTimeOffset.UtcNow.AddDays(-90);
+        var since = DateTimeOffset.UtcNow.AddDays(-SystemLogLookbackDays);
         // The lookback is passed to the query in milliseconds. Ninety days is 7,776,000,000 ms,
         // which does not fit in an int, so this must stay a long.
         var lookbackMilliseconds = (long)(DateTimeOffset.UtcNow - since).TotalMilliseconds;
