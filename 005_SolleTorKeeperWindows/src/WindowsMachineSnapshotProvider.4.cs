@@ -34,7 +34,7 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
                 dynamic trigger = triggers[index];
                 object typeValue = ConvertTaskTriggerType(trigger.Type);
                 object startBoundaryValue = trigger.StartBoundary;
-                string startBoundary = (startBoundaryValue?.ToString() ?? string.Empty);
+                string startBoundary = startBoundaryValue?.ToString() ?? string.Empty;
 
                 // A trigger without a start time shows only its label, such as "Logon". Otherwise
                 // it shows as "Daily (start)".
@@ -60,7 +60,7 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
 
     private static string ConvertTaskTriggerType(object rawType)
     {
-        string? kind = (rawType?.ToString());
+        string? kind = rawType?.ToString();
         return kind switch
         {
             "1" => "One time",
@@ -81,7 +81,7 @@ public sealed partial class WindowsMachineSnapshotProvider : IMachineSnapshotPro
 
     private static string ConvertTaskState(object rawState)
     {
-        string? state = (rawState?.ToString());
+        string? state = rawState?.ToString();
         return state switch
         {
             "0" => "Unknown",
