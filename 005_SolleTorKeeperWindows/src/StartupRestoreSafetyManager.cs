@@ -26,15 +26,15 @@ public sealed class StartupRestoreSafetyManager
     {
         // The list is copied, not sorted. The same accounts in a different order still count as a
         // change and rewrite the task.
-        var sortedAccounts = currentChildAccounts.ToArray();
+        var accounts = currentChildAccounts.ToArray();
         // The first call always writes the script, even for an empty list, because the registered
         // flag starts false.
-        if (!_isTaskRegistered || !sortedAccounts.SequenceEqual(_lastKnownAccounts))
+        if (!_isTaskRegistered || !accounts.SequenceEqual(_lastKnownAccounts))
         {
-            UpdateScriptAndTask(sortedAccounts);
+            UpdateScriptAndTask(accounts);
             // State is updated only after the write and registration return without throwing, so a
             // failed attempt retries on the next call.
-            _lastKnownAccounts = sortedAccounts;
+            _lastKnownAccounts = accounts;
             _isTaskRegistered = true;
         }
     }
