@@ -132,13 +132,13 @@ public sealed class StartupRestoreSafetyManager
 
     private void RegisterStartupTask(string scriptPath)
     {
-        var tr = $"\"{scriptPath}\"";
+        var quotedScriptPath = $"\"{scriptPath}\"";
         var psi = new ProcessStartInfo
         {
             FileName = "schtasks.exe",
             UseShellExecute = false,
             CreateNoWindow = true,
-            ArgumentList = { "/create", "/tn", TaskName, "/tr", tr, "/sc", "onstart", "/ru", "SYSTEM", "/rl", "HIGHEST", "/f" }
+            ArgumentList = { "/create", "/tn", TaskName, "/tr", quotedScriptPath, "/sc", "onstart", "/ru", "SYSTEM", "/rl", "HIGHEST", "/f" }
         };
 
         using var process = Process.Start(psi);
