@@ -104,8 +104,8 @@ public sealed class WindowsLocalAccountService : ILocalAccountService
             return;
         }
 
-        using var parent = UserPrincipal.FindByIdentity(context, IdentityType.Sid, normalized);
-        if (parent is null)
+        using var account = UserPrincipal.FindByIdentity(context, IdentityType.Sid, normalized);
+        if (account is null)
         {
             return;
         }
@@ -145,11 +145,11 @@ public sealed class WindowsLocalAccountService : ILocalAccountService
         if (!hasOtherAdmin)
         {
             throw new InvalidOperationException(
-                $"Cannot remove '{parent.SamAccountName ?? normalized}' from Administrators " +
+                $"Cannot remove '{account.SamAccountName ?? normalized}' from Administrators " +
                 "because no other enabled administrator account exists on this PC.");
         }
 
-        group.Members.Remove(parent);
+        group.Members.Remove(account);
         group.Save();
     }
 
