@@ -268,9 +268,9 @@ namespace SolleTor.Keeper.Windows
         {
             return value switch
             {
-                bool enabled => enabled,
+                bool flag => flag,
                 null => null,
-                _ => bool.TryParse(value.ToString(), out var enabled) ? enabled : null
+                _ => bool.TryParse(value.ToString(), out var parsed) ? parsed : null
             };
         }
 
