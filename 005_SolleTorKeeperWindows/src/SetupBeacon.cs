@@ -72,7 +72,7 @@ public sealed class SetupBeacon
     public static string LaunchEvent(bool setupDone) => setupDone ? Opened : Launch;
 
     /// <summary>
-    /// What the app's duel naming slips down to, beside its other finish counters. Setup names the protection level
+    /// The events a finished setup sends, beside its other finish counters. Setup names the protection level
     /// the parent kept and who its kids are, so it joins the report as tallies and never as a name.
     /// </summary>
     public static IReadOnlyList<string> Finished(KeeperSetupState state)
