@@ -21,7 +21,7 @@ public sealed record KeeperRemoteParentSignupRequest(
     [property: JsonPropertyName("password")] string? Password);
 
 // Posted to `/v1/legal/assent` after the family has authenticated and
-// chosen a guardian adult (REMOTE-27). The two version strings must match
+// chosen a guardian adult. The two version strings must match
 // the active `GET /v1/legal/consent` snapshot or the remote rejects with
 // `ErrAssentMismatch`.
 public sealed record KeeperRemoteLegalAssentRequest(
@@ -54,7 +54,7 @@ public sealed record KeeperRemoteEnrollDeviceRequest(
 public sealed record KeeperRemoteEnrollDeviceResponse(
     [property: JsonPropertyName("device_id")] string DeviceId,
     // Device secret returned exactly once
-    // at enrollment time (REMOTE-33). Keeper persists
+    // at enrollment time. Keeper persists
     // it in CredentialVault as `device-secret:<device_id>` and
     // includes it as `X-Device-Secret` on routine telemetry endpoints.
     // Optional for backwards compatibility during rollout — a
@@ -62,7 +62,7 @@ public sealed record KeeperRemoteEnrollDeviceResponse(
     [property: JsonPropertyName("device_secret")] string? DeviceSecret
 );
 
-// REMOTE-28 binding bootstrap: wire shapes for
+// Binding bootstrap: wire shapes for
 // `POST /v1/child/bind` + `GET /v1/child/container`. Keeper opts
 // device-owner children into one canonical family account before enrolling
 // the Windows device.
@@ -129,7 +129,7 @@ public sealed record KeeperRemoteCreateChildResponse(
     [property: JsonPropertyName("child_account_id")] string ChildAccountId
 );
 
-// REMOTE-14: bounded daily usage snapshot Keeper pushes to the remote.
+// Bounded daily usage snapshot Keeper pushes to the remote.
 public sealed record KeeperRemoteUsageSnapshotRequest(
     [property: JsonPropertyName("schema_version")] int SchemaVersion,
     [property: JsonPropertyName("report_id")] string ReportId,
@@ -179,8 +179,8 @@ public sealed record KeeperRemoteUsageStatusSnapshot(
     [property: JsonPropertyName("violation_events")] IReadOnlyList<KeeperRemoteStatusActivity> ViolationEvents
 );
 
-// Wire shape for the StatusSnapshot.current_foreground_process envelope
-// (REMOTE-03). Plain JSON — not the TelemetryMessage envelope; mirrors
+// Wire shape for the StatusSnapshot.current_foreground_process envelope.
+// Plain JSON — not the TelemetryMessage envelope; mirrors
 // cmd/keeper-windows/internal/remote/status.go ForegroundProcessPayload.
 public sealed record KeeperRemoteForegroundProcess(
     [property: JsonPropertyName("child_platform_id")] string ChildPlatformId,
@@ -231,7 +231,7 @@ public sealed record KeeperRemoteWarningPayload(
     [property: JsonPropertyName("last_event_time")] string? LastEventTime
 );
 
-// Wire shape for StatusSnapshot.remaining_status (REMOTE-38).
+// Wire shape for StatusSnapshot.remaining_status.
 // Mirrors cmd/keeper-windows/internal/remote/status.go
 // StatusSnapshotRemaining. Actuals + a flat projections array.
 public sealed record KeeperRemoteRemainingStatusSnapshot(
@@ -254,7 +254,7 @@ public sealed record StatusResolvedIdentity(
     [property: JsonPropertyName("normalized_value")] string? NormalizedValue
 );
 
-// One-time child-presence pair redemption (REMOTE-41). Keeper sends
+// One-time child-presence pair redemption. Keeper sends
 // this JSON body unauthenticated to `POST /v1/pair/claim`. Read this in
 // tandem with KeeperRemoteEnrollDeviceRequest — the
 // pair-claim path replaces /v1/devices/enroll for child laptops that
@@ -276,7 +276,7 @@ public sealed record KeeperRemotePairClaimResponse(
     [property: JsonPropertyName("device_secret")] string? DeviceSecret
 );
 
-// REMOTE-42 — wire shape of `GET /v1/child/pair-status`. Keeper polls
+// Wire shape of `GET /v1/child/pair-status`. Keeper polls
 // this with the device-scoped X-Device-Secret until the parent
 // acknowledges the pair via QR scan or remote-link redeem; once
 // `ParentAckedAt` flips non-null the on-screen pair QR can be cleared.
@@ -293,7 +293,7 @@ public sealed record KeeperRemotePairStatusResponse(
     [property: JsonPropertyName("parent_ack_at")] string? ParentAckAt
 );
 
-// REMOTE-17: wire shape for `GET /v1/devices/:id/policy`. Mirrors the
+// Wire shape for `GET /v1/devices/:id/policy`. Mirrors the
 // remote `Policy` struct in internal/policy/policy.go and the
 // Keeper-side `cmd/keeper-windows/internal/remote/device_policy.go`
 // DevicePolicyResponse type. Policy is a per-child JSON object (map of
