@@ -5,8 +5,8 @@ using SolleTor.Keeper.Core;
 namespace SolleTor.Keeper.Windows;
 
 /// <summary>
-/// Runs the ordered first-run setup stages (PLAN-WORK-PIPELINE-001 Work C; PLAN-KEEPER-SETUP-UX-001
-/// Pass 14). Each stage is idempotent, records its outcome to persisted state, and resumes at the
+/// Runs the ordered first-run setup stages.
+/// Each stage is idempotent, records its outcome to persisted state, and resumes at the
 /// first incomplete stage. Nothing here shows UI. Stage work goes through the local-operator repair
 /// executor and services — never the parent-owned Save/Apply policy paths.
 /// </summary>
@@ -134,7 +134,7 @@ public sealed class KeeperSetupOrchestrator
             }
         }
 
-        // Parent-handoff finale (Pass 16c): probes are complete, so sign out any same-machine
+        // Parent-handoff finale: probes are complete, so sign out any same-machine
         // demoted user and remove the setup handoff items.
         CompleteHandoffAndDemotedSessions(
             state,
@@ -151,7 +151,7 @@ public sealed class KeeperSetupOrchestrator
     }
 
     /// <summary>
-    /// Pass 16c finale: sign out (not disable) every same-box demoted probe user, remove the
+    /// Parent-handoff finale: sign out (not disable) every same-box demoted probe user, remove the
     /// scheduled handoff task, stamp the handoff record complete, and clear the handoff registry
     /// entry (signalling a reload) when a registry store is given.
     /// </summary>
@@ -221,7 +221,7 @@ public sealed class KeeperSetupOrchestrator
     }
 
     /// <summary>
-    /// Pass 16g: a selected child who has never signed in gets a brand new passwordless standard
+    /// A selected child who has never signed in gets a brand new passwordless standard
     /// account (journaled as created-by-us), so no parent password is ever needed. There is no
     /// existing-password-account path anymore — the parent sets up new child accounts, period.
     /// </summary>
@@ -479,7 +479,7 @@ public sealed class KeeperSetupOrchestrator
             return enroll.Message;
         }
 
-        // Pass 16h convergence: account linking retries until it succeeds. A successful
+        // Account linking retries until it succeeds. A successful
         // (possibly empty) request clears the pending flag.
         if (state.IsStageComplete(StageEnroll) && !state.PendingChildSync)
         {

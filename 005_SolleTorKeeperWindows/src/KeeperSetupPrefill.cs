@@ -1,14 +1,14 @@
 namespace SolleTor.Keeper.Windows;
 
 /// <summary>
-/// Pure mapping from a feed-fetched family roster to first-setup child prefills (PLAN-WORK-PIPELINE-001
-/// Work E: prefill stage). Testable without the roster fetch.
+/// Pure mapping from a feed-fetched family roster to first-setup child prefills (the prefill
+/// stage). Testable without the roster fetch.
 /// </summary>
 public static class KeeperSetupPrefill
 {
     /// <summary>
     /// Returns one prefill per roster child whose platform id matches a standard account SID,
-    /// to pre-check (Work D) in the child-account picker. Children with no matching account are
+    /// to pre-check in the child-account picker. Children with no matching account are
     /// left unchecked.
     /// </summary>
     public static List<KeeperSetupChildIntent> FromRoster(
