@@ -278,7 +278,7 @@ public sealed class KeeperSetupOrchestrator
             applied.Add($"granted admin to {state.ParentWindowsUserName}");
         }
 
-        // Admin allowlist (plan-keeper-test-hardening B): seed the approved-admin list with exactly
+        // Admin allowlist: seed the approved-admin list with exactly
         // what the parent approved at setup, then demote Local Administrators members not on it.
         var approvedSids = state.ApprovedAdminSids
             .Where(sid => !string.IsNullOrWhiteSpace(sid))
