@@ -362,12 +362,12 @@ public sealed class KeeperSetupOrchestrator
         // (which writes the parent's cloud policy, not this plan) is not needed to reach it.
         var children = new List<(string WindowsUserName, string WindowsSid, string Nickname)>();
         var childIdsBySid = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var nicknamesBySid = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenSids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var sid in state.Children)
         {
             // Children without a SID are skipped. A SID seen twice keeps only its first entry,
             // compared case-insensitively.
-            if (!string.IsNullOrWhiteSpace(sid.WindowsSid) && nicknamesBySid.Add(sid.WindowsSid!))
+            if (!string.IsNullOrWhiteSpace(sid.WindowsSid) && seenSids.Add(sid.WindowsSid!))
             {
                 children.Add((sid.WindowsUserName, sid.WindowsSid!, sid.Nickname));
                 if (!string.IsNullOrWhiteSpace(sid.ChildId))
