@@ -363,16 +363,16 @@ public sealed class KeeperSetupOrchestrator
         var children = new List<(string WindowsUserName, string WindowsSid, string Nickname)>();
         var childIdsBySid = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var seenSids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var sid in state.Children)
+        foreach (var child in state.Children)
         {
             // Children without a SID are skipped. A SID seen twice keeps only its first entry,
             // compared case-insensitively.
-            if (!string.IsNullOrWhiteSpace(sid.WindowsSid) && seenSids.Add(sid.WindowsSid!))
+            if (!string.IsNullOrWhiteSpace(child.WindowsSid) && seenSids.Add(child.WindowsSid!))
             {
-                children.Add((sid.WindowsUserName, sid.WindowsSid!, sid.Nickname));
-                if (!string.IsNullOrWhiteSpace(sid.ChildId))
+                children.Add((child.WindowsUserName, child.WindowsSid!, child.Nickname));
+                if (!string.IsNullOrWhiteSpace(child.ChildId))
                 {
-                    childIdsBySid[sid.WindowsSid!] = sid.ChildId!;
+                    childIdsBySid[child.WindowsSid!] = child.ChildId!;
                 }
             }
         }
@@ -554,24 +554,24 @@ public sealed class KeeperSetupOrchestrator
         var labels = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var childIds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var webMonitoringBySid = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var sid in state.Children)
+        foreach (var child in state.Children)
         {
             // The first occurrence of a SID wins, compared case-insensitively, and supplies that
             // SID's label, child id and monitoring value.
-            if (!string.IsNullOrWhiteSpace(sid.WindowsSid) && labels.TryAdd(sid.WindowsSid!, sid.Nickname))
+            if (!string.IsNullOrWhiteSpace(child.WindowsSid) && labels.TryAdd(child.WindowsSid!, child.Nickname))
             {
-                sids.Add(sid.WindowsSid!);
-                if (!string.IsNullOrWhiteSpace(sid.ChildId))
+                sids.Add(child.WindowsSid!);
+                if (!string.IsNullOrWhiteSpace(child.ChildId))
                 {
-                    childIds[sid.WindowsSid!] = sid.ChildId!;
+                    childIds[child.WindowsSid!] = child.ChildId!;
                 }
 
-                var monitoring = KeeperWebMonitoring.Normalize(sid.WebMonitoring);
+                var monitoring = KeeperWebMonitoring.Normalize(child.WebMonitoring);
                 // A monitoring value that normalizes to empty is left out of the map, not sent as
                 // an empty entry.
                 if (monitoring != "")
                 {
-                    webMonitoringBySid[sid.WindowsSid!] = monitoring;
+                    webMonitoringBySid[child.WindowsSid!] = monitoring;
                 }
             }
         }
