@@ -120,10 +120,9 @@ public sealed class KeeperSafeguardReportState
             }
 
             var current = _pending.Select(pending => pending.Report).ToList();
-            // The name reads inverted: this is true while any area is still unrepaired or any
-            // pending event is critical, and it forces OverallHealth to "critical" ahead of the
-            // warning and healthy cases.
-            var criticalNowHealthy = _unrepaired.Count > 0
+            // True while any area is still unrepaired or any pending event is critical; it forces
+            // OverallHealth to "critical" ahead of the warning and healthy cases.
+            var isCritical = _unrepaired.Count > 0
                 || current.Any(report => Is(report, "critical"));
             var checks = new List<KeeperSafeguardCheck>
             {
@@ -143,7 +142,7 @@ public sealed class KeeperSafeguardReportState
                     .ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
                 KeeperVersion = "windows-" + (SolleTorUserAgent.VersionOf(typeof(KeeperSafeguardReportState).Assembly) ?? "unknown"),
                 ServiceStatus = _safeguardsEnabled ? "running" : "degraded",
-                OverallHealth = criticalNowHealthy ? "critical"
+                OverallHealth = isCritical ? "critical"
                     : current.Count > 0 || !_safeguardsEnabled ? "warning" : "healthy",
                 Summary = _unrepaired.Count > 0 ? string.Join(" ", _unrepaired.Values)
                     : !_safeguardsEnabled ? "Safeguards are turned off on this PC."
