@@ -67,20 +67,20 @@ namespace SolleTor.Keeper.Windows
 
         public static bool LooksLikeEmail(string? value)
         {
-            var trimmed = value ?? string.Empty;
-            var at = trimmed.IndexOf('@');
+            var text = value ?? string.Empty;
+            var at = text.IndexOf('@');
             if (at <= 0)
             {
                 return false;
             }
 
-            if (trimmed.IndexOf('@', at + 1) >= 0 || trimmed.Any(char.IsWhiteSpace))
+            if (text.IndexOf('@', at + 1) >= 0 || text.Any(char.IsWhiteSpace))
             {
                 return false;
             }
 
-            var dot = trimmed.IndexOf('.', at);
-            return dot > at + 1 && dot < trimmed.Length - 1;
+            var dot = text.IndexOf('.', at);
+            return dot > at + 1 && dot < text.Length - 1;
         }
 
         public static bool MeetsPasswordPolicy(string? password)
