@@ -370,7 +370,7 @@ public static class CompanionConfiguration
         return Array.Empty<string>();
     }
 
-    private static void SetList(string valueName, IEnumerable<string> accounts)
+    private static void SetList(string valueName, IEnumerable<string> values)
     {
         if (!OperatingSystem.IsWindows())
         {
@@ -379,7 +379,7 @@ public static class CompanionConfiguration
 
         // Drops blank entries and exact duplicates. Distinct is case-sensitive, so "Alice" and
         // "alice" are both kept.
-        var normalized = accounts
+        var normalized = values
             .Where(a => !string.IsNullOrWhiteSpace(a))
             .Distinct()
             .ToArray();
