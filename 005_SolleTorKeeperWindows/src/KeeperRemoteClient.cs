@@ -142,7 +142,7 @@ public sealed class KeeperRemoteClient
         var resolution = RemoteApiEndpointResolver.Resolve(
             configuredBaseUrl,
             legacyBaseUrl,
-            "https://api.solletor.com");
+            KeeperRemoteDefaults.ApiBaseUrl);
         // A stale legacy value is cleaned up once.
         if (resolution.LegacyValueIsStale)
         {
@@ -247,7 +247,7 @@ public sealed class KeeperRemoteClient
 
         // An explicit URL wins, then the configured one, then the product default, so this is
         // never empty before BuildBaseUri.
-        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), "https://api.solletor.com");
+        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), KeeperRemoteDefaults.ApiBaseUrl);
         var baseUri = BuildBaseUri(resolvedApiBaseUrl);
         // The device key is resolved before the request, so the key recorded for the claim is the
         // one whose public PEM was sent.
@@ -303,7 +303,7 @@ public sealed class KeeperRemoteClient
             throw new InvalidOperationException("Claim token is required.");
         }
 
-        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), "https://api.solletor.com");
+        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), KeeperRemoteDefaults.ApiBaseUrl);
         var baseUri = BuildBaseUri(resolvedApiBaseUrl);
 
         using var httpClient = CreateHttpClient(baseUri);
@@ -402,7 +402,7 @@ public sealed class KeeperRemoteClient
         string? apiBaseUrl = null,
         CancellationToken cancellationToken = default)
     {
-        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), "https://api.solletor.com");
+        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), KeeperRemoteDefaults.ApiBaseUrl);
         var baseUri = BuildBaseUri(resolvedApiBaseUrl);
         var keyMaterial = DeviceKey();
         var signedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
