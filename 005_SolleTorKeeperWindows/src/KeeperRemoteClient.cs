@@ -778,7 +778,7 @@ public sealed class KeeperRemoteClient
         var webMonitoring = BuildSidKeyedMap(normalizedSids, childWebMonitoring);
 
         using var httpClient = CreateHttpClient(session.BaseUri);
-        var result = await EnrollDeviceCoreAsync(
+        return await EnrollDeviceCoreAsync(
             httpClient,
             session.Token,
             session.BaseUri.ToString(),
@@ -789,7 +789,6 @@ public sealed class KeeperRemoteClient
             links,
             webMonitoring,
             cancellationToken);
-        return result;
     }
 
     /// <summary>
@@ -804,7 +803,7 @@ public sealed class KeeperRemoteClient
         var email = NormalizeRequired(CompanionConfiguration.GetRemoteParentEmail(), "The parent email is missing — sign in again.");
 
         using var httpClient = CreateHttpClient(session.BaseUri);
-        var result = await EnrollDeviceCoreAsync(
+        return await EnrollDeviceCoreAsync(
             httpClient,
             session.Token,
             session.BaseUri.ToString(),
@@ -815,7 +814,6 @@ public sealed class KeeperRemoteClient
             new Dictionary<string, string>(),
             new Dictionary<string, string>(),
             cancellationToken);
-        return result;
     }
 
     public async Task<KeeperRemoteBindResult> BindChildrenAsync(
