@@ -71,7 +71,7 @@ public sealed class ChildProcessGuardEnforcer
             ["account_name"] = target.AccountName ?? string.Empty,
             ["account_sid"] = target.AccountSid ?? string.Empty,
             ["rule"] = evaluation.Rule,
-            ["browser_id"] = evaluation.Rule == "browser_limit" ? evaluation.BrowserId : null,
+            ["browser_id"] = evaluation.Rule == ChildProcessGuardRules.BrowserLimit ? evaluation.BrowserId : null,
             ["reason"] = evaluation.Reason,
             ["detection_source"] = detectionSource,
             ["outcome"] = termination.OutcomeName
