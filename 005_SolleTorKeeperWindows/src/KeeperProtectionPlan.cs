@@ -27,12 +27,12 @@ public sealed record KeeperProtectionPlan
             var allowed = new List<string>();
             if (AllowChrome)
             {
-                allowed.Add("chrome");
+                allowed.Add(ChildBrowserLimitPolicy.GoogleChromeBrowserId);
             }
 
             if (AllowBrave)
             {
-                allowed.Add("brave");
+                allowed.Add(ChildBrowserLimitPolicy.BraveBrowserId);
             }
 
             return allowed;
