@@ -22,7 +22,7 @@ public static class ChildBrowserLimitPolicy
     private static readonly BrowserRule[] BrowserRules =
     [
         new(
-            "edge",
+            MicrosoftEdgeBrowserId,
             "Microsoft Edge",
             ["microsoftedge.exe", "msedge.exe", "msedge_proxy.exe"],
             [@"\microsoft\edge\", @"\microsoft\edgecore\"]),
@@ -141,7 +141,7 @@ public static class ChildBrowserLimitPolicy
     private static readonly TrustedBrowserIdentityRule[] TrustedBrowserIdentityRules =
     [
         new(
-            "edge",
+            MicrosoftEdgeBrowserId,
             "Microsoft Edge",
             ["Microsoft"],
             ["Microsoft Edge", "microsoftedge.exe", "msedge.exe", "msedge_proxy.exe"]),
