@@ -142,7 +142,7 @@ public sealed class KeeperRemoteClient
         var resolution = RemoteApiEndpointResolver.Resolve(
             configuredBaseUrl,
             legacyBaseUrl,
-            "https://api.solletor.com");
+            KeeperRemoteDefaults.ApiBaseUrl);
         // A stale legacy value is cleaned up once.
         if (resolution.LegacyValueIsStale)
         {
@@ -247,7 +247,7 @@ public sealed class KeeperRemoteClient
 
         // An explicit URL wins, then the configured one, then the product default, so this is
         // never empty before BuildBaseUri.
-        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), "https://api.solletor.com");
+        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), KeeperRemoteDefaults.ApiBaseUrl);
         var baseUri = BuildBaseUri(resolvedApiBaseUrl);
         // The device key is resolved before the request, so the key recorded for the claim is the
         // one whose public PEM was sent.
@@ -303,7 +303,7 @@ public sealed class KeeperRemoteClient
             throw new InvalidOperationException("Claim token is required.");
         }
 
-        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), "https://api.solletor.com");
+        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), KeeperRemoteDefaults.ApiBaseUrl);
         var baseUri = BuildBaseUri(resolvedApiBaseUrl);
 
         using var httpClient = CreateHttpClient(baseUri);
@@ -402,7 +402,7 @@ public sealed class KeeperRemoteClient
         string? apiBaseUrl = null,
         CancellationToken cancellationToken = default)
     {
-        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), "https://api.solletor.com");
+        var resolvedApiBaseUrl = FirstNonEmpty(apiBaseUrl, ResolveConfiguredApiBaseUrl(), KeeperRemoteDefaults.ApiBaseUrl);
         var baseUri = BuildBaseUri(resolvedApiBaseUrl);
         var keyMaterial = DeviceKey();
         var signedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -778,7 +778,7 @@ public sealed class KeeperRemoteClient
         var webMonitoring = BuildSidKeyedMap(normalizedSids, childWebMonitoring);
 
         using var httpClient = CreateHttpClient(session.BaseUri);
-        var result = await EnrollDeviceCoreAsync(
+        return await EnrollDeviceCoreAsync(
             httpClient,
             session.Token,
             session.BaseUri.ToString(),
@@ -789,7 +789,6 @@ public sealed class KeeperRemoteClient
             links,
             webMonitoring,
             cancellationToken);
-        return result;
     }
 
     /// <summary>
@@ -804,7 +803,7 @@ public sealed class KeeperRemoteClient
         var email = NormalizeRequired(CompanionConfiguration.GetRemoteParentEmail(), "The parent email is missing — sign in again.");
 
         using var httpClient = CreateHttpClient(session.BaseUri);
-        var result = await EnrollDeviceCoreAsync(
+        return await EnrollDeviceCoreAsync(
             httpClient,
             session.Token,
             session.BaseUri.ToString(),
@@ -815,7 +814,6 @@ public sealed class KeeperRemoteClient
             new Dictionary<string, string>(),
             new Dictionary<string, string>(),
             cancellationToken);
-        return result;
     }
 
     public async Task<KeeperRemoteBindResult> BindChildrenAsync(

@@ -5,8 +5,8 @@ using SolleTor.Keeper.Core;
 namespace SolleTor.Keeper.Windows;
 
 /// <summary>
-/// Runs the ordered first-run setup stages (PLAN-WORK-PIPELINE-001 Work C; PLAN-KEEPER-SETUP-UX-001
-/// Pass 14). Each stage is idempotent, records its outcome to persisted state, and resumes at the
+/// Runs the ordered first-run setup stages.
+/// Each stage is idempotent, records its outcome to persisted state, and resumes at the
 /// first incomplete stage. Nothing here shows UI. Stage work goes through the local-operator repair
 /// executor and services — never the parent-owned Save/Apply policy paths.
 /// </summary>
@@ -134,7 +134,7 @@ public sealed class KeeperSetupOrchestrator
             }
         }
 
-        // Parent-handoff finale (Pass 16c): probes are complete, so sign out any same-machine
+        // Parent-handoff finale: probes are complete, so sign out any same-machine
         // demoted user and remove the setup handoff items.
         CompleteHandoffAndDemotedSessions(
             state,
@@ -151,7 +151,7 @@ public sealed class KeeperSetupOrchestrator
     }
 
     /// <summary>
-    /// Pass 16c finale: sign out (not disable) every same-box demoted probe user, remove the
+    /// Parent-handoff finale: sign out (not disable) every same-box demoted probe user, remove the
     /// scheduled handoff task, stamp the handoff record complete, and clear the handoff registry
     /// entry (signalling a reload) when a registry store is given.
     /// </summary>
@@ -221,7 +221,7 @@ public sealed class KeeperSetupOrchestrator
     }
 
     /// <summary>
-    /// Pass 16g: a selected child who has never signed in gets a brand new passwordless standard
+    /// A selected child who has never signed in gets a brand new passwordless standard
     /// account (journaled as created-by-us), so no parent password is ever needed. There is no
     /// existing-password-account path anymore — the parent sets up new child accounts, period.
     /// </summary>
@@ -278,7 +278,7 @@ public sealed class KeeperSetupOrchestrator
             applied.Add($"granted admin to {state.ParentWindowsUserName}");
         }
 
-        // Admin allowlist (plan-keeper-test-hardening B): seed the approved-admin list with exactly
+        // Admin allowlist: seed the approved-admin list with exactly
         // what the parent approved at setup, then demote Local Administrators members not on it.
         var approvedSids = state.ApprovedAdminSids
             .Where(sid => !string.IsNullOrWhiteSpace(sid))
@@ -362,17 +362,17 @@ public sealed class KeeperSetupOrchestrator
         // (which writes the parent's cloud policy, not this plan) is not needed to reach it.
         var children = new List<(string WindowsUserName, string WindowsSid, string Nickname)>();
         var childIdsBySid = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var nicknamesBySid = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var sid in state.Children)
+        var seenSids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var child in state.Children)
         {
             // Children without a SID are skipped. A SID seen twice keeps only its first entry,
             // compared case-insensitively.
-            if (!string.IsNullOrWhiteSpace(sid.WindowsSid) && nicknamesBySid.Add(sid.WindowsSid!))
+            if (!string.IsNullOrWhiteSpace(child.WindowsSid) && seenSids.Add(child.WindowsSid!))
             {
-                children.Add((sid.WindowsUserName, sid.WindowsSid!, sid.Nickname));
-                if (!string.IsNullOrWhiteSpace(sid.ChildId))
+                children.Add((child.WindowsUserName, child.WindowsSid!, child.Nickname));
+                if (!string.IsNullOrWhiteSpace(child.ChildId))
                 {
-                    childIdsBySid[sid.WindowsSid!] = sid.ChildId!;
+                    childIdsBySid[child.WindowsSid!] = child.ChildId!;
                 }
             }
         }
@@ -479,7 +479,7 @@ public sealed class KeeperSetupOrchestrator
             return enroll.Message;
         }
 
-        // Pass 16h convergence: account linking retries until it succeeds. A successful
+        // Account linking retries until it succeeds. A successful
         // (possibly empty) request clears the pending flag.
         if (state.IsStageComplete(StageEnroll) && !state.PendingChildSync)
         {
@@ -554,24 +554,24 @@ public sealed class KeeperSetupOrchestrator
         var labels = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var childIds = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var webMonitoringBySid = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var sid in state.Children)
+        foreach (var child in state.Children)
         {
             // The first occurrence of a SID wins, compared case-insensitively, and supplies that
             // SID's label, child id and monitoring value.
-            if (!string.IsNullOrWhiteSpace(sid.WindowsSid) && labels.TryAdd(sid.WindowsSid!, sid.Nickname))
+            if (!string.IsNullOrWhiteSpace(child.WindowsSid) && labels.TryAdd(child.WindowsSid!, child.Nickname))
             {
-                sids.Add(sid.WindowsSid!);
-                if (!string.IsNullOrWhiteSpace(sid.ChildId))
+                sids.Add(child.WindowsSid!);
+                if (!string.IsNullOrWhiteSpace(child.ChildId))
                 {
-                    childIds[sid.WindowsSid!] = sid.ChildId!;
+                    childIds[child.WindowsSid!] = child.ChildId!;
                 }
 
-                var monitoring = KeeperWebMonitoring.Normalize(sid.WebMonitoring);
+                var monitoring = KeeperWebMonitoring.Normalize(child.WebMonitoring);
                 // A monitoring value that normalizes to empty is left out of the map, not sent as
                 // an empty entry.
                 if (monitoring != "")
                 {
-                    webMonitoringBySid[sid.WindowsSid!] = monitoring;
+                    webMonitoringBySid[child.WindowsSid!] = monitoring;
                 }
             }
         }
