@@ -49,7 +49,7 @@ public static class ChildProcessExecutionPolicy
     {
         // Null, blank or relative input normalizes to empty, whose file name never matches, so it
         // returns false.
-        var normalized = NormalizeAllowedExecutablePath(executablePath);
+        var normalized = NormalizeExecutablePath(executablePath);
         if (!DefenderPlatformImageNames.Contains(Path.GetFileName(normalized)))
         {
             return false;
@@ -58,7 +58,7 @@ public static class ChildProcessExecutionPolicy
         // The helper must sit exactly one folder below this Platform root; deeper nesting fails
         // the parent comparison.
         var platformRoot = Path.Combine(
-            NormalizeAllowedExecutablePath(Environment.GetFolderPath(
+            NormalizeExecutablePath(Environment.GetFolderPath(
                 Environment.SpecialFolder.CommonApplicationData)),
             "Microsoft",
             "Windows Defender",
@@ -77,7 +77,7 @@ public static class ChildProcessExecutionPolicy
     /// </summary>
     public static bool IsWellKnownPerUserApp(string? executablePath)
     {
-        var normalized = NormalizeAllowedExecutablePath(executablePath);
+        var normalized = NormalizeExecutablePath(executablePath);
         if (string.IsNullOrWhiteSpace(normalized)
             || !OneDriveImageNames.Contains(Path.GetFileName(normalized)))
         {
@@ -120,7 +120,7 @@ public static class ChildProcessExecutionPolicy
         // normalization.
         var programW6432Path = Environment.GetEnvironmentVariable("ProgramW6432") ?? string.Empty;
 
-        return NormalizeAllowedExecutablePaths(new[]
+        return NormalizeExecutablePaths(new[]
         {
             windowsPath,
             programFilesPath,
@@ -133,14 +133,14 @@ public static class ChildProcessExecutionPolicy
     {
         // Custom entries are merged with the defaults, so configuration can widen but never remove
         // the default folders.
-        return NormalizeAllowedExecutablePaths(
+        return NormalizeExecutablePaths(
             GetDefaultAllowedExecutablePaths()
                 .Concat(CompanionConfiguration.GetCustomAllowedExecutablePaths()));
     }
 
     public static IReadOnlyList<string> GetBlockedExecutablePaths()
     {
-        return NormalizeAllowedExecutablePaths(
+        return NormalizeExecutablePaths(
             CompanionConfiguration.GetCustomBlockedExecutablePaths());
     }
 
@@ -148,17 +148,17 @@ public static class ChildProcessExecutionPolicy
     /// Output is deduplicated case-insensitively and sorted, so equal sets give equal lists
     /// regardless of input order.
     /// </summary>
-    public static IReadOnlyList<string> NormalizeAllowedExecutablePaths(IEnumerable<string> paths)
+    public static IReadOnlyList<string> NormalizeExecutablePaths(IEnumerable<string> paths)
     {
         return paths
-            .Select(NormalizeAllowedExecutablePath)
+            .Select(NormalizeExecutablePath)
             .Where(path => !string.IsNullOrWhiteSpace(path))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
             .ToArray();
     }
 
-    public static string NormalizeAllowedExecutablePath(string? value)
+    public static string NormalizeExecutablePath(string? value)
     {
         // Quotes are stripped after whitespace, so a quoted path with inner padding keeps that
         // padding.
@@ -226,7 +226,7 @@ public static class ChildProcessExecutionPolicy
         string? executablePath,
         IEnumerable<string> configuredPaths)
     {
-        var normalized = NormalizeAllowedExecutablePath(executablePath);
+        var normalized = NormalizeExecutablePath(executablePath);
         if (string.IsNullOrWhiteSpace(normalized))
         {
             return false;
@@ -234,7 +234,7 @@ public static class ChildProcessExecutionPolicy
 
         // Entries are normalized again here so raw configuration values compare the same way as
         // the target path.
-        foreach (var entry in configuredPaths.Select(NormalizeAllowedExecutablePath))
+        foreach (var entry in configuredPaths.Select(NormalizeExecutablePath))
         {
             if (string.IsNullOrWhiteSpace(entry))
             {
@@ -300,7 +300,7 @@ public static class ChildProcessExecutionPolicy
         }
 
         var tempPath = Path.Combine(windowsPath, "Temp");
-        return NormalizeAllowedExecutablePaths(new[]
+        return NormalizeExecutablePaths(new[]
         {
             tempPath
         });

@@ -89,7 +89,7 @@ public sealed class ChildProcessGuardEvaluator
             return Allow(ChildProcessGuardRules.ExecutablePathUnavailable, $"No image path for '{imageName}'.");
         }
 
-        var normalizedPath = ChildProcessExecutionPolicy.NormalizeAllowedExecutablePath(executablePath);
+        var normalizedPath = ChildProcessExecutionPolicy.NormalizeExecutablePath(executablePath);
         if (string.IsNullOrWhiteSpace(normalizedPath))
         {
             return Allow(ChildProcessGuardRules.ExecutablePathUnnormalizable, $"The image path '{executablePath}' could not be normalized.");
@@ -144,8 +144,8 @@ public sealed class ChildProcessGuardEvaluator
             return false;
         }
 
-        var imageDirectory = ChildProcessExecutionPolicy.NormalizeAllowedExecutablePath(Path.GetDirectoryName(executablePath));
-        var ownDirectory = ChildProcessExecutionPolicy.NormalizeAllowedExecutablePath(AppContext.BaseDirectory);
+        var imageDirectory = ChildProcessExecutionPolicy.NormalizeExecutablePath(Path.GetDirectoryName(executablePath));
+        var ownDirectory = ChildProcessExecutionPolicy.NormalizeExecutablePath(AppContext.BaseDirectory);
         return imageDirectory.Length > 0 && string.Equals(imageDirectory, ownDirectory, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -854,14 +854,14 @@ public sealed class KeeperSession
     {
         TrySaveExecutablePaths(() =>
             CompanionConfiguration.SetCustomAllowedExecutablePaths(
-                ChildProcessExecutionPolicy.NormalizeAllowedExecutablePaths(paths)));
+                ChildProcessExecutionPolicy.NormalizeExecutablePaths(paths)));
     }
 
     public void SetCustomBlockedExecutablePaths(IEnumerable<string> paths)
     {
         TrySaveExecutablePaths(() =>
             CompanionConfiguration.SetCustomBlockedExecutablePaths(
-                ChildProcessExecutionPolicy.NormalizeAllowedExecutablePaths(paths)));
+                ChildProcessExecutionPolicy.NormalizeExecutablePaths(paths)));
     }
 
     /// <summary>
@@ -908,9 +908,9 @@ public sealed class KeeperSession
             ApprovedTimeZoneId = CompanionConfiguration.GetApprovedTimeZoneId(),
             CurrentTimeZoneId = SystemTimeSafeguard.GetCurrentTimeZoneId(),
             CurrentTimeZoneDisplayName = SystemTimeSafeguard.GetCurrentTimeZoneDisplayName(),
-            CustomAllowedExecutablePaths = ChildProcessExecutionPolicy.NormalizeAllowedExecutablePaths(
+            CustomAllowedExecutablePaths = ChildProcessExecutionPolicy.NormalizeExecutablePaths(
                 CompanionConfiguration.GetCustomAllowedExecutablePaths()),
-            CustomBlockedExecutablePaths = ChildProcessExecutionPolicy.NormalizeAllowedExecutablePaths(
+            CustomBlockedExecutablePaths = ChildProcessExecutionPolicy.NormalizeExecutablePaths(
                 CompanionConfiguration.GetCustomBlockedExecutablePaths())
         };
     }

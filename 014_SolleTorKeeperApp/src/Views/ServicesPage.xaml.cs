@@ -799,7 +799,7 @@ public sealed partial class ServicesPage : Page
 
         // The policy's own normalizer decides what is stored, so the UI list and the enforcement
         // side agree on the form. A blank result means the policy rejected the path.
-        var normalized = ChildProcessExecutionPolicy.NormalizeAllowedExecutablePath(selectedPath);
+        var normalized = ChildProcessExecutionPolicy.NormalizeExecutablePath(selectedPath);
 
         if (string.IsNullOrWhiteSpace(normalized))
         {
