@@ -5,6 +5,6 @@ namespace SolleTor.Keeper.Windows;
 /// </summary>
 internal sealed partial class KeeperRemoteParentLoginRequest
 {
-    /// <summary>Okänd på äldre Windows Keeper — <c>null</c> behandlas som samtycke.</summary>
+    /// <summary>Unknown on older Windows Keeper builds; <c>null</c> is treated as consent.</summary>
     public bool? AcceptsTermsAndPrivacy { get; init; }
 }
