@@ -12,7 +12,7 @@ namespace SolleTor.Keeper.SimpleApp.Ui;
 public static class Icons
 {
     /// <summary>
-    /// These fragments match the inline strings in the composite icons below.
+    /// These fragments make up the composite icons below.
     /// </summary>
     private const string ShieldBody = "M12 3l7 3v6c0 4.4-3 7.6-7 9-4-1.4-7-4.6-7-9V6l7-3z";
     private const string CheckMark = "M9 12l2 2 4-4";
@@ -20,11 +20,11 @@ public static class Icons
     private const string Bang = "M12 8.5 L12 13.2 M12 15.8 L12 16.2";
 
     public static Viewbox ShieldCheck(Brush stroke, double size) =>
-        Build("M12 3l7 3v6c0 4.4-3 7.6-7 9-4-1.4-7-4.6-7-9V6l7-3z M9 12l2 2 4-4", stroke, size);
+        Build(ShieldBody + " " + CheckMark, stroke, size);
     public static Viewbox ShieldLock(Brush stroke, double size) =>
-        Build("M12 3l7 3v6c0 4.4-3 7.6-7 9-4-1.4-7-4.6-7-9V6l7-3z M9.2 10 L14.8 10 L14.8 14.8 L9.2 14.8 Z M10.2 10 V8.8 a1.8 1.8 0 0 1 3.6 0 V10", stroke, size);
+        Build(ShieldBody + " " + LockBody, stroke, size);
     public static Viewbox ShieldWarn(Brush stroke, double size) =>
-        Build("M12 3l7 3v6c0 4.4-3 7.6-7 9-4-1.4-7-4.6-7-9V6l7-3z M12 8.5 L12 13.2 M12 15.8 L12 16.2", stroke, size);
+        Build(ShieldBody + " " + Bang, stroke, size);
 
     public static Viewbox ShieldOutline(Brush stroke, double size) =>
         Build(ShieldBody, stroke, size);
