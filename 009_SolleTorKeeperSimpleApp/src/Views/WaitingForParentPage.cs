@@ -73,7 +73,7 @@ public sealed class WaitingForParentPage : Page
             return;
         }
 
-        var attempt = WindowsElevationHelper.TryRelaunchElevated("--start-over");
+        var attempt = WindowsElevationHelper.TryRelaunchElevated(KeeperParentHandoffLogic.StartOverArgument);
         if (attempt.Outcome == ElevationAttemptOutcome.Launched)
         {
             // Wait at most one second for the "ok" event to go out before exiting, so the process
