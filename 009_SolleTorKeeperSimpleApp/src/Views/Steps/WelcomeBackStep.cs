@@ -24,10 +24,9 @@ public sealed class WelcomeBackStep : StepBase
     private void Render()
     {
         var handoff = Host.State.ParentHandoff;
-        // A missing handoff or a blank parent name falls back to the second item of the current
-        // Windows user tuple.
+        // A missing handoff or a blank parent name falls back to the current Windows user name.
         var parentName = string.IsNullOrWhiteSpace(handoff?.ParentUserName)
-            ? WindowsElevationHelper.GetCurrentUser().Item2
+            ? WindowsElevationHelper.GetCurrentUser().WindowsUserName
             : handoff.ParentUserName;
         var kidName = string.IsNullOrWhiteSpace(handoff?.KidUserName) ? null : handoff.KidUserName;
         var remote = App.Instance.RemoteClient;
