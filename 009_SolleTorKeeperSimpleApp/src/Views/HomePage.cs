@@ -895,11 +895,11 @@ public sealed class HomePage : Page
     /// </summary>
     private bool ServicesOk()
     {
-        var mine = App.Instance.Session.CurrentReport?.Snapshot.MonitorService;
+        var monitorService = App.Instance.Session.CurrentReport?.Snapshot.MonitorService;
         // The service counts as healthy only if it is installed and its status text contains
         // "Running", ignoring case. A null status counts as not running.
-        return mine is { IsInstalled: true }
-            && mine.Status?.Contains("Running", StringComparison.OrdinalIgnoreCase) == true;
+        return monitorService is { IsInstalled: true }
+            && monitorService.Status?.Contains("Running", StringComparison.OrdinalIgnoreCase) == true;
     }
 
     private bool AccountsOk()
