@@ -113,7 +113,7 @@ public sealed class WhosParentStep : StepBase
             inner.Children.Add(BuildPasswordReminderBanner());
         }
 
-        var border = new Border
+        return new Border
         {
             Child = inner,
             Background = P.Card,
@@ -122,7 +122,6 @@ public sealed class WhosParentStep : StepBase
             CornerRadius = new CornerRadius(14),
             Padding = new Thickness(18),
         };
-        return border;
     }
 
     private UIElement BuildExistingOptionCard()
@@ -198,7 +197,7 @@ public sealed class WhosParentStep : StepBase
             }
         }
 
-        var border = new Border
+        return new Border
         {
             Child = inner,
             Background = P.Card,
@@ -207,7 +206,6 @@ public sealed class WhosParentStep : StepBase
             CornerRadius = new CornerRadius(14),
             Padding = new Thickness(18),
         };
-        return border;
     }
 
     private UIElement BuildRadioHeader(bool selected, string title, string subtitle, Action onSelect)
