@@ -236,7 +236,7 @@ public sealed class HomePage : Page
             Child = inner,
         };
 
-        var expander = new Expander
+        return new Expander
         {
             Header = new TextBlock { Text = "details", FontFamily = Ui.Ui.TextFont, FontSize = 13, Foreground = _p.Faint },
             Content = list, HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -245,7 +245,6 @@ public sealed class HomePage : Page
             BorderThickness = new Thickness(0),
             Margin = new Thickness(0, 30, 0, 0),
         };
-        return expander;
     }
 
     private UIElement DetailRow(string label, bool ok, string? hint = null, bool first = false)

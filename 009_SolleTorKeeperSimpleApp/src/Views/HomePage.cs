@@ -379,7 +379,7 @@ public sealed class HomePage : Page
             Child = content,
         };
 
-        var expander = new Expander
+        return new Expander
         {
             Header = new TextBlock { Text = "details", FontFamily = Ui.Ui.TextFont, FontSize = 13, Foreground = _p.Faint },
             Content = frame,
@@ -389,7 +389,6 @@ public sealed class HomePage : Page
             BorderThickness = new Thickness(0),
             Margin = new Thickness(0, 30, 0, 0),
         };
-        return expander;
     }
 
     private UIElement DetailRow(string label, bool ok, string? hint, bool first = false)
