@@ -765,10 +765,10 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
         // null response, so the child always gets an answer.
         Task.Run(async () =>
         {
-            CompanionPipeResponse? screenTimeRequest = null;
+            CompanionPipeResponse? response = null;
             try
             {
-                screenTimeRequest = await MonitorPipeClient.SendScreenTimeRequestAsync(
+                response = await MonitorPipeClient.SendScreenTimeRequestAsync(
                     resolvedKey,
                     DefaultRequestedExtraMinutes,
                     CancellationToken.None);
@@ -776,11 +776,11 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
             catch
             {
             }
-            LogRequestMoreTimeResult(source, resolvedKey, screenTimeRequest);
+            LogRequestMoreTimeResult(source, resolvedKey, response);
 
             // A blank or missing reply is shown as unreachable, so the child never sees an empty
             // status.
-            var outcome = screenTimeRequest?.ControlResult?.Message;
+            var outcome = response?.ControlResult?.Message;
             var resultMessage = string.IsNullOrWhiteSpace(outcome)
                 ? "Couldn't reach SolleTor. Try again."
                 : outcome;
@@ -793,7 +793,7 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
                 if (inWindow)
                 {
-                    ShowRequestStatus(resultMessage, screenTimeRequest?.ControlResult?.RequestId);
+                    ShowRequestStatus(resultMessage, response?.ControlResult?.RequestId);
                     RequestMoreTimeButton.IsEnabled = true;
                     return;
                 }
@@ -926,10 +926,10 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
         Task.Run(async () =>
         {
-            CompanionPipeResponse? screenTimeRequest = null;
+            CompanionPipeResponse? response = null;
             try
             {
-                screenTimeRequest = await MonitorPipeClient.SendScreenTimeRequestAsync(
+                response = await MonitorPipeClient.SendScreenTimeRequestAsync(
                     trackingKey,
                     DefaultRequestedExtraMinutes,
                     CancellationToken.None);
@@ -937,13 +937,13 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
             catch
             {
             }
-            LogRequestMoreTimeResult("grace_dialog", trackingKey, screenTimeRequest);
+            LogRequestMoreTimeResult("grace_dialog", trackingKey, response);
 
             DispatcherQueue.TryEnqueue(() =>
             {
                 // The grace dialog may have closed while the request was in flight, so the dialog
                 // is only updated if it still exists. The activity entry is added either way.
-                var outcome = screenTimeRequest?.ControlResult?.Message;
+                var outcome = response?.ControlResult?.Message;
                 var resultMessage = string.IsNullOrWhiteSpace(outcome)
                     ? "Couldn't reach SolleTor. Try again."
                     : outcome;
