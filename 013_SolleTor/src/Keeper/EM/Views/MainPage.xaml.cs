@@ -845,29 +845,29 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
     private (string Text, SolidColorBrush Brush) DescribeConnection()
     {
-        var trimmed = _currentStatus ?? string.Empty;
+        var status = _currentStatus ?? string.Empty;
 
-        if (trimmed.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || trimmed.Equals("Running", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || status.Equals("Running", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Connected to SolleTor", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 46, 158, 79)));
         }
 
-        if (trimmed.StartsWith("Reconnecting", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Reconnecting", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Reconnecting…", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
         }
 
-        if (trimmed.StartsWith("Connecting", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Connecting", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Connecting…", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
         }
 
-        if (trimmed.StartsWith("Disconnected", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Disconnected", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Not connected", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 232, 76, 61)));
         }
 
-        return ("● " + trimmed, new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
+        return ("● " + status, new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
     }
 
     private void UpdateGraceDialog()
