@@ -14,7 +14,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
-using FynRepairArea = SolleTor.Keeper.Windows.KeeperRepairArea;
 
 namespace SolleTor.Keeper.App.Views;
 
@@ -967,10 +966,10 @@ public sealed partial class ServicesPage : Page
             // The main service link is always hidden. The companion link appears for either the
             // service area or the safety restore area.
             SetRepairPlanLinkVisibility(MonitorServiceRepairPlanLink, false);
-            SetRepairPlanLinkVisibility(ProtectionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.ProtectionService));
-            SetRepairPlanLinkVisibility(WindowsRecordsRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.WindowsRecords));
-            SetRepairPlanLinkVisibility(CompanionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.KeeperService) || session.HasRepairPlanForArea(FynRepairArea.ProductService));
-            SetRepairPlanLinkVisibility(BaselineRecordsRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.BaselineRecords));
+            SetRepairPlanLinkVisibility(ProtectionServiceRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.ProtectionService));
+            SetRepairPlanLinkVisibility(WindowsRecordsRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.WindowsRecords));
+            SetRepairPlanLinkVisibility(CompanionServiceRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.KeeperService) || session.HasRepairPlanForArea(KeeperRepairArea.ProductService));
+            SetRepairPlanLinkVisibility(BaselineRecordsRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.BaselineRecords));
             // Every required task always gets a row. A task absent from the snapshot becomes a
             // placeholder with state "Missing" and disabled, so it is shown as broken instead of
             // silently dropped. Path matching is case-insensitive. The name is the last path
