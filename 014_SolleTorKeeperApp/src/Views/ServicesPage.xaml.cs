@@ -1382,10 +1382,10 @@ public sealed partial class ServicesPage : Page
         }
 
         var serviceLine = $"Service: {service.ServiceName} | Startup: {service.StartMode ?? "Unknown"}";
-        var execLine = GetExecutableName(service.BinaryPath);
-        if (!string.IsNullOrWhiteSpace(execLine))
+        var executableName = GetExecutableName(service.BinaryPath);
+        if (!string.IsNullOrWhiteSpace(executableName))
         {
-            return $"{serviceLine}{Environment.NewLine}Executable: {execLine}";
+            return $"{serviceLine}{Environment.NewLine}Executable: {executableName}";
         }
 
         return serviceLine;
