@@ -1454,10 +1454,10 @@ public sealed partial class ServicesPage : Page
 
         // Unquoted paths with spaces are cut just after the first ".exe", so the arguments are
         // dropped.
-        var execOnly = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        if (execOnly >= 0)
+        var exeIndex = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        if (exeIndex >= 0)
         {
-            return Path.GetFileName(trimmed.Substring(0, execOnly + 4));
+            return Path.GetFileName(trimmed.Substring(0, exeIndex + 4));
         }
 
         // With no ".exe", the first space-separated token is used.
