@@ -128,7 +128,7 @@ public sealed partial class OverviewPage : Page
         var reviewFindings = report is null
             ? new List<DiagnosticFinding>()
             : report.Findings.Where(IsReviewPriorityFinding).ToList();
-        var repairableFindings = session.LocalRepairActions.Count;
+        var repairActionCount = session.LocalRepairActions.Count;
 
         if (report is not null)
         {
@@ -176,11 +176,11 @@ public sealed partial class OverviewPage : Page
 
             // The repair link comes first and is pluralised by count, for example 1 gives "1
             // action" and 3 gives "3 actions".
-            if (repairableFindings > 0)
+            if (repairActionCount > 0)
             {
                 attentionItems.Add(new
                 {
-                    Label = $"Open repair plan ({repairableFindings} action{(repairableFindings == 1 ? string.Empty : "s")})",
+                    Label = $"Open repair plan ({repairActionCount} action{(repairActionCount == 1 ? string.Empty : "s")})",
                     Tag = "repair",
                 });
             }
