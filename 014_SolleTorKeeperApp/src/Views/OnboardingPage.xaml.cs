@@ -289,13 +289,13 @@ public sealed partial class OnboardingPage : Page
             if (SetupParentAccountStatusInfoBar?.IsOpen != true || SetupParentAccountStatusInfoBar.Severity == InfoBarSeverity.Success)
             {
                 var settings = KeeperRemoteClient.LoadSettings();
-                var emailSuffix = !string.IsNullOrWhiteSpace(settings.ParentEmail)
+                var pairedMessage = !string.IsNullOrWhiteSpace(settings.ParentEmail)
                     ? $"Paired with parent account ({settings.ParentEmail}). Continue setup to configure this PC."
                     : "This PC is paired with your parent account. Continue setup to configure this PC.";
                 ShowParentAccountStatus(
                     InfoBarSeverity.Success,
                     "PC paired",
-                    emailSuffix);
+                    pairedMessage);
             }
         }
     }
