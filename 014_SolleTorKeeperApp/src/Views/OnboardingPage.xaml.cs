@@ -1311,13 +1311,13 @@ public sealed partial class OnboardingPage : Page
 
         // Setup counts as configured only when tamper proofing is on and at least one of these is
         // also on: the child-admin prevention flag or one of the child execution guards.
-        bool isGuardEnabled = config.IsTamperProofingEnabled;
-        bool isProtectedAccountOn = config.IsChildAdminPreventionEnabled;
+        bool isTamperProofingOn = config.IsTamperProofingEnabled;
+        bool isChildAdminPreventionOn = config.IsChildAdminPreventionEnabled;
         bool isAnyGuardOn = config.IsChildProcessExecutionGuardEnabled ||
                             config.IsChildHighRiskExecutableBlockEnabled ||
                             config.IsChildBrowserLimitEnabled ||
                             config.IsChildUnknownPathExecutableBlockEnabled;
-        bool isConfigured = isGuardEnabled && (isProtectedAccountOn || isAnyGuardOn);
+        bool isConfigured = isTamperProofingOn && (isChildAdminPreventionOn || isAnyGuardOn);
 
         // While setup actions run, both buttons and both bars are hidden, so that actions cannot
         // overlap.
