@@ -379,7 +379,7 @@ public sealed class HomePage : Page
             Child = content,
         };
 
-        var expander = new Expander
+        return new Expander
         {
             Header = new TextBlock { Text = "details", FontFamily = Ui.Ui.TextFont, FontSize = 13, Foreground = _p.Faint },
             Content = frame,
@@ -389,7 +389,6 @@ public sealed class HomePage : Page
             BorderThickness = new Thickness(0),
             Margin = new Thickness(0, 30, 0, 0),
         };
-        return expander;
     }
 
     private UIElement DetailRow(string label, bool ok, string? hint, bool first = false)
@@ -895,11 +894,11 @@ public sealed class HomePage : Page
     /// </summary>
     private bool ServicesOk()
     {
-        var mine = App.Instance.Session.CurrentReport?.Snapshot.MonitorService;
+        var monitorService = App.Instance.Session.CurrentReport?.Snapshot.MonitorService;
         // The service counts as healthy only if it is installed and its status text contains
         // "Running", ignoring case. A null status counts as not running.
-        return mine is { IsInstalled: true }
-            && mine.Status?.Contains("Running", StringComparison.OrdinalIgnoreCase) == true;
+        return monitorService is { IsInstalled: true }
+            && monitorService.Status?.Contains("Running", StringComparison.OrdinalIgnoreCase) == true;
     }
 
     private bool AccountsOk()

@@ -289,13 +289,13 @@ public sealed partial class OnboardingPage : Page
             if (SetupParentAccountStatusInfoBar?.IsOpen != true || SetupParentAccountStatusInfoBar.Severity == InfoBarSeverity.Success)
             {
                 var settings = KeeperRemoteClient.LoadSettings();
-                var emailSuffix = !string.IsNullOrWhiteSpace(settings.ParentEmail)
+                var pairedMessage = !string.IsNullOrWhiteSpace(settings.ParentEmail)
                     ? $"Paired with parent account ({settings.ParentEmail}). Continue setup to configure this PC."
                     : "This PC is paired with your parent account. Continue setup to configure this PC.";
                 ShowParentAccountStatus(
                     InfoBarSeverity.Success,
                     "PC paired",
-                    emailSuffix);
+                    pairedMessage);
             }
         }
     }
@@ -1311,13 +1311,13 @@ public sealed partial class OnboardingPage : Page
 
         // Setup counts as configured only when tamper proofing is on and at least one of these is
         // also on: the child-admin prevention flag or one of the child execution guards.
-        bool isGuardEnabled = config.IsTamperProofingEnabled;
-        bool isProtectedAccountOn = config.IsChildAdminPreventionEnabled;
+        bool isTamperProofingOn = config.IsTamperProofingEnabled;
+        bool isChildAdminPreventionOn = config.IsChildAdminPreventionEnabled;
         bool isAnyGuardOn = config.IsChildProcessExecutionGuardEnabled ||
                             config.IsChildHighRiskExecutableBlockEnabled ||
                             config.IsChildBrowserLimitEnabled ||
                             config.IsChildUnknownPathExecutableBlockEnabled;
-        bool isConfigured = isGuardEnabled && (isProtectedAccountOn || isAnyGuardOn);
+        bool isConfigured = isTamperProofingOn && (isChildAdminPreventionOn || isAnyGuardOn);
 
         // While setup actions run, both buttons and both bars are hidden, so that actions cannot
         // overlap.

@@ -14,7 +14,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
-using FynRepairArea = SolleTor.Keeper.Windows.KeeperRepairArea;
 
 namespace SolleTor.Keeper.App.Views;
 
@@ -967,10 +966,10 @@ public sealed partial class ServicesPage : Page
             // The main service link is always hidden. The companion link appears for either the
             // service area or the safety restore area.
             SetRepairPlanLinkVisibility(MonitorServiceRepairPlanLink, false);
-            SetRepairPlanLinkVisibility(ProtectionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.ProtectionService));
-            SetRepairPlanLinkVisibility(WindowsRecordsRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.WindowsRecords));
-            SetRepairPlanLinkVisibility(CompanionServiceRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.KeeperService) || session.HasRepairPlanForArea(FynRepairArea.ProductService));
-            SetRepairPlanLinkVisibility(BaselineRecordsRepairPlanLink, session.HasRepairPlanForArea(FynRepairArea.BaselineRecords));
+            SetRepairPlanLinkVisibility(ProtectionServiceRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.ProtectionService));
+            SetRepairPlanLinkVisibility(WindowsRecordsRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.WindowsRecords));
+            SetRepairPlanLinkVisibility(CompanionServiceRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.KeeperService) || session.HasRepairPlanForArea(KeeperRepairArea.ProductService));
+            SetRepairPlanLinkVisibility(BaselineRecordsRepairPlanLink, session.HasRepairPlanForArea(KeeperRepairArea.BaselineRecords));
             // Every required task always gets a row. A task absent from the snapshot becomes a
             // placeholder with state "Missing" and disabled, so it is shown as broken instead of
             // silently dropped. Path matching is case-insensitive. The name is the last path
@@ -1383,10 +1382,10 @@ public sealed partial class ServicesPage : Page
         }
 
         var serviceLine = $"Service: {service.ServiceName} | Startup: {service.StartMode ?? "Unknown"}";
-        var execLine = GetExecutableName(service.BinaryPath);
-        if (!string.IsNullOrWhiteSpace(execLine))
+        var executableName = GetExecutableName(service.BinaryPath);
+        if (!string.IsNullOrWhiteSpace(executableName))
         {
-            return $"{serviceLine}{Environment.NewLine}Executable: {execLine}";
+            return $"{serviceLine}{Environment.NewLine}Executable: {executableName}";
         }
 
         return serviceLine;
@@ -1455,10 +1454,10 @@ public sealed partial class ServicesPage : Page
 
         // Unquoted paths with spaces are cut just after the first ".exe", so the arguments are
         // dropped.
-        var execOnly = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        if (execOnly >= 0)
+        var exeIndex = trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        if (exeIndex >= 0)
         {
-            return Path.GetFileName(trimmed.Substring(0, execOnly + 4));
+            return Path.GetFileName(trimmed.Substring(0, exeIndex + 4));
         }
 
         // With no ".exe", the first space-separated token is used.

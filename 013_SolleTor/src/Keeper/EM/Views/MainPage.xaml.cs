@@ -765,10 +765,10 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
         // null response, so the child always gets an answer.
         Task.Run(async () =>
         {
-            CompanionPipeResponse? screenTimeRequest = null;
+            CompanionPipeResponse? response = null;
             try
             {
-                screenTimeRequest = await MonitorPipeClient.SendScreenTimeRequestAsync(
+                response = await MonitorPipeClient.SendScreenTimeRequestAsync(
                     resolvedKey,
                     DefaultRequestedExtraMinutes,
                     CancellationToken.None);
@@ -776,11 +776,11 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
             catch
             {
             }
-            LogRequestMoreTimeResult(source, resolvedKey, screenTimeRequest);
+            LogRequestMoreTimeResult(source, resolvedKey, response);
 
             // A blank or missing reply is shown as unreachable, so the child never sees an empty
             // status.
-            var outcome = screenTimeRequest?.ControlResult?.Message;
+            var outcome = response?.ControlResult?.Message;
             var resultMessage = string.IsNullOrWhiteSpace(outcome)
                 ? "Couldn't reach SolleTor. Try again."
                 : outcome;
@@ -793,7 +793,7 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
                 if (inWindow)
                 {
-                    ShowRequestStatus(resultMessage, screenTimeRequest?.ControlResult?.RequestId);
+                    ShowRequestStatus(resultMessage, response?.ControlResult?.RequestId);
                     RequestMoreTimeButton.IsEnabled = true;
                     return;
                 }
@@ -845,29 +845,29 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
     private (string Text, SolidColorBrush Brush) DescribeConnection()
     {
-        var trimmed = _currentStatus ?? string.Empty;
+        var status = _currentStatus ?? string.Empty;
 
-        if (trimmed.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || trimmed.Equals("Running", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || status.Equals("Running", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Connected to SolleTor", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 46, 158, 79)));
         }
 
-        if (trimmed.StartsWith("Reconnecting", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Reconnecting", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Reconnecting…", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
         }
 
-        if (trimmed.StartsWith("Connecting", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Connecting", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Connecting…", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
         }
 
-        if (trimmed.StartsWith("Disconnected", StringComparison.OrdinalIgnoreCase))
+        if (status.StartsWith("Disconnected", StringComparison.OrdinalIgnoreCase))
         {
             return ("● Not connected", new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 232, 76, 61)));
         }
 
-        return ("● " + trimmed, new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
+        return ("● " + status, new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 245, 166, 35)));
     }
 
     private void UpdateGraceDialog()
@@ -926,10 +926,10 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
         Task.Run(async () =>
         {
-            CompanionPipeResponse? screenTimeRequest = null;
+            CompanionPipeResponse? response = null;
             try
             {
-                screenTimeRequest = await MonitorPipeClient.SendScreenTimeRequestAsync(
+                response = await MonitorPipeClient.SendScreenTimeRequestAsync(
                     trackingKey,
                     DefaultRequestedExtraMinutes,
                     CancellationToken.None);
@@ -937,13 +937,13 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
             catch
             {
             }
-            LogRequestMoreTimeResult("grace_dialog", trackingKey, screenTimeRequest);
+            LogRequestMoreTimeResult("grace_dialog", trackingKey, response);
 
             DispatcherQueue.TryEnqueue(() =>
             {
                 // The grace dialog may have closed while the request was in flight, so the dialog
                 // is only updated if it still exists. The activity entry is added either way.
-                var outcome = screenTimeRequest?.ControlResult?.Message;
+                var outcome = response?.ControlResult?.Message;
                 var resultMessage = string.IsNullOrWhiteSpace(outcome)
                     ? "Couldn't reach SolleTor. Try again."
                     : outcome;
