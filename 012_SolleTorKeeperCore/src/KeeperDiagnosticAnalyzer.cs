@@ -2318,20 +2318,23 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
             : "Service name or command line matches remote access keyword '" + keywordMatch + "'.";
     }
 
+    private static readonly string[] ShellAndScriptHosts =
+    [
+        "powershell.exe",
+        "pwsh.exe",
+        "cmd.exe",
+        "wscript.exe",
+        "cscript.exe",
+        "mshta.exe",
+        "rundll32.exe",
+        "regsvr32.exe",
+        "bitsadmin.exe",
+        "certutil.exe"
+    ];
+
     private static bool UsesShellOrScriptHost(string? value)
     {
-        return ContainsAny(
-            value,
-            "powershell.exe",
-            "pwsh.exe",
-            "cmd.exe",
-            "wscript.exe",
-            "cscript.exe",
-            "mshta.exe",
-            "rundll32.exe",
-            "regsvr32.exe",
-            "bitsadmin.exe",
-            "certutil.exe");
+        return ContainsAny(value, ShellAndScriptHosts);
     }
 
     /// <summary>
@@ -2388,7 +2391,7 @@ public sealed class KeeperDiagnosticAnalyzer : IDiagnosticAnalyzer
     {
         // Returns the arguments that follow the last shell or script host in the normalized text.
         var end = 0;
-        foreach (var host in new[] { "powershell.exe", "pwsh.exe", "cmd.exe", "wscript.exe", "cscript.exe", "mshta.exe", "rundll32.exe", "regsvr32.exe", "bitsadmin.exe", "certutil.exe" })
+        foreach (var host in ShellAndScriptHosts)
         {
             var index = value.LastIndexOf(host, StringComparison.Ordinal);
             if (index >= 0)
