@@ -28,6 +28,7 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
   private IntPtr _handle;
   private bool _policyLoadDiagnosticEmitted;
   private bool _snapshotPersistDeferred;
+  private bool _disposed;
   private DateTimeOffset _lastSnapshotPersistUtc;
 
   public PolicyCoreHost(
@@ -299,6 +300,7 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
   /// </summary>
   private async Task EnsureInitializedLockedAsync(CancellationToken cancellationToken)
   {
+    ObjectDisposedException.ThrowIf(_disposed, this);
     if (_handle != IntPtr.Zero)
     {
       return;
@@ -332,12 +334,23 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
     }
 
     // The handle is stored before the build-info and snapshot steps. If either of them throws,
-    // later calls reuse this handle instead of creating a second one.
+    // the engine is destroyed again, so the next call creates a new one and imports the snapshot.
     _handle = handle;
-    await EmitCoreBuildInfoAsync(cancellationToken);
+    string? snapshotJson;
+    try
+    {
+      await EmitCoreBuildInfoAsync(cancellationToken);
 
-    // A missing or blank snapshot file means the engine starts fresh.
-    var snapshotJson = await _snapshotStore.LoadAsync(cancellationToken);
+      // A missing or blank snapshot file means the engine starts fresh.
+      snapshotJson = await _snapshotStore.LoadAsync(cancellationToken);
+    }
+    catch
+    {
+      _handle = IntPtr.Zero;
+      NativeMethods.Destroy(handle);
+      throw;
+    }
+
     if (string.IsNullOrWhiteSpace(snapshotJson))
     {
       return;
@@ -619,14 +632,24 @@ public sealed class PolicyCoreHost : IAsyncDisposable, IDisposable
 
   /// <summary>
   /// Interlocked.Exchange makes Dispose idempotent: only one caller can see the non-zero handle and
-  /// destroy it. It does not take _mutex, so disposing while a call is running is not coordinated.
+  /// destroy it. It takes _mutex, so a running call finishes before the engine is destroyed, and
+  /// later calls throw instead of creating a new engine.
   /// </summary>
   private void DisposeHandle()
   {
-    var handle = Interlocked.Exchange(ref _handle, IntPtr.Zero);
-    if (handle != IntPtr.Zero)
+    _mutex.Wait();
+    try
     {
-      NativeMethods.Destroy(handle);
+      _disposed = true;
+      var handle = Interlocked.Exchange(ref _handle, IntPtr.Zero);
+      if (handle != IntPtr.Zero)
+      {
+        NativeMethods.Destroy(handle);
+      }
+    }
+    finally
+    {
+      _mutex.Release();
     }
   }
 
