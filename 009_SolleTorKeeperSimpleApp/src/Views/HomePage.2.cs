@@ -501,10 +501,10 @@ public sealed class HomePage : Page
             switch (record.Kind)
             {
                 case KeeperAccountMutationKind.RemovedAdministrator:
-                    TrySafe(() => App.Instance.AccountService.RemoveFromAdministrators(record.TargetSid));
+                    TrySafe(() => App.Instance.AccountService.AddToAdministrators(record.TargetSid));
                     break;
                 case KeeperAccountMutationKind.AddedAdministrator:
-                    TrySafe(() => App.Instance.AccountService.AddToAdministrators(record.TargetSid));
+                    TrySafe(() => App.Instance.AccountService.RemoveFromAdministrators(record.TargetSid));
                     break;
                 case KeeperAccountMutationKind.DisabledAccount:
                     TrySafe(() => ReenableAccount(record.TargetUserName));

@@ -74,13 +74,13 @@ namespace SolleTor.Keeper.App.Views
                 return;
             }
 
-            // Child accounts come from the session report, so it is loaded first. They are
-            // captured before pairing starts, so a later refresh does not change what gets bound.
-            await EnsureReportLoadedAsync();
-            var childAccounts = GetSelectedChildAccounts();
-
             await RunBusyAsync(async () =>
             {
+                // Child accounts come from the session report, so it is loaded first. They are
+                // captured before pairing starts, so a later refresh does not change what gets bound.
+                await EnsureReportLoadedAsync();
+                var childAccounts = GetSelectedChildAccounts();
+
                 // A blank name falls back to the machine name, the same fallback used when seeding
                 // the box.
                 var deviceName = string.IsNullOrWhiteSpace(DeviceNameTextBox?.Text)

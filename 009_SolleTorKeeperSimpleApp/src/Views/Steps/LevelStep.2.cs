@@ -251,10 +251,10 @@ public sealed class LevelStep : StepBase
         _running = true;
         _chosen = level;
 
-        // Saved before the run starts, so the chosen level is on record even if the run throws or
-        // the app closes partway through.
+        // Saved before the run starts (first thing in the try below, so a failed save is shown as a
+        // failure), so the chosen level is on record even if the run throws or the app closes
+        // partway through.
         Host.State.SelectedLevel = level;
-        Host.SaveState();
 
         // Shown until the first progress report replaces it.
         var status = Ui.Caption("Checking the connection...", P);
@@ -282,6 +282,7 @@ public sealed class LevelStep : StepBase
 
         try
         {
+            Host.SaveState();
             var result = await App.Instance.Orchestrator.RunAsync(level, progress);
             // The orchestrator may have changed the saved state, so it is read back before the
             // next step or the failure card uses it.

@@ -186,10 +186,9 @@ public sealed class LevelStep : StepBase
         if (_running) return;
         _running = true;
         _chosen = level;
-        // The chosen level is saved before setup starts, so it is kept even if setup fails or the
-        // app closes partway.
+        // The chosen level is saved (first thing in the try below, so a failed save is shown as a
+        // failure) before setup starts, so it is kept even if setup fails or the app closes partway.
         Host.State.SelectedLevel = level;
-        Host.SaveState();
 
         // Shown until the first progress report arrives.
         var status = Caption("Checking the connection...", P, null);
@@ -214,6 +213,7 @@ public sealed class LevelStep : StepBase
 
         try
         {
+            Host.SaveState();
             var result = await App.Instance.Orchestrator.RunAsync(
                 level, progress, default);
 

@@ -86,6 +86,8 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
     public void PrepareForExit()
     {
         StopRuntime();
+        // Disposed only here: a page that is unloaded and loaded again keeps its tray icon.
+        DisposeTrayIcon();
 
         if (_graceDialog is not null)
         {
@@ -171,7 +173,6 @@ public sealed partial class MainPage : Page, IKeeperEmAlertSink
 
         StopSubscription();
         StopUiTimer();
-        DisposeTrayIcon();
     }
 
     private void OnLoaded(object? sender, RoutedEventArgs e)
